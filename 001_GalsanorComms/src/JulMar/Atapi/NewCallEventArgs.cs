@@ -1,0 +1,30 @@
+using System;
+using System.Diagnostics.CodeAnalysis;
+
+namespace JulMar.Atapi
+{	
+	/// <summary>
+	/// Event generated when a new call arrives for an address.
+	/// </summary>
+	public class NewCallEventArgs:EventArgs
+	{
+		/// <summary>
+		/// Call which has arrived
+		/// </summary>
+		public readonly TapiCall Call;
+		/// <summary>
+		/// Call privilege
+		/// </summary>
+		public readonly Privilege Privilege;
+
+		/// <summary>
+		/// Both fields are readonly and set only here, and this constructor is reachable only from
+		/// within the assembly.
+		/// </summary>
+		internal NewCallEventArgs(TapiCall call, Privilege priv)
+		{
+			this.Call = call;
+			this.Privilege = priv;
+		}
+	}
+}

@@ -1,0 +1,6 @@
+using Galsanor;
+using Galsanor.Comms.Connections;
+
+namespace Galsanor.Comms.Win
+{
+}

@@ -1,0 +1,16 @@
+using System;
+
+namespace Technolog
+{
+	/// <summary>
+	/// Исключительная ситуация, связанная с ошибкой тестиования цепи
+	/// </summary>
+	public class ETestFailure : Exception
+	{
+		/// <summary>
+		/// Thrown when a circuit test fails.
+		/// </summary>
+		public ETestFailure() : base() {}
+		public ETestFailure(string Message) : base(Message) {}
+	}
+}

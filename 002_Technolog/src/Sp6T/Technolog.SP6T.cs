@@ -1,0 +1,30 @@
+using System;
+using System.ComponentModel;
+
+namespace Technolog.SP6T
+{
+	/// <summary>
+	/// Режим работы БД прибора.
+	/// </summary>
+	public enum Spt6DbMode
+	{
+		[Description("Штатная БД")]
+		General,
+		[Description("Поверка")]
+		Verify,
+		[Description("Настройка")]
+		Tune
+	}
+
+	/// <summary>
+	/// These options combine as bits: value 3 sets both DontChangeBaudrate and
+	/// DontWaitConfirmation.
+	/// </summary>
+	[Flags]
+	internal enum DBModeSwitchOptions
+	{
+		None = 0,
+		DontChangeBaudrate = 1,
+		DontWaitConfirmation = 2
+	}
+}

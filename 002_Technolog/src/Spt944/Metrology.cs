@@ -1,0 +1,114 @@
+using Galsanor.Communication.Processors;
+using Galsanor.Devices;
+using Galsanor.Protocols.Enums;
+using Galsanor.Protocols.Spe3.SlaveProtocol;
+using Galsanor.Protocols.Spe3Ext;
+using Galsanor.UserInterface.HexEditor;
+using Galsanor.UserInterface.Dialogs;
+using Galsanor.Utils;
+using System;
+using System.Windows.Forms;
+
+namespace Technolog.Spt944
+{
+    /// <summary>
+    /// Uses the same SKS6 measures as Calculations, but its ranges are per channel and it declares
+    /// no Result fields.
+    /// </summary>
+    class Metrology : Test
+    {
+        [Parameter(Name = "СКС6 мера I0", Editor = EditorKind.SKS6_I)]
+        public double sks_I0;
+
+        [Parameter(Name = "СКС6 мера I1", Editor = EditorKind.SKS6_I)]
+        public double sks_I1;
+
+        [Parameter(Name = "СКС6 мера I2", Editor = EditorKind.SKS6_I)]
+        public double sks_I2;
+
+        [Parameter(Name = "СКС6 мера I3", Editor = EditorKind.SKS6_I)]
+        public double sks_I3;
+
+        [Parameter(Name = "СКС6 мера R", Editor = EditorKind.SKS6_R)]
+        public double sks_R;
+
+        [Parameter(Name = "СКС6 мера F0", Editor = EditorKind.SKS6_F)]
+        public double sks_F0;
+
+        [Parameter(Name = "СКС6 мера F1", Editor = EditorKind.SKS6_F)]
+        public double sks_F1;
+
+        /// <summary>
+        /// These names use G1–G3, unlike nr_Gm1–Gm3 in Calculations. Fields with equal display
+        /// names in the two tests are still separate fields.
+        /// </summary>
+        [Parameter(Name = "Диапазон TV1_G1")]
+        public FloatRange nr_TV1_G1;
+
+        [Parameter(Name = "Диапазон TV1_G2")]
+        public FloatRange nr_TV1_G2;
+
+        [Parameter(Name = "Диапазон TV1_G3")]
+        public FloatRange nr_TV1_G3;
+
+        [Parameter(Name = "Диапазон TV1_t1")]
+        public FloatRange nr_TV1_t1;
+
+        [Parameter(Name = "Диапазон TV1_t2")]
+        public FloatRange nr_TV1_t2;
+
+        [Parameter(Name = "Диапазон TV1_dt")]
+        public FloatRange nr_TV1_dt;
+
+        [Parameter(Name = "Диапазон TV1_t3")]
+        public FloatRange nr_TV1_t3;
+
+        [Parameter(Name = "Диапазон TV1_P1")]
+        public FloatRange nr_TV1_P1;
+
+        [Parameter(Name = "Диапазон TV1_P2")]
+        public FloatRange nr_TV1_P2;
+
+        [Parameter(Name = "Диапазон TV1_P3")]
+        public FloatRange nr_TV1_P3;
+
+
+        /// <summary>
+        /// The TV2 block mirrors TV1 with ten ranges each; there are no V, M or Q ranges here.
+        /// </summary>
+        [Parameter(Name = "Диапазон TV2_G1")]
+        public FloatRange nr_TV2_G1;
+
+        [Parameter(Name = "Диапазон TV2_G2")]
+        public FloatRange nr_TV2_G2;
+
+        [Parameter(Name = "Диапазон TV2_G3")]
+        public FloatRange nr_TV2_G3;
+
+        [Parameter(Name = "Диапазон TV2_t1")]
+        public FloatRange nr_TV2_t1;
+
+        [Parameter(Name = "Диапазон TV2_t2")]
+        public FloatRange nr_TV2_t2;
+
+        [Parameter(Name = "Диапазон TV2_dt")]
+        public FloatRange nr_TV2_dt;
+
+        [Parameter(Name = "Диапазон TV2_t3")]
+        public FloatRange nr_TV2_t3;
+
+        [Parameter(Name = "Диапазон TV2_P1")]
+        public FloatRange nr_TV2_P1;
+
+        [Parameter(Name = "Диапазон TV2_P2")]
+        public FloatRange nr_TV2_P2;
+
+        [Parameter(Name = "Диапазон TV2_P3")]
+        public FloatRange nr_TV2_P3;
+
+        public Metrology(TestSet Set, String Name, String Description, String[] Args) :
+            base(Set, Name, Description, Args)
+        {
+        }
+    }
+}
