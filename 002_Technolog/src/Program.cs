@@ -7,7 +7,6 @@ using System.Reflection;
 using System.IO;
 using CrashReporterDotNET;
 using Galsanor.Comms.Connections;
-using Galsanor.UserInterface.Dialogs;
 
 namespace Technolog
 {
@@ -171,11 +170,11 @@ namespace Technolog
                 }
                 else
                 {
-                    // The profile is stored in relative form; it is saved only when saveSettings
-                    // is set.
-                    Settings.Profile = RelativeFilename.MakeRelativePath(forcedProfile);
+                    // The profile is stored in relative form, and only when saveSettings is set:
+                    // a later save of the settings must not make a one-run profile the default.
                     if (saveSettings)
                     {
+                        Settings.Profile = RelativeFilename.MakeRelativePath(forcedProfile);
                         Settings.Save(settingsFile);
                     }
                 }

@@ -179,7 +179,8 @@ namespace Technolog {
 			root.SetAttribute(XC_TEMPERATURE, Temperature);
 			root.SetAttribute(XC_HUMIDITY, Humidity);
 			root.SetAttribute(XC_PRESSURE, Pressure);
-			doc.Save(Filename);
+			// the name may hold macros such as $(Techno), as when loading
+			doc.Save(ExpandFilenameTempate(Filename));
 		}
 
 		private static string GetMacroValue(string macroName) {

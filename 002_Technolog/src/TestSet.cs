@@ -6,10 +6,8 @@ using System.Drawing.Design;
 using System.IO;
 using System.Windows.Forms;
 using System.Linq;
-using Galsanor.Comms.Common;
 using Galsanor.Comms.Connections;
 using Technolog;
-using Galsanor.UI.Classes;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Xml;
@@ -190,8 +188,9 @@ namespace Technolog
 
                 if (XmlHashEl.InnerText != CurrentHash)
                 {
+                    // refused outside /adm; Application.Exit has no effect before the message loop starts
+                    if (!Program.AdmMode) throw new Exception("профиль повреждён");
                     MessageBox.Show("профиль повреждён", Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                    if (!Program.AdmMode) Application.Exit();
                 }
             }
 

@@ -1,14 +1,6 @@
-using Galsanor.Communication.Processors;
-using Galsanor.Devices;
-using Galsanor.Protocols.Enums;
-using Galsanor.Protocols.Spe3.SlaveProtocol;
-using Galsanor.Protocols.Spe3Ext;
-using Galsanor.UserInterface.HexEditor;
-using Galsanor.UserInterface.Dialogs;
 using Galsanor.Utils;
 using System;
 using System.Windows.Forms;
-using Galsanor.UserInterface;
 
 namespace Technolog.Spt944
 {

@@ -1,9 +1,6 @@
 using System;
 using System.Windows.Forms;
 using Galsanor.WinUtils;
-using Galsanor.WinComms;
-using Galsanor.WinComms.CheckSum;
-using FTD2XX_NET;
 using Technolog.SP6T;
 
 namespace Technolog.Spt963

@@ -1,0 +1,15 @@
+namespace Galsanor.Meters
+{
+    /// <summary>
+    /// Тип прибора учёта
+    /// </summary>
+    public enum Meter
+    {
+        SPT940,
+        SPT944,
+        SPG740,
+        APS81,
+        SPE543,
+        LGK410
+    }
+}
