@@ -24,6 +24,7 @@ namespace Technolog
 		{
 			Instance = this;
 			InitializeComponent();
+			splitContainer.SplitterDistance = splitContainer.Width - 340;
 			ShowTestSet();
 		}
 

@@ -31,9 +31,12 @@ namespace Technolog
 			return GetProperties();
 		}
 
+		/// <summary>
+		/// The descriptors read and write obj themselves; the grid keeps this wrapper when it refreshes.
+		/// </summary>
 		public override object GetPropertyOwner(PropertyDescriptor pd)
 		{
-			return obj;
+			return this;
 		}
 	}
 }

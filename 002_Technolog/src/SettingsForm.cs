@@ -75,24 +75,50 @@ namespace Technolog
 			{
 				return new PropertyDescriptorCollection(TypeDescriptor.GetProperties(settings).Cast<PropertyDescriptor>()
 					.Where(pd => pd.Attributes[typeof(ParameterAttribute)] != null)
-					.Select(pd => TypeDescriptor.CreateProperty(typeof(Settings), pd,
-						new DisplayNameAttribute(((ParameterAttribute)pd.Attributes[typeof(ParameterAttribute)]).Name),
-						pd.Name == "Operator" ? new TypeConverterAttribute(typeof(OperatorConverter)) : pd.Attributes[typeof(TypeConverterAttribute)]))
+					.Select(pd => new SettingDescriptor(pd, settings))
 					.ToArray());
 			}
 
 			public override object GetPropertyOwner(PropertyDescriptor pd)
 			{
-				return settings;
+				return this;
 			}
+		}
+
+		/// <summary>
+		/// A property of the edited settings under the name of its [Parameter].
+		/// </summary>
+		private class SettingDescriptor : PropertyDescriptor
+		{
+			private readonly PropertyDescriptor pd;
+			private readonly Settings settings;
+
+			public SettingDescriptor(PropertyDescriptor pd, Settings settings) : base(pd)
+			{
+				this.pd = pd;
+				this.settings = settings;
+			}
+
+			public override string DisplayName { get { return ((ParameterAttribute)pd.Attributes[typeof(ParameterAttribute)]).Name; } }
+			public override TypeConverter Converter { get { return Name == "Operator" ? new OperatorConverter(settings) : pd.Converter; } }
+			public override Type ComponentType { get { return typeof(Settings); } }
+			public override Type PropertyType { get { return pd.PropertyType; } }
+			public override bool IsReadOnly { get { return false; } }
+			public override object GetValue(object component) { return pd.GetValue(settings); }
+			public override void SetValue(object component, object value) { pd.SetValue(settings, value); }
+			public override bool CanResetValue(object component) { return false; }
+			public override void ResetValue(object component) { }
+			public override bool ShouldSerializeValue(object component) { return false; }
 		}
 
 		private class OperatorConverter : StringConverter
 		{
+			private readonly Settings settings;
+			public OperatorConverter(Settings settings) { this.settings = settings; }
 			public override bool GetStandardValuesSupported(ITypeDescriptorContext context) { return true; }
 			public override StandardValuesCollection GetStandardValues(ITypeDescriptorContext context)
 			{
-				return new StandardValuesCollection(((Settings)context.Instance).OperatorsList);
+				return new StandardValuesCollection(settings.OperatorsList);
 			}
 		}
 	}

@@ -25,8 +25,8 @@ namespace Tests.Technolog
 			{
 				PropertyDescriptor op = Ui.Shown(Ui.Field<PropertyGrid>(form, "grid"))["Operator"];
 				Assert.Equal("Оператор", op.DisplayName);
-				Assert.Equal(new[] { "Иванов И.И.", "Петров П.П." }, op.Converter.GetStandardValues(new Context(Ui.Field<Settings>(form, "edited"))).Cast<string>());
-				op.SetValue(Ui.Field<Settings>(form, "edited"), "Сидоров С.С.");
+				Assert.Equal(new[] { "Иванов И.И.", "Петров П.П." }, op.Converter.GetStandardValues(null).Cast<string>());
+				op.SetValue(null, "Сидоров С.С.");
 				form.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<Button>().Single(b => b.Text == "OK").PerformClick();
 			});
 			Settings saved = Settings.Load(Program.settingsFile);
@@ -67,17 +67,6 @@ namespace Tests.Technolog
 			t.Join(10000);
 			Program.AdmMode = false;
 			Assert.Equal("0.90 .. 1.10", Program.GetFields<ParameterAttribute>(TestSet.CreateFromProfile(path).AllTests[0]).Single(f => f.MemberInfo.Name == "nr_Gm1").Value.ToString());
-		}
-
-		class Context : ITypeDescriptorContext
-		{
-			public Context(object instance) { Instance = instance; }
-			public IContainer Container => null;
-			public object Instance { get; }
-			public PropertyDescriptor PropertyDescriptor => null;
-			public object GetService(Type serviceType) => null;
-			public void OnComponentChanged() { }
-			public bool OnComponentChanging() => true;
 		}
 	}
 }
