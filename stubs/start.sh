@@ -4,5 +4,7 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 dotnet build -v q -nologo 002_Technolog/Technolog.csproj >/dev/null
+# the older program's stand-in, to which legacy .xml profiles are handed
+dotnet build -v q -nologo stubs/Legacy/Legacy.csproj -o 002_Technolog/bin/Debug/net48 >/dev/null
 cd 002_Technolog/bin/Debug/net48
 MONO_IOMAP=all exec mono TechnologBench.exe "$@"

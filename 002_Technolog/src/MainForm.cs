@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Drawing;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using Galsanor.Utils;
@@ -220,15 +222,51 @@ namespace Technolog
 
 		private void SequenceDone(TestSet ts, bool ok, string error)
 		{
-			SetRunning(false);
 			if (cts.IsCancellationRequested)
 				lblRun.Text = "Проверка отменена";
 			else
 				lblRun.Text = ok ? "Проверка завершена успешно" : "Проверка завершена с ошибками";
+			ts.Result = lblRun.Text;
+			if (Program.Settings.SaveLogs)
+			{
+				try
+				{
+					SaveReport(ts);
+				}
+				catch (Exception ex)
+				{
+					error = error ?? "ошибка сохранения отчёта: " + ex.Message;
+				}
+			}
+			SetRunning(false);
 			if (error != null)
 				MessageBox.Show(this, error, Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
 			else if (ok && !cts.IsCancellationRequested && Program.Settings.ConfirmSuccess)
 				MessageBox.Show(this, lblRun.Text, Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Information);
+		}
+
+		/// <summary>
+		/// Отчёт по шаблону профиля: настройки, результаты набора и его тестов; номер отчёта растёт.
+		/// </summary>
+		private void SaveReport(TestSet ts)
+		{
+			Settings settings = Program.Settings;
+			FastReport.Report report = new FastReport.Report();
+			report.Load(ts.ReportTemplateFile.ToString());
+			foreach (TechField f in Program.GetFields<ParameterAttribute>(settings))
+				report.SetParameterValue(f.MemberInfo.Name, f.Value);
+			DataTable results = new DataTable();
+			results.Columns.Add("Test");
+			results.Columns.Add("Name");
+			results.Columns.Add("Value");
+			foreach (object owner in new object[] { ts }.Concat(ts.EnabledTests))
+				foreach (TechField f in Program.GetFields<ResultAttribute>(owner))
+					results.Rows.Add((owner as Test)?.Name ?? ts.Name, f.TechAttr.Name ?? f.TechAttr.Description, f.Value);
+			report.RegisterData(results, "Results");
+			report.Prepare();
+			report.SavePrepared(Settings.ExpandFilenameTempate(settings.ReportNameTemplate));
+			settings.ReportSequenceNo++;
+			settings.Save(Program.settingsFile);
 		}
 
 		private void SetRunning(bool running)

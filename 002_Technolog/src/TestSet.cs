@@ -88,7 +88,7 @@ namespace Technolog
         /// Результат теста
         /// </summary>
         [Result(Description = "Результат проверки")]
-        string Result;
+        public string Result;
 
         /// <summary>
         /// Строка статистики

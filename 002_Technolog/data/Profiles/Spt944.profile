@@ -1,5 +1,6 @@
 <?xml version="1.0" encoding="utf-8"?>
 <Profile Platform="Technolog" TargetDevice="СПТ944" Name="СПТ944 приёмо-сдаточные испытания" Description="Образец профиля проверки тепловычислителя СПТ944">
+  <Param ID="ReportTemplateFile" Value="$(TECHNO)\Reports\Protocol.frx" />
   <Tests>
     <Test Class="Technolog.Spt944.Calculations" Name="Вычисления" Description="Проверка вычислений" Enabled="True">
       <Param ID="sks_I0" Value="5" />
