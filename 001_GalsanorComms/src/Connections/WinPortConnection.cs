@@ -130,7 +130,7 @@ namespace Galsanor.Comms.Connections
         /// </summary>
         protected override bool isConflictingWith(Connection Target)
         {
-            if ((Target as SerialPortConnection).port.PortName != port.PortName)
+            if ((Target as WinPortConnection).port.PortName != port.PortName)
                 return false;
             else
                 return true;

@@ -346,8 +346,8 @@ namespace Galsanor.Comms.Win
                     {
                         Color color = Color.Black;
 
-                        eventColors.TryGetValue(evt.evtType, out color);
-                        e.CellStyle.ForeColor = color;
+                        if (eventColors.TryGetValue(evt.evtType, out color))
+                            e.CellStyle.ForeColor = color;
                     }
                 }
             }
@@ -363,10 +363,9 @@ namespace Galsanor.Comms.Win
             {
                 if (evt.evtType == Connection.MonitorEventType.exchangeIn)
                 {
-                    // A new accumulator starts only on a change of type or address, so consecutive
-                    // inbound chunks from the same address share the clone taken when the previous
-                    // run ended.
-                    if (lastEvt != null && (lastEvt.evtType != evt.evtType || lastEvt.address != evt.address))
+                    // A new accumulator, with a clone of its own, starts on a change of type or
+                    // address and after each flush, so no two rows share one event object.
+                    if (lastEvt == null || lastData.Count == 0 || lastEvt.evtType != evt.evtType || lastEvt.address != evt.address)
                     {
                         flushRxAcc(ldr);
                         lastEvt = evt.Clone();
@@ -498,7 +497,7 @@ namespace Galsanor.Comms.Win
                     return BusProtocolType.SPBus;
             }
 
-            if (rawPkt[0] == 0x10 && rawPkt[2] == 0x90)
+            if (rawPkt[0] == 0x10 && rawPkt[2] == 0x90 && rawPkt.Length > 6)
             {
                 // Bytes 5 and 6 hold a little-endian length; an extended packet has 7 header
                 // bytes, lg payload bytes and a 2-byte CRC, e.g. lg = 3 means 12 bytes in total.
@@ -799,6 +798,8 @@ namespace Galsanor.Comms.Win
                             // cannot pull in external content.
                             var events = (Connection.MonitorEvent[])serializer.Deserialize(XmlReader.Create(f, xmlSettings));
 
+                            incomingEvents.AddRange(events);
+                            ieHead = incomingEvents.Count;
                             var rows = getDgvRows(events);
                             dgv.Rows.AddRange(rows);
 

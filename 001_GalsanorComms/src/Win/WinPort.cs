@@ -253,8 +253,8 @@ namespace Galsanor.Comms.Win
             // useRTS keeps its default DISABLE.
             baudRate = 2400;
             dataBits = 8;
-            parity = Galsanor.Comms.Connections.Parity.none;
-            stopBits = StopBits.one;
+            parity = Parity.None;
+            stopBits = StopBits.One;
             useDTR = DTR_CONTROL.ENABLE;
             readTimeout = 1500;
         }
@@ -348,7 +348,7 @@ namespace Galsanor.Comms.Win
 		        dcb.Parity = (byte)parity;
 		        // Parity checking is switched on only for even and odd. Other modes clear fParity
 		        // but still store their code.
-		        if ((parity == Galsanor.Comms.Connections.Parity.even) || (parity == Galsanor.Comms.Connections.Parity.odd))
+		        if ((parity == Parity.Even) || (parity == Parity.Odd))
 			        dcb.PackedValues |= fParity;
 		        else
 			        dcb.PackedValues &= ~((int)fParity);

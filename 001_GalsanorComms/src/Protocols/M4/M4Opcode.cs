@@ -1,0 +1,25 @@
+namespace Galsanor.Comms.Protocols.M4
+{
+    /// <summary>
+    /// Код функции пакета M4.
+    /// </summary>
+    public enum M4Opcode : byte
+    {
+        /// <summary>
+        /// Начало сеанса (старый формат): ответ - 3 байта, тип прибора.
+        /// </summary>
+        Handshake = 0x3F,
+        /// <summary>
+        /// Чтение тэгов (расширенный формат).
+        /// </summary>
+        GetTable = 0x72,
+        /// <summary>
+        /// Запись тэгов (расширенный формат).
+        /// </summary>
+        SetTable = 0x7F,
+        /// <summary>
+        /// Признак расширенного пакета: 10 NT 90 ID ATTR LEN_LO LEN_HI FUNC данные CRC16.
+        /// </summary>
+        VendorSpecific = 0x90
+    }
+}
