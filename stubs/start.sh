@@ -1,10 +1,28 @@
 #!/usr/bin/env bash
-# Starts the program with the sample profile (or the options given), built from this checkout.
-# The device stand-ins join here as their issues bring them in.
+# Starts the device stand-ins on pseudo-terminals and the program with the sample profile (or the
+# options given), all built from this checkout. The program's serial ports are /tmp/technolog/NAME;
+# the stand-ins sit at /tmp/technolog/NAME-dev. The stand-ins' console (a key turned, a jumper
+# set: "set NT CH ORD VALUE") is the pipe /tmp/technolog/panel, for example:
+#   echo "set 1 0 8227 1" > /tmp/technolog/panel
 set -euo pipefail
 cd "$(dirname "$0")/.."
-dotnet build -v q -nologo 002_Technolog/Technolog.csproj >/dev/null
+for p in 002_Technolog/Technolog.csproj stubs/DeviceSim/DeviceSim.csproj; do
+  dotnet build -v q -nologo "$p" >/dev/null
+done
 # the older program's stand-in, to which legacy .xml profiles are handed
 dotnet build -v q -nologo stubs/Legacy/Legacy.csproj -o 002_Technolog/bin/Debug/net48 >/dev/null
+sh stubs/build-ptyline.sh
+export MONO_IOMAP=all LD_PRELOAD=$PWD/stubs/ptyline.so
+dir=/tmp/technolog
+mkdir -p $dir
+pids=()
+trap 'kill "${pids[@]}" 2>/dev/null || true' EXIT
+for name in meter; do
+  socat pty,raw,echo=0,link=$dir/$name pty,raw,echo=0,link=$dir/$name-dev & pids+=($!)
+  while [ ! -e $dir/$name-dev ]; do sleep 0.1; done
+done
+rm -f $dir/panel; mkfifo $dir/panel
+sim=stubs/DeviceSim/bin/Debug/net48
+(tail -f $dir/panel | mono $sim/DeviceSim.exe --m4 $dir/meter-dev $sim/seeds/spt944.xml) & pids+=($!)
 cd 002_Technolog/bin/Debug/net48
-MONO_IOMAP=all exec mono TechnologBench.exe "$@"
+mono TechnologBench.exe "$@"

@@ -24,8 +24,9 @@ namespace Tests
 
 		static Ui()
 		{
+			// the shipped files, not their copies beside the exe, which an aborted run may have left changed
 			foreach (string f in new[] { Program.settingsFile, Program.localProfileSettingsFile })
-				data[f] = File.ReadAllBytes(f.Replace('\\', '/'));
+				data[f] = File.ReadAllBytes(System.IO.Path.Combine(Program.exePath, "../../../../002_Technolog/data", System.IO.Path.GetFileName(f.Replace('\\', '/'))));
 			new Thread(Watch) { IsBackground = true }.Start();
 		}
 
@@ -100,6 +101,36 @@ namespace Tests
 		{
 			WaitFor(() => MainForm.Instance != null && MainForm.Instance.IsHandleCreated && MainForm.Instance.Visible);
 			return MainForm.Instance;
+		}
+
+		/// <summary>
+		/// Ticks only the named tests, as the user does, and starts the run.
+		/// </summary>
+		public static void Start(MainForm main, params string[] tests)
+		{
+			On(main, () =>
+			{
+				foreach (Control box in Field<FlowLayoutPanel>(main, "testsPanel").Controls)
+					((CheckBox)box.Controls[0].Controls[0]).Checked = tests.Length == 0 || tests.Contains(box.Text);
+				Field<ToolStripButton>(main, "btnStart").PerformClick();
+			});
+		}
+
+		/// <summary>
+		/// Waits for the run to end; returns the status line.
+		/// </summary>
+		public static string WaitRunEnd(MainForm main, int timeoutMs = 60000)
+		{
+			WaitFor(() => On(main, () => Field<ToolStripButton>(main, "btnStart").Enabled), timeoutMs);
+			return On(main, () => Field<ToolStripStatusLabel>(main, "lblRun").Text);
+		}
+
+		/// <summary>
+		/// The state shown for the named test.
+		/// </summary>
+		public static string State(MainForm main, string test)
+		{
+			return On(main, () => Field<Dictionary<Test, Label>>(main, "stateLabels").Single(kv => kv.Key.Name == test).Value.Text);
 		}
 
 		public static Form WaitForm(Func<Form, bool> match)

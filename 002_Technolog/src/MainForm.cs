@@ -77,7 +77,7 @@ namespace Technolog
 		private Control CreateTestBox(Test test)
 		{
 			GroupBox box = new GroupBox() { Text = test.Name, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Tag = test };
-			TableLayoutPanel tlp = new TableLayoutPanel() { ColumnCount = 2, AutoSize = true, Dock = DockStyle.Top, Location = new Point(6, 18) };
+			TableLayoutPanel tlp = new TableLayoutPanel() { ColumnCount = 2, RowCount = 1, AutoSize = true, Dock = DockStyle.Top, Location = new Point(6, 18) };
 			tlp.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
 			tlp.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
 

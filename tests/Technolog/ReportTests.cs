@@ -21,8 +21,8 @@ namespace Tests.Technolog
 			File.WriteAllText(Program.settingsFile, Regex.Replace(File.ReadAllText(Program.settingsFile), "<SaveLogs>.*</SaveLogs>", "<SaveLogs>" + saveLogs.ToString().ToLower() + "</SaveLogs>"));
 			Thread t = Ui.Main();
 			MainForm main = Ui.WaitMain();
-			Ui.On(main, () => Ui.Field<ToolStripButton>(main, "btnStart").PerformClick());
-			Ui.WaitFor(() => Ui.On(main, () => Ui.Field<ToolStripButton>(main, "btnStart").Enabled));
+			Ui.Start(main, "Вычисления", "Дискретные входы", "Дискретные выходы", "Метрология");
+			Ui.WaitRunEnd(main);
 			Ui.Close(main);
 			t.Join(10000);
 		}

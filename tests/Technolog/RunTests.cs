@@ -12,25 +12,20 @@ namespace Tests.Technolog
 		public RunTests() { Ui.Reset(); }
 		public void Dispose() { Ui.Reset(); }
 
-		static string[] States(Form main)
-		{
-			return Ui.On(main, () => Ui.Field<System.Collections.Generic.Dictionary<Test, Label>>(main, "stateLabels").Values.Select(l => l.Text).ToArray());
-		}
+		static readonly string[] Placeholders = { "Вычисления", "Дискретные входы", "Дискретные выходы", "Метрология" };
 
-		static string RunToEnd(Form main)
+		static string[] States(MainForm main)
 		{
-			var status = Ui.Field<ToolStripStatusLabel>(main, "lblRun");
-			Ui.On(main, () => Ui.Field<ToolStripButton>(main, "btnStart").PerformClick());
-			Ui.WaitFor(() => Ui.On(main, () => Ui.Field<ToolStripButton>(main, "btnStart").Enabled));
-			return Ui.On(main, () => status.Text);
+			return Placeholders.Select(t => Ui.State(main, t)).ToArray();
 		}
 
 		[Fact]
 		public void RunShowsEachTestState()
 		{
 			Thread t = Ui.Main();
-			Form main = Ui.WaitMain();
-			Assert.Equal("Проверка завершена успешно", RunToEnd(main));
+			MainForm main = Ui.WaitMain();
+			Ui.Start(main, Placeholders);
+			Assert.Equal("Проверка завершена успешно", Ui.WaitRunEnd(main));
 			Assert.Equal(new[] { "OK", "OK", "OK", "OK" }, States(main));
 			Ui.Close(main);
 			t.Join(10000);
@@ -40,16 +35,17 @@ namespace Tests.Technolog
 		public void StopCancelsTheRun()
 		{
 			Thread t = Ui.Main();
-			Form main = Ui.WaitMain();
+			MainForm main = Ui.WaitMain();
 			TestSet ts = Program.CurrentTestSet;
 			var shown = ts.OnTestStateChanged;
 			ts.OnTestStateChanged = (test, state) =>
 			{
 				shown(test, state);
-				if (test == ts.AllTests[0] && state == TestState.Succeeded)
+				if (test.Name == Placeholders[0] && state == TestState.Succeeded)
 					Ui.On(main, () => Ui.Field<ToolStripButton>(main, "btnStop").PerformClick());
 			};
-			Assert.Equal("Проверка отменена", RunToEnd(main));
+			Ui.Start(main, Placeholders);
+			Assert.Equal("Проверка отменена", Ui.WaitRunEnd(main));
 			Assert.Equal(new[] { "OK", "Отменено", "Ожидание", "Ожидание" }, States(main));
 			Ui.Close(main);
 			t.Join(10000);

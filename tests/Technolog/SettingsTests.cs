@@ -29,6 +29,7 @@ namespace Tests.Technolog
 				op.SetValue(null, "Сидоров С.С.");
 				form.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<Button>().Single(b => b.Text == "OK").PerformClick();
 			});
+			Ui.Close(form);
 			Settings saved = Settings.Load(Program.settingsFile);
 			Assert.Equal("Сидоров С.С.", saved.Operator);
 			Assert.Contains("Сидоров С.С.", saved.OperatorsList);
@@ -45,7 +46,7 @@ namespace Tests.Technolog
 			Ui.On(main, () =>
 			{
 				PropertyDescriptorCollection props = Ui.Shown(grid);
-				Assert.Equal(new[] { "deviceBaudRate", "devicePort", "devicePort941" }, props.Cast<PropertyDescriptor>().Select(p => p.Name).OrderBy(n => n));
+				Assert.Equal(new[] { "deviceBaudRate", "devicePort", "devicePort941", "snKeysFile" }, props.Cast<PropertyDescriptor>().Select(p => p.Name).OrderBy(n => n));
 				props["deviceBaudRate"].SetValue(null, props["deviceBaudRate"].Converter.ConvertFromString("9600"));
 				Ui.Call(main, "paramGrid_PropertyValueChanged", grid, null);
 				Assert.EndsWith("9600 бод]", main.Text);
@@ -59,14 +60,15 @@ namespace Tests.Technolog
 			grid = Ui.Field<PropertyGrid>(main, "paramGrid");
 			Ui.On(main, () =>
 			{
-				Ui.Field<ComboBox>(main, "cbParamsObject").SelectedIndex = 1;
+				ComboBox objects = Ui.Field<ComboBox>(main, "cbParamsObject");
+				objects.SelectedIndex = objects.FindStringExact("Тест: Вычисления");
 				Ui.Shown(grid)["nr_Gm1"].SetValue(null, FloatRange.FromString("0.90 .. 1.10"));
 				Ui.Call(main, "paramGrid_PropertyValueChanged", grid, null);
 			});
 			Ui.Close(main);
 			t.Join(10000);
 			Program.AdmMode = false;
-			Assert.Equal("0.90 .. 1.10", Program.GetFields<ParameterAttribute>(TestSet.CreateFromProfile(path).AllTests[0]).Single(f => f.MemberInfo.Name == "nr_Gm1").Value.ToString());
+			Assert.Equal("0.90 .. 1.10", Program.GetFields<ParameterAttribute>(TestSet.CreateFromProfile(path).AllTests.Single(x => x.Name == "Вычисления")).Single(f => f.MemberInfo.Name == "nr_Gm1").Value.ToString());
 		}
 	}
 }

@@ -2,6 +2,23 @@
 <Profile Platform="Technolog" TargetDevice="СПТ944" Name="СПТ944 приёмо-сдаточные испытания" Description="Образец профиля проверки тепловычислителя СПТ944">
   <Param ID="ReportTemplateFile" Value="$(TECHNO)\Reports\Protocol.frx" />
   <Tests>
+    <Test Class="Technolog.M4T.SerialNumber" Name="Заводской номер" Description="Присвоение ID модуля, кода производителя и заводского номера" Enabled="True" />
+    <Test Class="Technolog.M4T.DatabaseLoader" Name="База данных" Description="Загрузка базы данных прибора" Enabled="True">
+      <Param ID="databaseFile" Value="$(TECHNO)\Databases\Spt944.xdb" />
+      <Param ID="idFormat" Value="00000" />
+    </Test>
+    <Test Class="Technolog.M4T.Diagnostics" Name="Диагностика" Description="Диагностическая информация прибора" Enabled="True">
+      <Param ID="bit_0" Value="сбой часов" />
+      <Param ID="bit_2" Value="ошибка базы данных" />
+      <Param ID="bit_63" Value="разряд батареи" />
+    </Test>
+    <Test Class="Technolog.M4T.InterfaceTest" Name="Интерфейс" Description="Проверка интерфейса RS232" Enabled="True">
+      <Param ID="highSpeed" Value="9600" />
+      <Param ID="iterations" Value="20" />
+    </Test>
+    <Test Class="Technolog.M4T.FlashErase" Name="Форматирование FLASH" Description="Стирание архивов прибора" Enabled="True" />
+    <Test Class="Technolog.M4T.SwitchCheck" Name="Ключ защиты" Description="Проверка ключа защиты данных" Enabled="True" Arg0="8227" Arg1="Защита" />
+    <Test Class="Technolog.M4T.CheckSN" Name="Штрихкод" Description="Проверка штрихкодов приборов" Enabled="True" />
     <Test Class="Technolog.Spt944.Calculations" Name="Вычисления" Description="Проверка вычислений" Enabled="True">
       <Param ID="sks_I0" Value="5" />
       <Param ID="sks_I1" Value="10" />
@@ -20,5 +37,5 @@
       <Param ID="nr_TV1_t1" Value="19.9 .. 20.1" />
     </Test>
   </Tests>
-  <Hash>DBF2E8F7EEAE6AB90946843D29C3FCA0</Hash>
+  <Hash>E555E9D6CE383D07A0D43763870EFD38</Hash>
 </Profile>

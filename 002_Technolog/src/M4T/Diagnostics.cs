@@ -1,7 +1,10 @@
 using System;
+using System.Linq;
 using System.Text;
 
 using Galsanor.Comms.Protocols;
+using Galsanor.Comms.Protocols.M4;
+using Galsanor.Meters;
 
 namespace Technolog.M4T
 {
@@ -238,6 +241,20 @@ namespace Technolog.M4T
 
 			//выводим на вкладку ошибки
 			dFrame.SetText( strbuilder.ToString() );
+		}
+
+		/// <summary>
+		/// Диагностика прибора nt: тег диагностики и его установленные биты с описаниями из
+		/// параметров этого теста
+		/// </summary>
+		public string GetDiagnostics( M4Protocol proto, byte nt )
+		{
+			var data = ( byte[] )proto.ReadTags( nt, new int[ 1 ], new int[] { TAG_DIAGNOSTIC_INFO } )[ 0 ];
+			StringBuilder strbuilder = new StringBuilder( "----- Диагностическая информация -----\r\n" );
+			strbuilder.AppendLine( BitConverter.ToString( data ).Replace( "-", " " ) );
+			foreach ( int bit in Galsanor4M.FlagNumbers( data ).Where( b => b < 64 ) )
+				strbuilder.AppendLine( string.Format( "бит {0}: {1}", bit, GetType().GetField( "bit_" + bit ).GetValue( this ) ) );
+			return strbuilder.ToString();
 		}
 	}
 }

@@ -13,7 +13,7 @@ namespace Technolog.M4T
 	public class InterfaceTest: Test
 	{
 		[Parameter( Name = "повышенная скорость порта", Editor = EditorKind.BaudRate )]
-		public BaudRate highSpeed;
+		public BaudRate highSpeed = BaudRate.Undefined;
 
 		[Parameter( Name = "количество запросов" )]
 		public int iterations;

@@ -1,3 +1,7 @@
+using System;
+using System.Collections.Generic;
+using Galsanor.Meters;
+
 namespace Galsanor.Comms.Protocols.M4
 {
     /// <summary>
@@ -19,5 +23,63 @@ namespace Galsanor.Comms.Protocols.M4
         public byte ID;
         public byte Attributes;
         public byte[] Data;
+
+        public byte[] ToBytes()
+        {
+            var body = new List<byte> { NT };
+            if (Extended)
+                body.AddRange(new byte[] { (byte)M4Opcode.VendorSpecific, ID, Attributes, (byte)(Data.Length + 1), (byte)((Data.Length + 1) >> 8) });
+            body.Add((byte)FunctionCode);
+            body.AddRange(Data);
+            byte[] b = body.ToArray();
+            var res = new List<byte> { 0x10 };
+            res.AddRange(b);
+            if (Extended)
+            {
+                ushort crc = 0;
+                Protocol.CRC16(ref crc, b, 0, b.Length);
+                res.AddRange(new byte[] { (byte)(crc >> 8), (byte)crc });
+            }
+            else
+                res.AddRange(new byte[] { Galsanor4.Checksum8(b, 0, b.Length), 0x16 });
+            return res.ToArray();
+        }
+
+        /// <summary>
+        /// Принимает пакет, байт за байтом из next; байты до начального 0x10 пропускаются.
+        /// legacyDataLen - длина данных пакета старого формата по коду функции.
+        /// </summary>
+        public static M4Packet Receive(Func<byte> next, Func<M4Opcode, int> legacyDataLen)
+        {
+            while (next() != 0x10) { }
+            var body = new List<byte> { next(), next() };
+            var p = new M4Packet() { NT = body[0], FunctionCode = (M4Opcode)body[1], Extended = body[1] == (byte)M4Opcode.VendorSpecific };
+            int n;
+            if (p.Extended)
+            {
+                for (int i = 0; i < 5; i++) body.Add(next());
+                p.ID = body[2];
+                p.Attributes = body[3];
+                p.FunctionCode = (M4Opcode)body[6];
+                n = body[4] + (body[5] << 8) - 1;
+            }
+            else
+                n = legacyDataLen(p.FunctionCode);
+            for (int i = 0; i < n; i++) body.Add(next());
+            byte[] b = body.ToArray();
+            p.Data = new byte[n];
+            Array.Copy(b, b.Length - n, p.Data, 0, n);
+            bool ok;
+            if (p.Extended)
+            {
+                ushort crc = 0;
+                Protocol.CRC16(ref crc, b, 0, b.Length);
+                ok = next() == (byte)(crc >> 8) & next() == (byte)crc;
+            }
+            else
+                ok = next() == Galsanor4.Checksum8(b, 0, b.Length) & next() == 0x16;
+            if (!ok) throw new ECommException(ExcSeverity.Transient, CommError.None, "ошибка контрольной суммы пакета M4");
+            return p;
+        }
     }
 }
