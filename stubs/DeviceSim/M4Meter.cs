@@ -1,7 +1,8 @@
 // Stand-in for M4 meters on a serial line (see Program.cs): answers the session request with the
 // meter's ident, and reads and writes its tags; text written to a tag is taken in the tag's own
 // type, as the meter does. Seed: <M4Meter NT Ident><Tag Ch Ord Type Value/>...</M4Meter>, with
-// Type uint, float, text, octets (hex bytes) or flags (numbers of the set flags).
+// Type uint, float, text, octets (hex bytes) or flags (numbers of the set flags); a tag with
+// Measure="F0" (and the like) reads what the СКС-6 stand gives out on that measure.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -24,6 +25,7 @@ namespace DeviceSim
         public readonly byte NT;
         public readonly byte[] Ident;
         public readonly Dictionary<Tuple<int, int>, object> Tags = new Dictionary<Tuple<int, int>, object>();
+        private readonly Dictionary<Tuple<int, int>, string> measures = new Dictionary<Tuple<int, int>, string>();
         private DateTime formatStarted = DateTime.MinValue;
 
         public M4Device(XmlElement seed)
@@ -31,7 +33,11 @@ namespace DeviceSim
             NT = (byte)Number(seed.GetAttribute("NT"));
             Ident = (byte[])Parse("octets", seed.GetAttribute("Ident"));
             foreach (XmlElement t in seed.SelectNodes("Tag"))
-                Tags[Tuple.Create(Number(t.GetAttribute("Ch")), Number(t.GetAttribute("Ord")))] = Parse(t.GetAttribute("Type"), t.GetAttribute("Value"));
+            {
+                var key = Tuple.Create(Number(t.GetAttribute("Ch")), Number(t.GetAttribute("Ord")));
+                if (t.HasAttribute("Measure")) measures[key] = t.GetAttribute("Measure");
+                Tags[key] = Parse(t.GetAttribute("Type"), t.GetAttribute("Value"));
+            }
         }
 
         public static int Number(string s)
@@ -69,6 +75,7 @@ namespace DeviceSim
                 if (!Tags.ContainsKey(key)) throw new M4TagException(1);
                 // the format takes two seconds
                 if (key.Item2 == TAG_FORMAT) return (uint)Math.Min(100, (DateTime.Now - formatStarted).TotalMilliseconds / 20);
+                if (measures.ContainsKey(key)) return Bench.Measure(measures[key]);
                 return Tags[key];
             }
         }

@@ -18,24 +18,29 @@ namespace Tests.Technolog
 	/// </summary>
 	public class M4Tests : IDisposable
 	{
-		readonly Pty line = new Pty();
+		readonly Pty line = new Pty(), standLine = new Pty();
 		readonly M4Line meter;
+		readonly Sks6Stand stand;
 		MainForm main;
 
 		public M4Tests()
 		{
 			Ui.Reset();
 			string pp = Program.localProfileSettingsFile.Replace('\\', '/');
-			File.WriteAllText(pp, File.ReadAllText(pp).Replace("/tmp/technolog/meter", line.A));
+			File.WriteAllText(pp, File.ReadAllText(pp).Replace("/tmp/technolog/meter", line.A).Replace("/tmp/technolog/sks", standLine.A));
 			meter = new M4Line(line.B, Ui.Path("seeds/spt944.xml"));
 			meter.Start();
+			stand = new Sks6Stand(standLine.B);
+			stand.Start();
 		}
 
 		public void Dispose()
 		{
 			if (main != null) Ui.Close(main);
 			meter.Stop();
+			stand.Stop();
 			line.Dispose();
+			standLine.Dispose();
 			Ui.Reset();
 		}
 
@@ -129,6 +134,20 @@ namespace Tests.Technolog
 			Start("Интерфейс");
 			Assert.Equal("Проверка завершена успешно", Ui.WaitRunEnd(main));
 			Assert.Equal(new object[] { 9600u, 2400u }, rates);
+		}
+
+		[Fact]
+		public void TimeMeasurePassesOnlyWhenTheStandsFrequencyIsInRange()
+		{
+			Start("Частота");
+			Assert.Equal("Проверка завершена успешно", Ui.WaitRunEnd(main));
+			Assert.Equal("625.0", Test<TimeMeasure>().F1);
+
+			Test<TimeMeasure>().sks_F0 = 312.5;
+			Ui.Start(main, "Частота");
+			Assert.Equal("Проверка завершена с ошибками", Ui.WaitRunEnd(main));
+			Assert.Equal("Ошибка: Выход измерений за границы диапазона", Ui.State(main, "Частота"));
+			Assert.Equal("312.5", Test<TimeMeasure>().F1);
 		}
 
 		[Fact]

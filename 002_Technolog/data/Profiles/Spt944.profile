@@ -16,6 +16,10 @@
       <Param ID="highSpeed" Value="9600" />
       <Param ID="iterations" Value="20" />
     </Test>
+    <Test Class="Technolog.M4T.TimeMeasure" Name="Частота" Description="Измерение частоты меры F0 стенда" Enabled="True">
+      <Param ID="sks_F0" Value="625" />
+      <Param ID="nr_F1" Value="624.0 .. 626.0" />
+    </Test>
     <Test Class="Technolog.M4T.FlashErase" Name="Форматирование FLASH" Description="Стирание архивов прибора" Enabled="True" />
     <Test Class="Technolog.M4T.SwitchCheck" Name="Ключ защиты" Description="Проверка ключа защиты данных" Enabled="True" Arg0="8227" Arg1="Защита" />
     <Test Class="Technolog.M4T.CheckSN" Name="Штрихкод" Description="Проверка штрихкодов приборов" Enabled="True" />
@@ -37,5 +41,5 @@
       <Param ID="nr_TV1_t1" Value="19.9 .. 20.1" />
     </Test>
   </Tests>
-  <Hash>E555E9D6CE383D07A0D43763870EFD38</Hash>
+  <Hash>545442595F07F6CB3C4C200272457055</Hash>
 </Profile>

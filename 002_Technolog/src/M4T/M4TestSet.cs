@@ -20,6 +20,9 @@ namespace Technolog.M4T
 		[Parameter(StorageType = ParameterStorageType.Local, Name = "Скорость обмена", Editor = EditorKind.BaudRate, Description = "Скорость обмена с прибором")]
 		public BaudRate deviceBaudRate = BaudRate.Undefined;
 
+		[Parameter(StorageType = ParameterStorageType.Local, Name = "Порт стенда СКС6", Editor = EditorKind.SerialPort, Description = "Порт к которому подключен стенд СКС-6")]
+		public string sksPort;
+
 		[Parameter(StorageType = ParameterStorageType.Local, Name = "Файл ключей серийных номеров", Editor = EditorKind.FileSelector, ExtraParams = "Ключи (*.xml) | *.xml", Description = "Ключи проверки подлинности штрихкодов")]
 		public RelativeFilename snKeysFile;
 		#endregion
@@ -38,6 +41,7 @@ namespace Technolog.M4T
 		protected readonly Meter meter;
 
 		public Connection conn { get; private set; }
+		public Sks.Sks6 sks6 { get; private set; }
 		public M4Protocol m4proto { get; private set; }
 
 		/// <summary>
@@ -85,6 +89,16 @@ namespace Technolog.M4T
 		public override void OnAfterTestSequence()
 		{
 			Disconnect();
+			sks6?.Close();
+		}
+
+		/// <summary>
+		/// Открывает стенд СКС-6 на его порту рабочего места
+		/// </summary>
+		public void OpenSks()
+		{
+			if (sks6 == null) sks6 = new Sks.Sks6();
+			sks6.Open(sksPort);
 		}
 
 		/// <summary>
