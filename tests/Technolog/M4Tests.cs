@@ -150,6 +150,59 @@ namespace Tests.Technolog
 			Assert.Equal("312.5", Test<TimeMeasure>().F1);
 		}
 
+		/// <summary>
+		/// An Intel HEX line of data at addr (the low 16 bits) with its checksum.
+		/// </summary>
+		static string HexRecord(int addr, byte[] data)
+		{
+			var b = new List<byte> { (byte)data.Length, (byte)(addr >> 8), (byte)addr, 0 };
+			b.AddRange(data);
+			b.Add((byte)-b.Sum(x => x));
+			return ":" + BitConverter.ToString(b.ToArray()).Replace("-", "");
+		}
+
+		[Fact]
+		public void FlasherProgramsTheLoaderAndRefusesABadIdentOrChecksum()
+		{
+			using (var loaderLine = new Pty())
+			{
+				string pp = Program.localProfileSettingsFile.Replace('\\', '/');
+				File.WriteAllText(pp, File.ReadAllText(pp).Replace("/tmp/technolog/loader", loaderLine.A));
+				var loader = new Bootloader(loaderLine.B, "L99.05-F10");
+				loader.Start();
+				string[] hex = File.ReadAllLines(Ui.Path("Firmware/Spt944.hex"));
+				Start("Прошивка");
+				Assert.Equal("Проверка завершена успешно", Ui.WaitRunEnd(main));
+				Assert.Equal(hex.Length, loader.Records);
+				Assert.Equal("F10.944v1.02", new string(Enumerable.Range(0, 12).Select(i => (char)loader.Memory[0x1D07FFE0u + (uint)i]).ToArray()));
+				Assert.Contains("Программирование завершено", Ui.MessagesShown());
+
+				// another ident, then a changed byte of the program
+				string bad = Ui.Path("Firmware/Bad.hex");
+				int identLine = Array.FindIndex(hex, l => l.StartsWith(":020000041D07")) + 1;
+				var cases = new[] {
+					Tuple.Create(identLine, HexRecord(0xFFE0, System.Text.Encoding.ASCII.GetBytes("F20.944v1.02")), "Ошибка: недопустимый идентификатор загружаемого ПО: F20.944v1.02"),
+					Tuple.Create(1, HexRecord(0, new byte[] { 1 }), "Ошибка: Ошибка контрольной суммы загружаемого ПО") };
+				foreach (var c in cases)
+				{
+					string[] changed = (string[])hex.Clone();
+					changed[c.Item1] = c.Item2;
+					File.WriteAllLines(bad, changed);
+					loader.Stop();
+					loader = new Bootloader(loaderLine.B, "L99.05-F10");
+					loader.Start();
+					Test<Flasher>().firmwarePath = new RelativeFilename(bad);
+					Ui.Answer = DialogResult.No;
+					Ui.Start(main, "Прошивка");
+					Assert.Equal("Проверка завершена с ошибками", Ui.WaitRunEnd(main));
+					Assert.Equal(c.Item3, Ui.State(main, "Прошивка"));
+					Assert.Equal(0, loader.Records);
+				}
+				Assert.Contains("Ошибка контрольной суммы загружаемого ПО\r\nВсе равно загрузить?", Ui.MessagesShown());
+				loader.Stop();
+			}
+		}
+
 		[Fact]
 		public void FlashEraseFormatsTheFlash()
 		{

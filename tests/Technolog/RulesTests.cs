@@ -48,7 +48,7 @@ namespace Tests.Technolog
 				"Class=\"Technolog.Spt944.Nothing\" Name=\"Дискретные входы\" Description=\"Проверка дискретных входов\" Enabled=\"False\"><Param ID=\"x\" Value=\"1\" /></Test><Test Class=\"Technolog.Spt944.DigitalOutputs\" Name=\"x\" Enabled=\"True\"");
 			File.WriteAllText(path, File.ReadAllText(path).Replace("<Param ID=\"sks_R\" Value=\"95.1\" />", "<Param ID=\"unknown\" Value=\"1\" />"));
 			TestSet ts = TestSet.CreateFromProfile(path);
-			Assert.Equal(new[] { "Вычисления", "x", "Дискретные выходы", "Метрология" }, ts.AllTests.Skip(8).Select(t => t.Name));
+			Assert.Equal(new[] { "Вычисления", "x", "Дискретные выходы", "Метрология" }, ts.AllTests.Skip(9).Select(t => t.Name));
 			Assert.Contains(Ui.MessagesShown(), m => m.Contains("поле опции \"unknown\" не найдено"));
 		}
 

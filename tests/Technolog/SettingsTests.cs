@@ -46,7 +46,7 @@ namespace Tests.Technolog
 			Ui.On(main, () =>
 			{
 				PropertyDescriptorCollection props = Ui.Shown(grid);
-				Assert.Equal(new[] { "deviceBaudRate", "devicePort", "devicePort941", "sksPort", "snKeysFile" }, props.Cast<PropertyDescriptor>().Select(p => p.Name).OrderBy(n => n));
+				Assert.Equal(new[] { "deviceBaudRate", "devicePort", "devicePort941", "loaderPort", "sksPort", "snKeysFile" }, props.Cast<PropertyDescriptor>().Select(p => p.Name).OrderBy(n => n));
 				props["deviceBaudRate"].SetValue(null, props["deviceBaudRate"].Converter.ConvertFromString("9600"));
 				Ui.Call(main, "paramGrid_PropertyValueChanged", grid, null);
 				Assert.EndsWith("9600 бод]", main.Text);

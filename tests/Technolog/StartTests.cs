@@ -28,7 +28,7 @@ namespace Tests.Technolog
 			Form main = Ui.WaitMain();
 			Assert.Equal("Technolog - Стенд 2 - СПТ944 приёмо-сдаточные испытания (СПТ944) [/tmp/technolog/meter, 2400 бод]", Ui.On(main, () => main.Text));
 			var boxes = Ui.Field<FlowLayoutPanel>(main, "testsPanel").Controls.Cast<Control>();
-			Assert.Equal(new[] { "Заводской номер", "База данных", "Диагностика", "Интерфейс", "Частота", "Форматирование FLASH", "Ключ защиты", "Штрихкод",
+			Assert.Equal(new[] { "Прошивка", "Заводской номер", "База данных", "Диагностика", "Интерфейс", "Частота", "Форматирование FLASH", "Ключ защиты", "Штрихкод",
 				"Вычисления", "Дискретные входы", "Дискретные выходы", "Метрология" }, boxes.Select(b => b.Text));
 			Ui.Close(main);
 			Assert.True(t.Join(10000));

@@ -2,6 +2,9 @@
 <Profile Platform="Technolog" TargetDevice="СПТ944" Name="СПТ944 приёмо-сдаточные испытания" Description="Образец профиля проверки тепловычислителя СПТ944">
   <Param ID="ReportTemplateFile" Value="$(TECHNO)\Reports\Protocol.frx" />
   <Tests>
+    <Test Class="Technolog.M4T.Flasher" Name="Прошивка" Description="Программирование ПО прибора" Enabled="True">
+      <Param ID="firmwarePath" Value="$(TECHNO)\Firmware\Spt944.hex" />
+    </Test>
     <Test Class="Technolog.M4T.SerialNumber" Name="Заводской номер" Description="Присвоение ID модуля, кода производителя и заводского номера" Enabled="True" />
     <Test Class="Technolog.M4T.DatabaseLoader" Name="База данных" Description="Загрузка базы данных прибора" Enabled="True">
       <Param ID="databaseFile" Value="$(TECHNO)\Databases\Spt944.xdb" />
@@ -41,5 +44,5 @@
       <Param ID="nr_TV1_t1" Value="19.9 .. 20.1" />
     </Test>
   </Tests>
-  <Hash>545442595F07F6CB3C4C200272457055</Hash>
+  <Hash>F9D6C54CC84D4A28853EED927CAFDE86</Hash>
 </Profile>

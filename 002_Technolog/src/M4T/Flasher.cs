@@ -7,23 +7,23 @@ using Galsanor.Comms;
 
 namespace Technolog.M4T
 {
-	public class Flasher : Galsanor.Core.Test
+	public class Flasher : Test
 	{
-		[Galsanor.Core.Parameter(Name = "HEX файл c ПО",
-			Editor = Galsanor.Core.EditorKind.FileSelector, ExtraParams = "файлы Intel HEX (*.hex) | *.hex")]
-		public string firmwarePath;
+		[Parameter(Name = "HEX файл c ПО",
+			Editor = EditorKind.FileSelector, ExtraParams = "файлы Intel HEX (*.hex) | *.hex")]
+		public RelativeFilename firmwarePath;
 
-		[Galsanor.Core.Result (Name = "Идентификатор загруженного ПО")]
+		[Result (Name = "Идентификатор загруженного ПО")]
 		public string LoadedFirmwareId;
 
-		public Flasher(Galsanor.Core.TestSet Set, string Name, string Description, string[] Args)
+		public Flasher(TestSet Set, string Name, string Description, string[] Args)
 			: base(Set, Name, Description, Args)
 		{
-			stLoader = new Galsanor.Core.VSLabel(this, 0, "инициализация загрузчика", ".");
-			stFile = new Galsanor.Core.VSLabel(this, 1, "файл с ПО", "");
-			stIdent = new Galsanor.Core.VSLabel(this, 2, "идентификатор ПО", "");
-			stErase = new Galsanor.Core.VSLabel(this, 3, "стирание FLASH памяти", "");
-			stFlash = new Galsanor.Core.VSProgressBar(this, 4, "программирование FLASH памяти");
+			stLoader = new VSLabel(this, 0, "инициализация загрузчика", ".");
+			stFile = new VSLabel(this, 1, "файл с ПО", "");
+			stIdent = new VSLabel(this, 2, "идентификатор ПО", "");
+			stErase = new VSLabel(this, 3, "стирание FLASH памяти", "");
+			stFlash = new VSProgressBar(this, 4, "программирование FLASH памяти");
 
 			KeepaliveTimer = new System.Timers.Timer(250);
 			KeepaliveTimer.Elapsed += KeepaliveTimer_Elapsed;
@@ -141,7 +141,7 @@ namespace Technolog.M4T
 				KeepaliveTimer.Enabled = true;
 
 				stFile.Active = true;
-				string filePath = Program.InterpretRelativePath(firmwarePath);
+				string filePath = RelativeFilename.InterpretRelativePath(firmwarePath.RelativePath);
 				stFile.Text = filePath;
 
 				bool loadingConfirmed = true;
@@ -173,9 +173,9 @@ namespace Technolog.M4T
 					huge.LoadFromFile(filePath, 0x1FC08000, 0x1FC08FFF);
 					byte[] hugeArr = huge.ToArray();
 
-					// The 12-character identifier sits at offset 0x7FFE0 of the image loaded from
-					// 0x1D020000.
-					string id = getReadableString(psmArr, 0x7FFE0, 12);
+					// The 12-character identifier sits at 0x1D07FFE0, offset 0x5FFE0 of the image
+					// loaded from 0x1D020000.
+					string id = getReadableString(psmArr, 0x5FFE0, 12);
 					stIdent.Text = id;
 
 					if (id.Substring(0, 3).ToUpper() != "F10")
@@ -325,11 +325,11 @@ namespace Technolog.M4T
 			return PacketData.ToArray();
 		}
 
-		private Galsanor.Core.VSLabel stLoader;
-		private Galsanor.Core.VSLabel stFile;
-		private Galsanor.Core.VSLabel stIdent;
-		private Galsanor.Core.VSLabel stErase;
-		private Galsanor.Core.VSProgressBar stFlash;
+		private VSLabel stLoader;
+		private VSLabel stFile;
+		private VSLabel stIdent;
+		private VSLabel stErase;
+		private VSProgressBar stFlash;
 		private System.Timers.Timer KeepaliveTimer;
 		private const byte LOADER_ACK = 0x06;
 		private const byte LOADER_NACK = 0x15;

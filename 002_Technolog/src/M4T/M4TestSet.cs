@@ -23,6 +23,9 @@ namespace Technolog.M4T
 		[Parameter(StorageType = ParameterStorageType.Local, Name = "Порт стенда СКС6", Editor = EditorKind.SerialPort, Description = "Порт к которому подключен стенд СКС-6")]
 		public string sksPort;
 
+		[Parameter(StorageType = ParameterStorageType.Local, Name = "Порт загрузчика", Editor = EditorKind.SerialPort, Description = "Порт загрузчика ПО прибора")]
+		public string loaderPort;
+
 		[Parameter(StorageType = ParameterStorageType.Local, Name = "Файл ключей серийных номеров", Editor = EditorKind.FileSelector, ExtraParams = "Ключи (*.xml) | *.xml", Description = "Ключи проверки подлинности штрихкодов")]
 		public RelativeFilename snKeysFile;
 		#endregion
@@ -90,6 +93,14 @@ namespace Technolog.M4T
 		{
 			Disconnect();
 			sks6?.Close();
+		}
+
+		/// <summary>
+		/// Порт загрузчика ПО (не открыт): 115200 бод, 8N1
+		/// </summary>
+		public System.IO.Ports.SerialPort GetLoaderPort()
+		{
+			return new System.IO.Ports.SerialPort(loaderPort, 115200, System.IO.Ports.Parity.None, 8, System.IO.Ports.StopBits.One) { ReadTimeout = 1000 };
 		}
 
 		/// <summary>
