@@ -17,12 +17,13 @@ dir=/tmp/technolog
 mkdir -p $dir
 pids=()
 trap 'kill "${pids[@]}" 2>/dev/null || true' EXIT
-for name in meter sks loader; do
+for name in meter sks loader spt940 spt940usb; do
   socat pty,raw,echo=0,link=$dir/$name pty,raw,echo=0,link=$dir/$name-dev & pids+=($!)
   while [ ! -e $dir/$name-dev ]; do sleep 0.1; done
 done
 rm -f $dir/panel; mkfifo $dir/panel
 sim=stubs/DeviceSim/bin/Debug/net48
-(tail -f $dir/panel | mono $sim/DeviceSim.exe --sks $dir/sks-dev --loader $dir/loader-dev L99.05-F10 --m4 $dir/meter-dev $sim/seeds/spt944.xml) & pids+=($!)
+(tail -f $dir/panel | mono $sim/DeviceSim.exe --sks $dir/sks-dev --loader $dir/loader-dev L99.05-F10 --m4 $dir/meter-dev $sim/seeds/spt944.xml \
+  --m4 $dir/spt940-dev,$dir/spt940usb-dev $sim/seeds/spt940.xml) & pids+=($!)
 cd 002_Technolog/bin/Debug/net48
 mono TechnologBench.exe "$@"

@@ -18,15 +18,21 @@ namespace DeviceSim
     public class M4Device
     {
         /// <summary>
-        /// Tags of the meter's own making: the flash format command and its progress and result
+        /// Tags of the meter's own making: the flash format command and its progress and result;
+        /// the version line and the restart command; the firmware pages (one tag a page)
         /// </summary>
-        const int TAG_FORMAT = 9000, TAG_FORMAT_RESULT = 9001;
+        const int TAG_FORMAT = 9000, TAG_FORMAT_RESULT = 9001, TAG_VERSION = 0x2060, TAG_RESTART = 0x2061, TAG_FLASH_PAGE = 32768;
+        /// <summary>
+        /// Where the firmware image holds its "type vX.Y.Z" ident
+        /// </summary>
+        const int FIRMWARE_IDENT = 393152;
 
         public readonly byte NT;
         public readonly byte[] Ident;
         public readonly Dictionary<Tuple<int, int>, object> Tags = new Dictionary<Tuple<int, int>, object>();
         private readonly Dictionary<Tuple<int, int>, string> measures = new Dictionary<Tuple<int, int>, string>();
         private DateTime formatStarted = DateTime.MinValue;
+        public readonly SortedDictionary<int, byte[]> FirmwarePages = new SortedDictionary<int, byte[]>();
 
         public M4Device(XmlElement seed)
         {
@@ -87,6 +93,12 @@ namespace DeviceSim
         {
             lock (Tags)
             {
+                if (key.Item2 >= TAG_FLASH_PAGE && value is byte[])
+                {
+                    FirmwarePages[key.Item2 - TAG_FLASH_PAGE] = (byte[])value;
+                    return;
+                }
+                if (key.Item2 == TAG_RESTART) restart();
                 if (!Tags.ContainsKey(key)) throw new M4TagException(1);
                 object old = Tags[key];
                 try
@@ -104,6 +116,19 @@ namespace DeviceSim
                 }
             }
         }
+
+        /// <summary>
+        /// A restart runs the firmware written page by page: its ident joins the version line
+        /// </summary>
+        private void restart()
+        {
+            byte[] image = FirmwarePages.Values.SelectMany(p => p).ToArray();
+            if (image.Length <= FIRMWARE_IDENT) return;
+            string ident = System.Text.Encoding.ASCII.GetString(image, FIRMWARE_IDENT, Array.IndexOf(image, (byte)0, FIRMWARE_IDENT) - FIRMWARE_IDENT);
+            var version = Tuple.Create(0, TAG_VERSION);
+            string[] words = ((string)Tags[version]).Split(' ');
+            Tags[version] = words[0] + " " + words[1] + " " + ident;
+        }
     }
 
     /// <summary>
@@ -113,29 +138,34 @@ namespace DeviceSim
     {
         public readonly List<M4Device> Devices = new List<M4Device>();
         public event Action<M4Device, int, int, object> Written;
-        private readonly SerialPort port;
+        private readonly SerialPort[] ports;
 
-        public M4Line(string portName, string seedFile)
+        /// <param name="portNames">the line's ports, comma-separated: the same meters on each (RS232, USB)</param>
+        public M4Line(string portNames, string seedFile)
         {
             var doc = new XmlDocument();
             doc.Load(seedFile);
             foreach (XmlElement m in doc.SelectNodes("//M4Meter"))
                 Devices.Add(new M4Device(m));
-            port = new SerialPort(portName, 9600, Parity.None, 8, StopBits.One);
+            ports = portNames.Split(',').Select(p => new SerialPort(p, 9600, Parity.None, 8, StopBits.One)).ToArray();
         }
 
         public void Start()
         {
-            port.Open();
-            new Thread(serve) { IsBackground = true, Name = "M4 " + port.PortName }.Start();
+            foreach (SerialPort port in ports)
+            {
+                port.Open();
+                new Thread(() => serve(port)) { IsBackground = true, Name = "M4 " + port.PortName }.Start();
+            }
         }
 
         public void Stop()
         {
-            port.Close();
+            foreach (SerialPort port in ports)
+                port.Close();
         }
 
-        private void serve()
+        private void serve(SerialPort port)
         {
             try
             {
@@ -145,7 +175,7 @@ namespace DeviceSim
                     try
                     {
                         // the one legacy request, the session request, carries no data
-                        rq = M4Packet.Receive(next, f => 0);
+                        rq = M4Packet.Receive(() => next(port), f => 0);
                     }
                     catch (Galsanor.Comms.ECommException) { continue; }
                     M4Device dev = Devices.FirstOrDefault(d => rq.NT == d.NT || rq.NT == 0xFF);
@@ -164,7 +194,7 @@ namespace DeviceSim
             }
         }
 
-        private byte next()
+        private static byte next(SerialPort port)
         {
             int b = port.ReadByte();
             if (b < 0) throw new System.IO.EndOfStreamException("линия закрыта");

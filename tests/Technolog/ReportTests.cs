@@ -63,7 +63,8 @@ namespace Tests.Technolog
 			var p = Process.Start(new ProcessStartInfo("mono", "TechnologBench.exe /adm") { WorkingDirectory = Program.exePath, UseShellExecute = false });
 			Assert.True(p.WaitForExit(30000));
 			Assert.Equal(1, p.ExitCode);
-			Ui.WaitFor(() => File.Exists(args));
+			// the older program is started, not waited for
+			Ui.WaitFor(() => File.Exists(args) && File.ReadAllLines(args).Length == 2);
 			Assert.Equal(new[] { "/adm", "/profile=$(TECHNO)\\Profiles\\Old profile.xml" }, File.ReadAllLines(args));
 		}
 

@@ -118,10 +118,15 @@ namespace Technolog.M4T
 		/// <param name="status">получает сообщения о ходе подключения</param>
 		public void OpenConnection(Action<string> status)
 		{
-			if (conn != null && conn.State == ConnectionState.Connected) return;
-			status?.Invoke("открытие порта " + devicePort);
+			openConnection(devicePort, status);
+		}
+
+		private void openConnection(string port, Action<string> status)
+		{
+			if (conn != null && conn.State == ConnectionState.Connected && conn.address == port) return;
+			status?.Invoke("открытие порта " + port);
 			conn?.Dispose();
-			conn = new SerialPortConnection(1000, devicePort, deviceBaudRate, StopBits.One);
+			conn = new SerialPortConnection(1000, port, deviceBaudRate, StopBits.One);
 			m4proto = new M4Protocol(conn);
 			conn.Open();
 		}
@@ -138,7 +143,15 @@ namespace Technolog.M4T
 		/// </summary>
 		public byte[] Connect(Action<string> status = null)
 		{
-			OpenConnection(status);
+			return Connect(devicePort, status);
+		}
+
+		/// <summary>
+		/// Сеанс связи через порт port
+		/// </summary>
+		protected byte[] Connect(string port, Action<string> status)
+		{
+			openConnection(port, status);
 			status?.Invoke("запрос сеанса связи");
 			byte[] ident = m4proto.Handshake(0xFF);
 			if (!ident.Take(deviceIdentBytes.Length).SequenceEqual(deviceIdentBytes))
