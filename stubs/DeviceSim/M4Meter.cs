@@ -2,7 +2,8 @@
 // meter's ident, and reads and writes its tags; text written to a tag is taken in the tag's own
 // type, as the meter does. Seed: <M4Meter NT Ident><Tag Ch Ord Type Value/>...</M4Meter>, with
 // Type uint, float, text, octets (hex bytes) or flags (numbers of the set flags); a tag with
-// Measure="F0" (and the like) reads what the СКС-6 stand gives out on that measure.
+// Measure="F0" (and the like) reads what the СКС-6 stand gives out on that measure. Archive
+// records: <Archive Ch Id Time Values/>, the values (floats) separated by spaces.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -21,7 +22,7 @@ namespace DeviceSim
         /// Tags of the meter's own making: the flash format command and its progress and result;
         /// the version line and the restart command; the firmware pages (one tag a page)
         /// </summary>
-        const int TAG_FORMAT = 9000, TAG_FORMAT_RESULT = 9001, TAG_VERSION = 0x2060, TAG_RESTART = 0x2061, TAG_FLASH_PAGE = 32768;
+        const int TAG_FORMAT = 9000, TAG_FORMAT_RESULT = 9001, TAG_VERSION = 0x2060, TAG_RESTART = 0x2061, TAG_FLASH_PAGE = 32768, TAG_CALC_CONTROL = 0x2030;
         /// <summary>
         /// Where the firmware image holds its "type vX.Y.Z" ident
         /// </summary>
@@ -33,6 +34,7 @@ namespace DeviceSim
         private readonly Dictionary<Tuple<int, int>, string> measures = new Dictionary<Tuple<int, int>, string>();
         private DateTime formatStarted = DateTime.MinValue;
         public readonly SortedDictionary<int, byte[]> FirmwarePages = new SortedDictionary<int, byte[]>();
+        public readonly Dictionary<Tuple<int, int, DateTime>, float[]> Archives = new Dictionary<Tuple<int, int, DateTime>, float[]>();
 
         public M4Device(XmlElement seed)
         {
@@ -44,6 +46,9 @@ namespace DeviceSim
                 if (t.HasAttribute("Measure")) measures[key] = t.GetAttribute("Measure");
                 Tags[key] = Parse(t.GetAttribute("Type"), t.GetAttribute("Value"));
             }
+            foreach (XmlElement a in seed.SelectNodes("Archive"))
+                Archives[Tuple.Create(Number(a.GetAttribute("Ch")), Number(a.GetAttribute("Id")), DateTime.Parse(a.GetAttribute("Time"), CultureInfo.InvariantCulture))] =
+                    a.GetAttribute("Values").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(v => Convert.ToSingle(v, CultureInfo.InvariantCulture)).ToArray();
         }
 
         public static int Number(string s)
@@ -109,6 +114,8 @@ namespace DeviceSim
                 catch (OverflowException) { throw new M4TagException(2); }
                 if (value.GetType() != old.GetType()) throw new M4TagException(2);
                 Tags[key] = value;
+                // a calculation command is done at once
+                if (key.Item2 == TAG_CALC_CONTROL) Tags[key] = 0u;
                 if (key.Item2 == TAG_FORMAT)
                 {
                     formatStarted = DateTime.Now;
@@ -183,6 +190,7 @@ namespace DeviceSim
                     var rsp = new M4Packet() { NT = dev.NT, FunctionCode = rq.FunctionCode, Extended = rq.Extended, ID = rq.ID, Attributes = rq.Attributes };
                     if (rq.FunctionCode == M4Opcode.Handshake) rsp.Data = dev.Ident;
                     else if (rq.FunctionCode == M4Opcode.GetTable || rq.FunctionCode == M4Opcode.SetTable) rsp.Data = table(dev, rq);
+                    else if (rq.FunctionCode == M4Opcode.ReadArchive) rsp.Data = archive(dev, rq);
                     else continue;
                     byte[] b = rsp.ToBytes();
                     port.Write(b, 0, b.Length);
@@ -199,6 +207,17 @@ namespace DeviceSim
             int b = port.ReadByte();
             if (b < 0) throw new System.IO.EndOfStreamException("линия закрыта");
             return (byte)b;
+        }
+
+        private byte[] archive(M4Device dev, M4Packet rq)
+        {
+            object pnum, time;
+            int k = Galsanor4M.ParseTag(rq.Data, 0, out pnum);
+            Galsanor4M.ParseTag(rq.Data, k, out time);
+            byte[] p = (byte[])pnum, t = (byte[])time;
+            var key = Tuple.Create((int)p[0], p[1] | p[2] << 8, new DateTime(2000 + t[0], t[1], t[2], t[3], t[4], t[5]));
+            if (!dev.Archives.ContainsKey(key)) return Galsanor4M.MakeTag(Galsanor4M.TAG_ERR, new byte[] { 1 });
+            return Galsanor4M.MakeTag(t).Concat(dev.Archives[key].SelectMany(v => Galsanor4M.MakeTag(v))).ToArray();
         }
 
         private byte[] table(M4Device dev, M4Packet rq)

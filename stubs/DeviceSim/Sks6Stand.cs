@@ -24,7 +24,7 @@ namespace DeviceSim
 
         public readonly byte[] Ram = new byte[256];
         public bool PulseMode;
-        private DateTime pulsesStarted = DateTime.MaxValue;
+        private DateTime pulsesStarted = DateTime.MaxValue, pulsesStopped = DateTime.MaxValue;
         private readonly SerialPort port;
 
         public Sks6Stand(string portName)
@@ -57,7 +57,7 @@ namespace DeviceSim
         public int Pulses(int channel)
         {
             int count = Ram[106 + channel * 2] | Ram[107 + channel * 2] << 8;
-            double elapsed = (DateTime.Now - pulsesStarted).TotalSeconds;
+            double elapsed = ((DateTime.Now < pulsesStopped ? DateTime.Now : pulsesStopped) - pulsesStarted).TotalSeconds;
             return elapsed <= 0 ? 0 : (int)Math.Min(count, elapsed * PULSE_RATE);
         }
 
@@ -108,7 +108,11 @@ namespace DeviceSim
                                 break;
                             case 'W': Ram[args[0]] = args[1]; break;
                             case 'P': PulseMode = args[0] == 1; break;
-                            case 'C': pulsesStarted = args[0] == 1 ? DateTime.Now : DateTime.MaxValue; break;
+                            case 'C':
+                                // stopped packs keep their counters
+                                if (args[0] == 1) { pulsesStarted = DateTime.Now; pulsesStopped = DateTime.MaxValue; }
+                                else pulsesStopped = DateTime.Now;
+                                break;
                             case 'T': reply.AddRange(new byte[] { 0, 0, 0, 0, 2 }); break;
                         }
                     }

@@ -14,8 +14,9 @@ namespace Tests.Technolog
 	/// </summary>
 	public class Spt940Tests : IDisposable
 	{
-		readonly Pty rs232 = new Pty(), usb = new Pty();
+		readonly Pty rs232 = new Pty(), usb = new Pty(), standLine = new Pty();
 		readonly M4Line meter;
+		readonly Sks6Stand stand;
 		readonly Thread program;
 		readonly MainForm main;
 
@@ -23,9 +24,11 @@ namespace Tests.Technolog
 		{
 			Ui.Reset();
 			string pp = Program.localProfileSettingsFile.Replace('\\', '/');
-			File.WriteAllText(pp, File.ReadAllText(pp).Replace("/tmp/technolog/spt940usb", usb.A).Replace("/tmp/technolog/spt940", rs232.A));
+			File.WriteAllText(pp, File.ReadAllText(pp).Replace("/tmp/technolog/spt940usb", usb.A).Replace("/tmp/technolog/spt940", rs232.A).Replace("/tmp/technolog/sks", standLine.A));
 			meter = new M4Line(rs232.B + "," + usb.B, Ui.Path("seeds/spt940.xml"));
 			meter.Start();
+			stand = new Sks6Stand(standLine.B);
+			stand.Start();
 			program = Ui.Main("/profile=" + Ui.Path("Profiles/Spt940.profile"));
 			main = Ui.WaitMain();
 		}
@@ -35,6 +38,8 @@ namespace Tests.Technolog
 			Ui.Close(main);
 			program.Join(10000);
 			meter.Stop();
+			stand.Stop();
+			standLine.Dispose();
 			rs232.Dispose();
 			usb.Dispose();
 			Ui.Reset();
@@ -45,6 +50,15 @@ namespace Tests.Technolog
 		{
 			Ui.Start(main, "Интерфейс USB");
 			Assert.Equal("Проверка завершена успешно", Ui.WaitRunEnd(main));
+		}
+
+		[Fact]
+		public void CalculationsRunAnArchiveIntervalWithTheStand()
+		{
+			Ui.Start(main, "Вычисления");
+			Assert.Equal("Проверка завершена успешно", Ui.WaitRunEnd(main, 120000));
+			Assert.Equal(new object[] { "23-59-59", "31-12-13", 0u }, new[] { 7, 8, 34 }.Select(t => meter.Devices[0].Get(Tuple.Create(0, t))).ToArray());
+			Assert.Equal(new[] { 1000, 500 }, new[] { stand.Pulses(0), stand.Pulses(1) });
 		}
 
 		[Fact]

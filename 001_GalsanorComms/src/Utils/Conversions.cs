@@ -6,9 +6,9 @@ namespace Galsanor.Utils
     public static class Conversions
     {
         /// <summary>
-        /// Байты массива десятичными числами через разделитель, например "5,0".
+        /// Элементы массива через разделитель, например "5,0".
         /// </summary>
-        public static string ArrayToString(byte[] arr, string separator)
+        public static string ArrayToString<T>(this System.Collections.Generic.IEnumerable<T> arr, string separator)
         {
             return string.Join(separator, arr);
         }

@@ -33,10 +33,15 @@ namespace Technolog.M4T
 		public enum WriteOptions { None, DontThrowOnWriteError }
 
 		/// <summary>
+		/// Команды управления вычислениями
+		/// </summary>
+		public enum CalcControlCode { Start = 1, Stop = 2, Reset = 3 }
+
+		/// <summary>
 		/// Теги идентификации: заводской номер, код производителя, ID модуля; команда форматирования
 		/// FLASH и скорость порта прибора
 		/// </summary>
-		const int TAG_SERIAL = 0x2040, TAG_MFG = 0x2041, TAG_MODULE_ID = 0x2042, TAG_FORMAT = 9000, TAG_BAUDRATE = 0x2050;
+		const int TAG_SERIAL = 0x2040, TAG_MFG = 0x2041, TAG_MODULE_ID = 0x2042, TAG_FORMAT = 9000, TAG_BAUDRATE = 0x2050, TAG_CALC_CONTROL = 0x2030;
 
 		/// <summary>
 		/// Тип прибора
@@ -195,6 +200,22 @@ namespace Technolog.M4T
 			if (first != null && options != WriteOptions.DontThrowOnWriteError)
 				throw new ETestFailure(String.Format("ошибка записи параметра {0}: {1}", tags[Array.IndexOf(res, first)].ordinal, first.Message));
 			return res;
+		}
+
+		/// <summary>
+		/// Команда управления вычислениями канала; wait - дождаться её выполнения (тег команды
+		/// прибор сбрасывает в 0)
+		/// </summary>
+		public void ControlCalculations(byte nt, int channel, CalcControlCode code, bool wait)
+		{
+			writeTag(nt, channel, TAG_CALC_CONTROL, (uint)code);
+			while (wait && Convert.ToUInt32(readTag(nt, channel, TAG_CALC_CONTROL)) != 0)
+				Test.Sleep(100);
+		}
+
+		public M4ArchiveRecord readArchiveRecord(byte nt, int channel, M4ArchiveId id, DateTime time)
+		{
+			return m4proto.ReadArchiveRecord(nt, channel, id, time);
 		}
 
 		/// <summary>

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows.Forms;
 using System.Reflection;
 
-using Galsanor.Comms.Protocols.M3;
 using Galsanor.Comms.Protocols.M4;
 using Galsanor.Utils;
 using Technolog.M4T;

@@ -22,5 +22,8 @@ namespace Technolog.Spt940
 		public override string BarDevCode { get { return "940"; } }
 
 		protected override byte[] deviceIdentBytes { get { return new byte[] { 0x40, 0x09 }; } }
+
+		public override int TAG_TO { get { return 0x07; } }
+		public override int TAG_DO { get { return 0x08; } }
 	}
 }

@@ -97,6 +97,18 @@ namespace Galsanor.Comms.Protocols.M4
         }
 
         /// <summary>
+        /// Архивная запись канала channel за время time; null, если её нет.
+        /// </summary>
+        public M4ArchiveRecord ReadArchiveRecord(byte nt, int channel, M4ArchiveId id, DateTime time)
+        {
+            var values = tableRequest(nt, M4Opcode.ReadArchive, Galsanor4M.MakeParamNumber(channel, (int)id).Concat(Galsanor4M.MakeTag(M4ArchiveRecord.TimeBytes(time))));
+            if (values.Count == 1 && values[0] is M4TagException && ((M4TagException)values[0]).Code == 1) return null;
+            if (values.Count == 0 || !(values[0] is byte[])) throw new ECommException(ExcSeverity.Suspicious, CommError.None, "некорректный ответ прибора на чтение архива");
+            byte[] t = (byte[])values[0];
+            return new M4ArchiveRecord() { time = new DateTime(2000 + t[0], t[1], t[2], t[3], t[4], t[5]), values = values.Skip(1).ToArray() };
+        }
+
+        /// <summary>
         /// Записывает значения параметров; значение null не пишется. Возвращает ошибку записи
         /// каждого параметра (null - записан).
         /// </summary>
@@ -111,6 +123,30 @@ namespace Galsanor.Comms.Protocols.M4
                 if (tags[i].value != null)
                     result[i] = acks[k++] as Exception;
             return result;
+        }
+    }
+
+    public enum M4ArchiveId
+    {
+        Hour = 0,
+        Day = 1,
+        Month = 2
+    }
+
+    /// <summary>
+    /// Архивная запись: время и значения
+    /// </summary>
+    public class M4ArchiveRecord
+    {
+        public DateTime time;
+        public object[] values;
+
+        /// <summary>
+        /// Время записи в запросе и ответе: год - 2000, месяц, день, час, минута, секунда
+        /// </summary>
+        public static byte[] TimeBytes(DateTime t)
+        {
+            return new byte[] { (byte)(t.Year - 2000), (byte)t.Month, (byte)t.Day, (byte)t.Hour, (byte)t.Minute, (byte)t.Second };
         }
     }
 
