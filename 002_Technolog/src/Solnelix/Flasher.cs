@@ -4,8 +4,6 @@ using System.IO;
 using System.IO.Ports;
 using System.Timers;
 using System.Windows.Forms;
-using Galsanor.DeviceInterface.Protocols;
-using Galsanor.WinUtils.Hardware;
 using Technolog.M4T;
 
 namespace Technolog.Solnelix
