@@ -30,10 +30,20 @@ namespace Technolog.M4T
 		public enum WriteOptions { None, DontThrowOnWriteError }
 
 		/// <summary>
+		/// Команда управления вычислениями: Start - пуск вычислений заново (итоги обнуляются)
+		/// </summary>
+		public enum CalcControlCode { Start = 1 }
+
+		/// <summary>
 		/// Теги идентификации: заводской номер, код производителя, ID модуля; команда форматирования
 		/// FLASH и скорость порта прибора
 		/// </summary>
-		const int TAG_SERIAL = 0x2040, TAG_MFG = 0x2041, TAG_MODULE_ID = 0x2042, TAG_FORMAT = 9000, TAG_BAUDRATE = 0x2050;
+		protected const int TAG_SERIAL = 0x2040, TAG_MFG = 0x2041, TAG_MODULE_ID = 0x2042, TAG_FORMAT = 9000, TAG_BAUDRATE = 0x2050;
+
+		/// <summary>
+		/// Тег команды управления вычислениями; выполнив команду, прибор сбрасывает его в 0
+		/// </summary>
+		const int TAG_CALC_CONTROL = 9002;
 
 		/// <summary>
 		/// Тип прибора
@@ -183,6 +193,16 @@ namespace Technolog.M4T
 		}
 
 		/// <summary>
+		/// Команда управления вычислениями в канале channel; wait - дождаться её выполнения
+		/// </summary>
+		public void ControlCalculations(byte nt, int channel, CalcControlCode code, bool wait)
+		{
+			writeTag(nt, channel, TAG_CALC_CONTROL, (uint)code);
+			for (DateTime end = DateTime.Now.AddSeconds(5); wait && (uint)readTag(nt, channel, TAG_CALC_CONTROL) != 0; Test.Sleep(100))
+				if (DateTime.Now > end) throw new ETestFailure("прибор не выполнил команду управления вычислениями");
+		}
+
+		/// <summary>
 		/// Запуск форматирования FLASH; ход - в теге 9000, результат - в 9001
 		/// </summary>
 		public void SendFormatFlashCmd()
@@ -201,7 +221,7 @@ namespace Technolog.M4T
 		/// <summary>
 		/// Десятичная запись идентификатора M4; не присвоенный (стёртый) - пустая строка
 		/// </summary>
-		static string M4IdentToString(uint ident)
+		protected static string M4IdentToString(uint ident)
 		{
 			return ident == 0 || ident == 0xFFFFFFFF ? "" : Convert.ToInt32(ident.ToString("X")).ToString();
 		}

@@ -5,6 +5,7 @@ using System.Threading;
 using Galsanor.Utils;
 using Galsanor;
 using System.Drawing;
+using Diameter = Technolog.Solnelix.Diameters;
 
 namespace Technolog.Solnelix
 {
