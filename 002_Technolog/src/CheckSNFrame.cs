@@ -18,6 +18,7 @@ namespace Technolog
 		private Action<string> onBarCode;
 
 		public CheckSNFrame(M4T.CheckSN owner) : this(owner.OnBarCode, owner.onButtonClick) { }
+		public CheckSNFrame(Solnelix.CheckSN owner) : this(owner.OnBarCode, owner.onButtonClick) { }
 
 		private CheckSNFrame(Action<string> onBarCode, Action<ButtonKind> onButton)
 		{

@@ -3,11 +3,8 @@ namespace Technolog.Solnelix
 {
     using System;
     using Technolog;
-    using Galsanor.WinUtils.Serialization;
     using System.Windows.Forms;
-    using Galsanor.WinUtils.Drivers;
     using Galsanor;
-    using Galsanor.Drivers.Devices.SOLNELIX;
     /// <summary>
     /// Factory test step: drives two device digital outputs high, then low, and checks that stand
     /// inputs 4 and 8 follow each time.

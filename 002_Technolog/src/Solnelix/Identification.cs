@@ -4,8 +4,6 @@ using System;
 using System.Windows.Forms;
 using Galsanor;
 using System.ComponentModel;
-using Galsanor.Protocols.ModbusProtocol;
-using Galsanor.Protocols.ModbusProtocol.NORTATRA.SOLNELIX;
 
 #endregion
 

@@ -1,5 +1,4 @@
 using Galsanor.Comms;
-using Galsanor.Core;
 
 namespace Technolog.Solnelix
 {
