@@ -68,7 +68,7 @@ namespace DeviceSim
             return v is byte[] ? BitConverter.ToString((byte[])v).Replace('-', ' ') : v is int[] ? string.Join(",", (int[])v) : Convert.ToString(v, CultureInfo.InvariantCulture);
         }
 
-        public object Get(Tuple<int, int> key)
+        public virtual object Get(Tuple<int, int> key)
         {
             lock (Tags)
             {
@@ -83,7 +83,7 @@ namespace DeviceSim
         /// <summary>
         /// Sets a tag; text is taken in the tag's type. A value that does not fit is refused.
         /// </summary>
-        public void Set(Tuple<int, int> key, object value)
+        public virtual void Set(Tuple<int, int> key, object value)
         {
             lock (Tags)
             {
@@ -120,7 +120,7 @@ namespace DeviceSim
             var doc = new XmlDocument();
             doc.Load(seedFile);
             foreach (XmlElement m in doc.SelectNodes("//M4Meter"))
-                Devices.Add(new M4Device(m));
+                Devices.Add(m.GetAttribute("Ident").StartsWith(Lgk410Meter.IDENT) ? new Lgk410Meter(m) : new M4Device(m));
             port = new SerialPort(portName, 9600, Parity.None, 8, StopBits.One);
         }
 
