@@ -1,0 +1,15 @@
+<?xml version="1.0" encoding="utf-8"?>
+<Profile Platform="Technolog" TargetDevice="ЛГК410" Name="ЛГК410 настройка" Description="Образец профиля настройки расходомеров ЛГК410 на линии стенда">
+  <Param ID="ReportTemplateFile" Value="$(TECHNO)\Reports\Protocol.frx" />
+  <Tests>
+    <Test Class="Technolog.Solnelix.Identification" Name="Идентификация" Description="Расходомеры на линии" Enabled="True" />
+    <Test Class="Technolog.Solnelix.ReadCoeffs" Name="Коэффициенты линии" Description="Коэффициенты всех расходомеров линии" Enabled="True" Arg0="MultiDevice" />
+    <Test Class="Technolog.Solnelix.ReadCoeffs" Name="Коэффициенты прибора" Description="Коэффициенты одного расходомера" Enabled="True" Arg0="SingleDevice" />
+    <Test Class="Technolog.Solnelix.UpperLimit" Name="Верхний предел" Description="Ввод Gв и зависящих от него параметров" Enabled="True" />
+    <Test Class="Technolog.Solnelix.ResetTotals" Name="Сброс счётчиков" Description="Сброс итогов расходомера" Enabled="True" />
+    <Test Class="Technolog.Solnelix.DOut23" Name="Цифровые выходы" Description="Проверка цифровых выходов 2 и 3 на стенде СКС-6" Enabled="True" />
+    <Test Class="Technolog.Solnelix.CheckSN" Name="Штрихкод" Description="Проверка штрихкодов расходомеров" Enabled="True" />
+    <Test Class="Technolog.Solnelix.Probing" Name="Зондирование" Description="Не реализовано" Enabled="False" />
+  </Tests>
+  <Hash>32B5D2192E8945A8D1C9D08986A376A2</Hash>
+</Profile>
