@@ -1,0 +1,228 @@
+using System;
+using System.ComponentModel;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using System.Xml;
+using DeviceSim;
+using Technolog;
+using Technolog.Solnelix;
+using Tests.Comms;
+using Xunit;
+
+namespace Tests.Technolog
+{
+	/// <summary>
+	/// The sample ЛГК410 profile against the line of three meters (NT 2, 3 and 6) and the СКС-6 stand.
+	/// </summary>
+	public class Lgk410Tests : IDisposable
+	{
+		readonly Pty line = new Pty(), standLine = new Pty();
+		readonly M4Line meters;
+		readonly Sks6Stand stand;
+		readonly string journal = Ui.Path("lgk410journal.xml");
+		MainForm main;
+
+		public Lgk410Tests()
+		{
+			Ui.Reset();
+			File.Delete(journal);
+			string pp = Program.localProfileSettingsFile.Replace('\\', '/');
+			File.WriteAllText(pp, File.ReadAllText(pp).Replace("/tmp/technolog/lgk", line.A).Replace("/tmp/technolog/sks", standLine.A));
+			meters = new M4Line(line.B, Ui.Path("seeds/lgk410.xml"));
+			meters.Start();
+			stand = new Sks6Stand(standLine.B);
+			stand.Start();
+		}
+
+		public void Dispose()
+		{
+			if (main != null) Ui.Close(main);
+			meters.Stop();
+			stand.Stop();
+			line.Dispose();
+			standLine.Dispose();
+			File.Delete(journal);
+			Ui.Reset();
+		}
+
+		object Tag(int meter, int ordinal, int channel = 0)
+		{
+			return meters.Devices[meter].Get(Tuple.Create(channel, ordinal));
+		}
+
+		void SetTag(int meter, int ordinal, object value)
+		{
+			meters.Devices[meter].Set(Tuple.Create(0, ordinal), value);
+		}
+
+		T Test<T>(string name) where T : Test
+		{
+			return (T)Program.CurrentTestSet.AllTests.Single(t => t.Name == name);
+		}
+
+		void Start(string test)
+		{
+			if (main == null)
+			{
+				Ui.Main("/profile=$(TECHNO)\\Profiles\\Lgk410.profile");
+				main = Ui.WaitMain();
+			}
+			Ui.Start(main, test);
+		}
+
+		/// <summary>
+		/// Types a value into a cell of the grid, as the operator does.
+		/// </summary>
+		void Edit(DataGridView grid, int row, string column, string text)
+		{
+			Ui.On(grid, () =>
+			{
+				grid.CurrentCell = grid[grid.Columns.Cast<DataGridViewColumn>().Single(c => c.DataPropertyName == column).Index, row];
+				grid.BeginEdit(true);
+				grid.EditingControl.Text = text;
+				grid.EndEdit();
+			});
+		}
+
+		[Fact]
+		public void IdentificationListsTheLinesMetersAndMarksOneThatFails()
+		{
+			meters.Devices[1].Tags.Remove(Tuple.Create(0, (int)SysTag.Q));
+			meters.Devices[2].Ident[0] = 0x46;
+			Start("Идентификация");
+			Assert.Equal("Проверка завершена успешно", Ui.WaitRunEnd(main));
+			var test = Test<Identification>("Идентификация");
+			var rows = Ui.Field<BindingList<Identification.IdentData>>(test, "identList");
+			Assert.Equal(new[] { "2 10231 50 10.0.3.1.14 5A3C 1A2B3C4D", "3 10232 50 10.0.3.1.14 5A3C 2B3C4D5E" },
+				rows.Select(r => string.Join(" ", r.NT, r.SN, r.DN, r.FW_Version, r.FW_Checksum, r.ZS2)));
+			Assert.Equal("!", rows[1].Activity);
+			Assert.Equal(new object[] { (byte)2, 10231, 50, "60", 0u }, new object[] { test.NT, test.SN, test.DN, test.Qmax, test.S2 });
+			Assert.InRange(test.Q, 12.4, 12.6);
+
+			meters.Stop();
+			Ui.Start(main, "Идентификация");
+			Ui.WaitRunEnd(main);
+			Assert.Equal("Ошибка: приборы не обнаружены", Ui.State(main, "Идентификация"));
+		}
+
+		[Fact]
+		public void ReadCoeffsWritesAnEditToItsMeterAndJournalAndRefusesWhatDoesNotFit()
+		{
+			Start("Коэффициенты линии");
+			var frame = (ReadCoeffsFrame)Test<ReadCoeffs>("Коэффициенты линии").Steps[1].Control;
+			Ui.WaitFor(() => Ui.On(frame, () => frame.grid.Rows.Count) == 3);
+			var rows = (BindingList<ReadCoeffs.CoeffsData>)Ui.On(frame, () => frame.grid.DataSource);
+			Assert.Equal(new[] { 0.9994, 1.0012, 0.9991 }, new[] { rows[1].kZ, rows[1].kV, rows[1].kN });
+
+			Edit(frame.grid, 1, "kZ", "1.0101");
+			Assert.Equal("1.0101", Tag(1, (int)SysTag.KZ));
+			XmlElement ev = (XmlElement)new XmlDocument() { InnerXml = File.ReadAllText(journal) }.SelectSingleNode("/Journal/Event");
+			Assert.Equal(new[] { "1", "Coeffs", "KZ", "10232", "1.0101" }, new[] { ev.GetAttribute("ID"), ev.GetAttribute("Source"), ev.GetAttribute("Tag"),
+				ev["Write"].GetAttribute("SN"), ev["Write"].GetAttribute("New") });
+			Assert.Equal(0.9994, double.Parse(ev["Write"].GetAttribute("Old"), System.Globalization.CultureInfo.InvariantCulture), 6);
+
+			Edit(frame.grid, 0, "kN", "abc");
+			Edit(frame.grid, 0, "CalMode", "x1");
+			SetTag(1, 0x2040, 0x10299u);
+			Edit(frame.grid, 1, "kV", "1.02");
+			Assert.Equal(new[] { "значение должно быть числом", "ошибка записи параметра 13: недопустимое значение параметра",
+				"по адресу 3 отвечает расходомер № 10299, а не № 10232" }, Ui.MessagesShown());
+			Assert.Equal(new object[] { "1.0005", 0u, "1.0012" }, new[] { Tag(0, (int)SysTag.KN), Tag(0, (int)SysTag.CAL_MODE), Tag(1, (int)SysTag.KV) });
+			Assert.Equal(new object[] { 1.0005, "0", 1.0012 }, new object[] { rows[0].kN, rows[0].CalMode, rows[1].kV });
+			Assert.Single(new XmlDocument() { InnerXml = File.ReadAllText(journal) }.SelectNodes("//Event"));
+
+			Ui.On(frame, () => frame.exitButton.PerformClick());
+			Assert.Equal("Проверка завершена успешно", Ui.WaitRunEnd(main));
+
+			Ui.Start(main, "Коэффициенты прибора");
+			frame = (ReadCoeffsFrame)Test<ReadCoeffs>("Коэффициенты прибора").Steps[1].Control;
+			Ui.WaitFor(() => Ui.On(frame, () => frame.grid.Rows.Count) == 1);
+			rows = (BindingList<ReadCoeffs.CoeffsData>)Ui.On(frame, () => frame.grid.DataSource);
+			Assert.Equal(new object[] { (byte)255, 10231, 1.0021 }, new object[] { rows[0].NT, rows[0].SN, rows[0].kZ });
+			Ui.On(frame, () => frame.exitButton.PerformClick());
+			Assert.Equal("Проверка завершена успешно", Ui.WaitRunEnd(main));
+		}
+
+		/// <summary>
+		/// Chooses in the upper limit dialog and waits for the test to ask for the jumper.
+		/// </summary>
+		void SetUpperLimit(bool narrow, string qmax, string precision)
+		{
+			Form form = Ui.WaitForm(f => f is UpperLimitForm);
+			Ui.On(form, () =>
+			{
+				Ui.Field<CheckBox>(form, "cbNarrow").Checked = narrow;
+				Ui.Field<ComboBox>(form, "cbQmax").Text = qmax;
+				Ui.Field<ComboBox>(form, "cbPrecision").Text = precision;
+				((Button)form.AcceptButton).PerformClick();
+			});
+		}
+
+		[Fact]
+		public void UpperLimitWritesTheLimitAndItsParametersButNotTheOrificeToOldFirmware()
+		{
+			Start("Верхний предел");
+			SetUpperLimit(true, "30 (DN50)", "1/2 Qmax, уровень точности AI");
+			var test = Test<UpperLimit>("Верхний предел");
+			Ui.WaitFor(() => Ui.On(main, () => test.Steps[2].Control.Text) == "Снимите перемычку Х7");
+			SetTag(0, (int)SysTag.LOAD_SW, 0u);
+			Assert.Equal("Проверка завершена успешно", Ui.WaitRunEnd(main));
+			Assert.Equal(new object[] { 30f, 0.12f, 0.06f, 50u, 10f, 3u, 1u }, new[] { 1, 9, 10, 11, 0, 12, 15 }.Select(o => Tag(0, o)));
+			Assert.Equal("30", test.Gv);
+
+			SetTag(0, (int)SysTag.SYSVER, "50;50;10.0.3.0.14;2;1");
+			Ui.Answer = DialogResult.Cancel;
+			Ui.Start(main, "Верхний предел");
+			SetUpperLimit(false, "60 (DN50)", "не задавать");
+			Ui.WaitRunEnd(main);
+			Assert.Equal("Ошибка: Ввод параметра ПЗК невозможен для версии резидентного ПО 10.0.3.0.14", Ui.State(main, "Верхний предел"));
+			Assert.Equal(30f, Tag(0, (int)SysTag.GV));
+		}
+
+		[Fact]
+		public void ResetTotalsZeroesTheMetersTotals()
+		{
+			Start("Сброс счётчиков");
+			Assert.Equal("Проверка завершена успешно", Ui.WaitRunEnd(main));
+			Assert.Equal(new object[] { 0f, 0u, 845.25f }, new[] { Tag(0, 16), Tag(0, 17), Tag(1, 16) });
+		}
+
+		[Fact]
+		public void DOut23SeesTheOutputsOnTheStandsInputsAndPutsThemBack()
+		{
+			Start("Цифровые выходы");
+			Assert.Equal("Проверка завершена успешно", Ui.WaitRunEnd(main));
+			var grid = (DataGridView)Test<Test>("Цифровые выходы").Steps[2].Control.Controls[0];
+			Assert.Equal(new[] { "лог. 1 лог. 1", "лог. 0 лог. 0" }, Ui.On(grid, () => new[] { 0, 1 }.Select(r => grid[1, r].Value + " " + grid[3, r].Value).ToArray()));
+			Assert.Equal(new object[] { "99999", "", "1" }, new[] { 10, 8, 9 }.Select(o => Tag(0, o, 1)));
+			Assert.Equal(0, Bench.Inputs & 0xC);
+		}
+
+		[Fact]
+		public void CheckSNTellsAGenuineBarcodeFromAForgedOne()
+		{
+			Start("Штрихкод");
+			CheckSNFrame frame = (CheckSNFrame)Test<CheckSN>("Штрихкод").Steps[0].Control;
+			TextBox result = Ui.Field<TextBox>(frame, "tbResult");
+			string open = "410050001010231";
+			string check = TestSet.ComputeShortHash(open, TestSet.GetSNKey("$(TECHNO)/SNKeys.xml", 1)).ToString("X4");
+			foreach (string code in new[] { open + check, open + (check == "0000" ? "0001" : "0000") })
+			{
+				Ui.WaitFor(() => Ui.On(frame, () => Ui.Field<TextBox>(frame, "tbCode").Enabled));
+				Ui.On(frame, () =>
+				{
+					Ui.Field<TextBox>(frame, "tbCode").Text = code;
+					Ui.Call(frame, "tbCode_KeyDown", null, new KeyEventArgs(Keys.Enter));
+				});
+				Ui.WaitFor(() => Ui.On(frame, () => result.Text).Contains("Проверка подлинности"));
+				string text = Ui.On(frame, () => result.Text);
+				Assert.Contains(code.EndsWith(check) ? "подлинности: OK" : "подлинности: ПОДДЕЛКА", text);
+				Assert.Contains("Диаметр (DN):     \tD50", text);
+				Ui.On(frame, () => result.Clear());
+			}
+			Ui.On(frame, () => Ui.Field<Button>(frame, "btnExit").PerformClick());
+			Assert.Equal("Проверка завершена успешно", Ui.WaitRunEnd(main));
+		}
+	}
+}
