@@ -22,7 +22,7 @@ namespace DeviceSim
         /// Tags of the meter's own making: the flash format command and its progress and result;
         /// the version line and the restart command; the firmware pages (one tag a page)
         /// </summary>
-        const int TAG_FORMAT = 9000, TAG_FORMAT_RESULT = 9001, TAG_VERSION = 0x2060, TAG_RESTART = 0x2061, TAG_FLASH_PAGE = 32768, TAG_CALC_CONTROL = 0x2030;
+        const int TAG_FORMAT = 9000, TAG_FORMAT_RESULT = 9001, TAG_VERSION = 0x2060, TAG_RESTART = 0x2061, TAG_FLASH_PAGE = 32768, TAG_CALC_CONTROL = 9002;
         /// <summary>
         /// Where the firmware image holds its "type vX.Y.Z" ident
         /// </summary>
@@ -79,7 +79,7 @@ namespace DeviceSim
             return v is byte[] ? BitConverter.ToString((byte[])v).Replace('-', ' ') : v is int[] ? string.Join(",", (int[])v) : Convert.ToString(v, CultureInfo.InvariantCulture);
         }
 
-        public object Get(Tuple<int, int> key)
+        public virtual object Get(Tuple<int, int> key)
         {
             lock (Tags)
             {
@@ -94,7 +94,7 @@ namespace DeviceSim
         /// <summary>
         /// Sets a tag; text is taken in the tag's type. A value that does not fit is refused.
         /// </summary>
-        public void Set(Tuple<int, int> key, object value)
+        public virtual void Set(Tuple<int, int> key, object value)
         {
             lock (Tags)
             {
@@ -153,7 +153,7 @@ namespace DeviceSim
             var doc = new XmlDocument();
             doc.Load(seedFile);
             foreach (XmlElement m in doc.SelectNodes("//M4Meter"))
-                Devices.Add(new M4Device(m));
+                Devices.Add(m.GetAttribute("Ident").StartsWith(Lgk410Meter.IDENT) ? new Lgk410Meter(m) : new M4Device(m));
             ports = portNames.Split(',').Select(p => new SerialPort(p, 9600, Parity.None, 8, StopBits.One)).ToArray();
         }
 
