@@ -44,6 +44,18 @@ namespace Tests.Comms
 			return buf;
 		}
 
+		/// <summary>
+		/// conn sends the request to dev, which answers with the reply (both in hex).
+		/// </summary>
+		public static void Exchange(Connection conn, Connection dev, string request, string reply)
+		{
+			byte[] req = Hex(request), rep = Hex(reply);
+			conn.Write(req, 0, req.Length);
+			Xunit.Assert.Equal(req, Read(dev, req.Length));
+			dev.Write(rep, 0, rep.Length);
+			Xunit.Assert.Equal(rep, Read(conn, rep.Length));
+		}
+
 		public static byte[] Hex(string s)
 		{
 			return s.Split(' ').Select(b => Convert.ToByte(b, 16)).ToArray();

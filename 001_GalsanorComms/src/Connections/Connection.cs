@@ -207,6 +207,22 @@ namespace Galsanor.Comms.Connections
             Monitor.Instance.Raise(this, new MonitorEvent() { timestamp = DateTime.Now, evtType = type, address = address, data = data, info = info });
         }
 
+        /// <summary>
+        /// Запись в журнал соединения; журнал - монитор обмена.
+        /// </summary>
+        internal void Log(LogLevel level, string text, object extra = null)
+        {
+            Mon(MonitorEventType.Other, null, extra == null ? text : text + ": " + extra);
+        }
+
+        /// <summary>
+        /// Шиной пользовался другой клиент: состояние приборов на ней могло измениться.
+        /// </summary>
+        protected void resetBusStateTracker()
+        {
+            Mon(MonitorEventType.status, null, "шиной пользовался другой клиент");
+        }
+
         protected abstract void InternalOpen(out string connDetails);
         protected abstract void InternalClose();
         protected abstract void onSetReadTimeout(int newTimeout);

@@ -275,6 +275,9 @@ namespace Galsanor.Comms.Connections
                 tsWaitObj.Set();
                 rcvEvt.Set();
                 srvSession.UnregisterConnection(this);
+                // A second close (Dispose after Close) must not close the session again: by then it
+                // may be a newer one with the same login.
+                srvSession = null;
             }
         }
 

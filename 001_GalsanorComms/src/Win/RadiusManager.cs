@@ -14,7 +14,8 @@ namespace Galsanor.Comms.Win
 	{
 		static RadiusManager()
 		{
-			AssemblyName entName = Assembly.GetEntryAssembly().GetName();
+			// A host without a managed entry (a test runner under Mono) names the library instead.
+			AssemblyName entName = (Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).GetName();
 			// Single throws unless exactly one loaded assembly name starts with "iradius". If it
 			// throws, the whole type fails to initialise.
 			Assembly radAssy = AppDomain.CurrentDomain.GetAssemblies().Single(x => x.GetName().Name.ToLower().StartsWith("iradius"));
@@ -72,7 +73,7 @@ namespace Galsanor.Comms.Win
 			if (!sessions.TryGetValue(sessionId, out s))
 			{
 				queuedPos = -1;
-				return new Radius.CallResult(Radius.ResultCode.InvalidArg);
+				return new Radius.CallResult(Radius.ResultCode.S_CONNECT_ERROR);
 			}
 			return s.userSession.AcquireBus(busId, out queuedPos);
 		}
@@ -81,7 +82,7 @@ namespace Galsanor.Comms.Win
 		{
 			RadiusUserSession s;
 			if (!sessions.TryGetValue(sessionId, out s))
-				return new Radius.CallResult(Radius.ResultCode.InvalidArg);
+				return new Radius.CallResult(Radius.ResultCode.S_CONNECT_ERROR);
 			return s.userSession.ReleaseBus(busId);
 		}
 		
@@ -90,19 +91,19 @@ namespace Galsanor.Comms.Win
 			RadiusUserSession s;
 			if (!sessions.TryGetValue(sessionId, out s)) {
 				sessionAlive = false;
-				return new Radius.CallResult(Radius.ResultCode.InvalidArg);
+				return new Radius.CallResult(Radius.ResultCode.S_CONNECT_ERROR);
 			}
 			// An existing but closed session still returns Success, with sessionAlive set to
 			// false.
 			sessionAlive = ((s.userSession != null) && (s.userSession as System.ServiceModel.IClientChannel).State == System.ServiceModel.CommunicationState.Opened);
-			return new Radius.CallResult(Radius.ResultCode.Success);
+			return new Radius.CallResult(Radius.ResultCode.S_OK);
 		}
 		
 		public static Radius.CallResult Send(string sessionId, string busId, byte[] data)
 		{
 			RadiusUserSession s;
 			if (!sessions.TryGetValue(sessionId, out s))
-				return new Radius.CallResult(Radius.ResultCode.InvalidArg);
+				return new Radius.CallResult(Radius.ResultCode.S_CONNECT_ERROR);
 			return s.userSession.Send(busId, data);
 		}
 	}
