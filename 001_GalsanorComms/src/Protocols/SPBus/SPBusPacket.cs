@@ -14,9 +14,35 @@ namespace Galsanor.Comms.Protocols.SPBus
         /// </summary>
         ParamValues = 0x03,
         /// <summary>
-        /// Чтение параметров: записи «канал, номер параметра».
+        /// Чтение параметров: записи «канал, номер параметра[, индекс]».
         /// </summary>
-        ReadParams = 0x1D
+        ReadParams = 0x1D,
+        /// <summary>
+        /// Запись параметров: записи «канал, номер параметра[, индекс], значение»; ответ - Ack.
+        /// </summary>
+        WriteParams = 0x14,
+        /// <summary>
+        /// Запись выполнена (ответ без записей).
+        /// </summary>
+        Ack = 0x7F,
+        /// <summary>
+        /// Отказ прибора: запись «текст ошибки».
+        /// </summary>
+        Error = 0x21,
+        /// <summary>
+        /// Идентификатор прибора: запрос без записей, ответ - запись «идентификатор».
+        /// </summary>
+        Ident = 0x3F,
+        /// <summary>
+        /// Заголовок архива: запрос - запись «номер архива», ответ - по записи «канал, номер параметра,
+        /// имя» на каждое поле записей архива.
+        /// </summary>
+        ArchiveHeader = 0x19,
+        /// <summary>
+        /// Запись архива: запрос - записи «номер архива» и «время» (первая запись не раньше его),
+        /// ответ - записи «время» и «поля», или ни одной, если такой записи нет.
+        /// </summary>
+        ArchiveRecord = 0x18
     }
 
     /// <summary>
@@ -25,6 +51,11 @@ namespace Galsanor.Comms.Protocols.SPBus
     public class SPBusRecord
     {
         public readonly List<string> Fields = new List<string>();
+
+        public SPBusRecord(params string[] fields)
+        {
+            Fields.AddRange(fields);
+        }
 
         public int FieldCount
         {
@@ -37,6 +68,7 @@ namespace Galsanor.Comms.Protocols.SPBus
     /// 10 01 DAD SAD 10 1F FUNC заголовок 10 02 данные 10 03 CRC16 (DAD и SAD может не быть).
     /// Данные - записи, каждая кончается байтом FF (0x0C), поле записи начинается байтом HT (0x09);
     /// тексты в кодировке 866. CRC16 (Protocol.CRC16, старшим байтом вперёд) - от DAD до 10 03 включительно.
+    /// Байты 10 внутри пакета не удваиваются: адреса и тексты их не содержат.
     /// </summary>
     public class SPBusPacket
     {
@@ -108,6 +140,56 @@ namespace Galsanor.Comms.Protocols.SPBus
                 }
             }
             return pkt;
+        }
+
+        public byte[] ToBytes()
+        {
+            var b = new List<byte> { DLE, SOH };
+            if (DAD != null)
+                b.AddRange(new byte[] { DAD.Value, SAD.Value });
+            b.AddRange(new byte[] { DLE, US, (byte)Func });
+            b.AddRange(text.GetBytes(DataHead ?? ""));
+            b.AddRange(new byte[] { DLE, STX });
+            foreach (SPBusRecord r in Records)
+            {
+                foreach (string f in r.Fields)
+                {
+                    b.Add(HT);
+                    b.AddRange(text.GetBytes(f));
+                }
+                b.Add(FF);
+            }
+            b.AddRange(new byte[] { DLE, ETX });
+            ushort crc = 0;
+            Protocol.CRC16(ref crc, b.ToArray(), 2, b.Count - 2);
+            b.AddRange(new byte[] { (byte)(crc >> 8), (byte)crc });
+            return b.ToArray();
+        }
+
+        /// <summary>
+        /// Принимает пакет, байт за байтом из next; байты до 10 01 пропускаются.
+        /// </summary>
+        public static SPBusPacket Receive(Func<byte> next)
+        {
+            var b = new List<byte> { 0, next() };
+            while (b[0] != DLE || b[1] != SOH)
+            {
+                b[0] = b[1];
+                b[1] = next();
+            }
+            int stx = -1;
+            do
+            {
+                b.Add(next());
+                if (stx < 0 && b[b.Count - 2] == DLE && b[b.Count - 1] == STX)
+                    stx = b.Count - 2;
+            }
+            while (stx < 0 || b[b.Count - 2] != DLE || b[b.Count - 1] != ETX || b.Count - stx < 4);
+            ushort crc = 0;
+            Protocol.CRC16(ref crc, b.ToArray(), 2, b.Count - 2);
+            if ((next() != (byte)(crc >> 8)) | (next() != (byte)crc))
+                throw new ECommException(ExcSeverity.Transient, CommError.None, "ошибка контрольной суммы пакета СПСеть");
+            return Parse(b.ToArray(), 0, b.Count);
         }
     }
 }
