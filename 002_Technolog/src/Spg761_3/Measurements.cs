@@ -9,7 +9,6 @@ using System.Reflection;
 using System.Xml.Serialization;
 using Galsanor;
 using Galsanor.WinUtils;
-using Galsanor.WinComms;
 using FT_HANDLE = System.UInt32;
 using Technolog.SP6T;
 

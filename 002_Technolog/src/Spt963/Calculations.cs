@@ -6,13 +6,7 @@ using System.Linq;
 using System.Reflection;
 
 using Galsanor;
-using Galsanor.Devices;
-using Galsanor.Drivers.Db;
-using Galsanor.Protocols.SPODES;
-using Galsanor.Reports;
-using Galsanor.UI;
 using Technolog.SP6T;
-using Galsanor.Comms.Drivers;
 
 namespace Technolog.Spt963
 {
@@ -29,7 +23,7 @@ namespace Technolog.Spt963
 		[Parameter(Description = "СКС6 мера I0..I2", Editor = EditorKind.SKS6_I)]
 		public double sks_I02;
 
-		[Parameter(Description = "СКС6 мера I0..I2", Editor = EditorKind.SKS6_I)]
+		[Parameter(Description = "СКС6 мера I3", Editor = EditorKind.SKS6_I)]
 		public double sks_I3;
 
 		[Parameter(Description = "СКС6 меры F0, F1", Editor = EditorKind.SKS6_F)]

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using Galsanor.WinUtils;
-using Galsanor.WinComms.CheckSum;
 using Technolog.SP6T;
 
 namespace Technolog.Spt963
