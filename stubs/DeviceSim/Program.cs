@@ -21,6 +21,7 @@ namespace DeviceSim
                 {
                     case "--m4": lines.Add(new M4Line(args[++i], args[++i])); break;
                     case "--sks": stand = new Sks6Stand(args[++i]); break;
+                    case "--spbus": new SPBusMeter(args[++i], args[++i]).Start(); break;
                     default: Console.Error.WriteLine("неизвестный аргумент: " + args[i]); return;
                 }
             }
