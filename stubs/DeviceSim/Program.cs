@@ -1,7 +1,7 @@
 // Stand-ins for the devices on the test bench, in one console program: each role answers as its
 // device on a serial line (the far end of a socat pseudo-terminal pair), keeping the device's
 // state in memory, seeded from an XML file. Started by stubs/start.sh:
-//   DeviceSim.exe [--sks PORT] [--loader PORT VERSION] [--m4 PORT SEED]...
+//   DeviceSim.exe [--sks PORT] [--loader PORT VERSION] [--m4 PORT SEED]... [--spbus PORT SEED]...
 // Its console stands for the devices' front panels: "set NT CH ORD VALUE" sets a tag (a key or a
 // jumper that the operator turns), "get NT CH ORD" shows one; what the program writes is printed.
 using System;
@@ -23,6 +23,7 @@ namespace DeviceSim
                     case "--m4": lines.Add(new M4Line(args[++i], args[++i])); break;
                     case "--sks": stand = new Sks6Stand(args[++i]); break;
                     case "--loader": loader = new Bootloader(args[++i], args[++i]); break;
+                    case "--spbus": new SPBusMeter(args[++i], args[++i]).Start(); break;
                     default: Console.Error.WriteLine("неизвестный аргумент: " + args[i]); return;
                 }
             }
