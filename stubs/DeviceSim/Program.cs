@@ -1,7 +1,7 @@
 // Stand-ins for the devices on the test bench, in one console program: each role answers as its
 // device on a serial line (the far end of a socat pseudo-terminal pair), keeping the device's
 // state in memory, seeded from an XML file. Started by stubs/start.sh:
-//   DeviceSim.exe [--sks PORT] [--loader PORT VERSION] [--m4 PORT SEED]...
+//   DeviceSim.exe [--sks PORT] [--loader PORT VERSION] [--printer TCPPORT] [--m4 PORT SEED]...
 // Its console stands for the devices' front panels: "set NT CH ORD VALUE" sets a tag (a key or a
 // jumper that the operator turns), "get NT CH ORD" shows one; what the program writes is printed.
 using System;
@@ -16,6 +16,7 @@ namespace DeviceSim
             var lines = new List<M4Line>();
             Sks6Stand stand = null;
             Bootloader loader = null;
+            LabelPrinter printer = null;
             for (int i = 0; i < args.Length; i++)
             {
                 switch (args[i])
@@ -23,11 +24,17 @@ namespace DeviceSim
                     case "--m4": lines.Add(new M4Line(args[++i], args[++i])); break;
                     case "--sks": stand = new Sks6Stand(args[++i]); break;
                     case "--loader": loader = new Bootloader(args[++i], args[++i]); break;
+                    case "--printer": printer = new LabelPrinter(int.Parse(args[++i])); break;
                     default: Console.Error.WriteLine("неизвестный аргумент: " + args[i]); return;
                 }
             }
             stand?.Start();
             loader?.Start();
+            if (printer != null)
+            {
+                printer.Printed += text => Console.WriteLine("принтер:\n" + text);
+                printer.Start();
+            }
             foreach (var l in lines)
             {
                 l.Written += (d, ch, ord, v) => Console.WriteLine("NT {0}: {1}/{2} = {3}", d.NT, ch, ord, M4Device.Show(v));

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
@@ -13,13 +14,14 @@ using Xunit;
 namespace Tests.Technolog
 {
 	/// <summary>
-	/// The sample ЛГК410 profile against the line of three meters (NT 2, 3 and 6) and the СКС-6 stand.
+	/// The sample ЛГК410 profile against the line of three meters (NT 2, 3 and 6), the СКС-6 stand and the label printer.
 	/// </summary>
 	public class Lgk410Tests : IDisposable
 	{
 		readonly Pty line = new Pty(), standLine = new Pty();
 		readonly M4Line meters;
 		readonly Sks6Stand stand;
+		readonly LabelPrinter printer = new LabelPrinter(0);
 		readonly string journal = Ui.Path("lgk410journal.xml");
 		MainForm main;
 
@@ -27,8 +29,10 @@ namespace Tests.Technolog
 		{
 			Ui.Reset();
 			File.Delete(journal);
+			printer.Start();
 			string pp = Program.localProfileSettingsFile.Replace('\\', '/');
-			File.WriteAllText(pp, File.ReadAllText(pp).Replace("/tmp/technolog/lgk", line.A).Replace("/tmp/technolog/sks", standLine.A));
+			File.WriteAllText(pp, File.ReadAllText(pp).Replace("/tmp/technolog/lgk", line.A).Replace("/tmp/technolog/sks", standLine.A)
+				.Replace("\"printerPort\" Value=\"9101\"", "\"printerPort\" Value=\"" + printer.Port + "\""));
 			meters = new M4Line(line.B, Ui.Path("seeds/lgk410.xml"));
 			meters.Start();
 			stand = new Sks6Stand(standLine.B);
@@ -40,6 +44,7 @@ namespace Tests.Technolog
 			if (main != null) Ui.Close(main);
 			meters.Stop();
 			stand.Stop();
+			printer.Stop();
 			line.Dispose();
 			standLine.Dispose();
 			File.Delete(journal);
@@ -223,6 +228,72 @@ namespace Tests.Technolog
 			}
 			Ui.On(frame, () => Ui.Field<Button>(frame, "btnExit").PerformClick());
 			Assert.Equal("Проверка завершена успешно", Ui.WaitRunEnd(main));
+		}
+
+		/// <summary>
+		/// Runs PrintCoeffs to the print loop with S1 open at the start and S2 of one meter open after
+		/// it, prints a label for every meter and returns the labels' QR codes by serial number.
+		/// </summary>
+		Dictionary<int, string> PrintLabels()
+		{
+			SetTag(1, (int)SysTag.VRFY_SW, 1u);
+			Start("Этикетки");
+			var test = Test<PrintCoeffs>("Этикетки");
+			Func<string> switches = () => Ui.On(main, () => test.Steps[2].Control.Text);
+			Ui.WaitFor(() => switches() == "переведите все ключи \"Защита\" (S1) в положение 0");
+			Assert.Equal("", Tag(0, 2, 1));
+			for (int m = 0; m < 3; m++) SetTag(m, (int)SysTag.PROT_SW, 0u);
+			Ui.WaitFor(() => switches() == "Закрутите винты ключа S2 на всех преобразователях");
+			Assert.Equal(new object[] { "2", "050", "3", "050", "6", "050" }, new[] { 0, 1, 2 }.SelectMany(m => new[] { Tag(m, 1, 1), Tag(m, 2, 1) }));
+			SetTag(1, (int)SysTag.VRFY_SW, 0u);
+			Ui.WaitFor(() => switches() == "OK");
+
+			var frame = (PrintCoeffsFrame)test.Steps[3].Control;
+			Ui.On(frame, () => Ui.Field<Button>(frame, "buttonSelAll").PerformClick());
+			Assert.Equal("10231,10232,10245", Ui.On(frame, () => frame.textBoxSerialNo.Text));
+			Ui.On(frame, () => frame.buttonPrint.PerformClick());
+			Ui.WaitFor(() => printer.Received.Count == 1);
+			Ui.On(frame, () => Ui.Field<Button>(frame, "buttonExit").PerformClick());
+			Assert.Equal("Проверка завершена успешно", Ui.WaitRunEnd(main));
+
+			var labels = printer.Received[0].Split(new[] { "^Q" }, StringSplitOptions.RemoveEmptyEntries).Select(l => l.Split(new[] { "\r\n" }, StringSplitOptions.None));
+			return labels.ToDictionary(l => int.Parse(l[5].Substring(l[5].LastIndexOf(' ') + 1)), l => l[l.Length - 3]);
+		}
+
+		/// <summary>
+		/// Scans a code into CheckCoeffs and returns how the run ended.
+		/// </summary>
+		string CheckLabel(string code)
+		{
+			Ui.Start(main, "Проверка этикетки");
+			var frame = (CheckCoeffsFrame)Test<CheckCoeffs>("Проверка этикетки").Steps[1].Control;
+			var tbCode = Ui.Field<TextBox>(frame, "tbCode");
+			Ui.WaitFor(() => Ui.On(frame, () => tbCode.Enabled));
+			Ui.On(frame, () =>
+			{
+				tbCode.Text = code;
+				Ui.Call(frame, "tbCode_KeyDown", null, new KeyEventArgs(Keys.Enter));
+			});
+			Ui.WaitRunEnd(main);
+			return Ui.State(main, "Проверка этикетки");
+		}
+
+		[Fact]
+		public void PrintCoeffsSealsAndPrintsSignedLabelsThatCheckCoeffsTellsFromChangedOnes()
+		{
+			var qr = PrintLabels();
+			string text = Galsanor.Utils.Conversions.ROT_N(qr[10231], -1);
+			Assert.Equal(new[] { 10231, 10232, 10245 }, qr.Keys);
+			Assert.StartsWith("410|1|10231|" + DateTime.Now.ToString("dd.MM.yyyy") + "|1.0021|0.9987|1.0005|1A2B3C4D|", text);
+			Assert.Contains("|0.9994|1.0012|0.9991|2B3C4D5E|", Galsanor.Utils.Conversions.ROT_N(qr[10232], -1));
+
+			Assert.Equal("OK", CheckLabel(qr[10231]));
+			Assert.Equal("коэффициенты в приборе соответствуют содержащимся в этикетке", Ui.MessagesShown().Last());
+			Assert.Equal("Ошибка: содержимое QR-кода не соответствует цифровой подписи (подделка?)",
+				CheckLabel(Galsanor.Utils.Conversions.ROT_N(text.Replace("|1.0021|", "|1.0022|"), 1)));
+			Assert.Equal("Ошибка: серийный номер прибора не соответствует содержимому QR-кода", CheckLabel(qr[10232]));
+			SetTag(0, (int)SysTag.KZ, "1.0022");
+			Assert.Equal("Ошибка: коэффициенты прибора не соответствуют содержимому QR-кода", CheckLabel(qr[10231]));
 		}
 
 		[Fact]

@@ -10,6 +10,14 @@ namespace Galsanor.Meters
         SPG740,
         APS81,
         SPE543,
-        LGK410
+        LGK410,
+        /// <summary>
+        /// Другое имя ЛГК410
+        /// </summary>
+        SOLNELIX = LGK410,
+        /// <summary>
+        /// Прибор не опознан
+        /// </summary>
+        Undefined = -1
     }
 }

@@ -11,8 +11,16 @@
     <Test Class="Technolog.Solnelix.UpperLimit" Name="Верхний предел" Description="Ввод Gв и зависящих от него параметров" Enabled="True" />
     <Test Class="Technolog.Solnelix.ResetTotals" Name="Сброс счётчиков" Description="Сброс итогов расходомера" Enabled="True" />
     <Test Class="Technolog.Solnelix.DOut23" Name="Цифровые выходы" Description="Проверка цифровых выходов 2 и 3 на стенде СКС-6" Enabled="True" />
+    <Test Class="Technolog.Solnelix.PrintCoeffs" Name="Этикетки" Description="Пломбирование расходомеров и печать этикеток коэффициентов" Enabled="True">
+      <Param ID="labelTemplateFile" Value="$(TECHNO)\Labels\Lgk410Coeffs.txt" />
+      <Param ID="licenseeCode" Value="1" />
+      <Param ID="rsaPrivateKeyFile" Value="$(TECHNO)\Keys\Lgk410Licensee1.xml" />
+    </Test>
+    <Test Class="Technolog.Solnelix.CheckCoeffs" Name="Проверка этикетки" Description="Проверка этикетки коэффициентов по подписи и по прибору" Enabled="True">
+      <Param ID="rsaPubFile" Value="$(TECHNO)\Keys\Lgk410.xkeys" />
+    </Test>
     <Test Class="Technolog.Solnelix.CheckSN" Name="Штрихкод" Description="Проверка штрихкодов расходомеров" Enabled="True" />
     <Test Class="Technolog.Solnelix.Probing" Name="Зондирование" Description="Не реализовано" Enabled="False" />
   </Tests>
-  <Hash>22A71F9477D59C10D07165D45192AABC</Hash>
+  <Hash>3571F2B8A8BDED2F748F83B224F96EF3</Hash>
 </Profile>

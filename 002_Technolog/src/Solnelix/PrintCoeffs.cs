@@ -7,17 +7,13 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.ComponentModel;
 using System.Collections.Generic;
-using FTD2XX_NET;
-using FT_HANDLE = System.UInt32;
 using Galsanor.Comms;
 using Galsanor.Comms.Connections;
-using Galsanor.UI;
 using Galsanor.Utils;
 using Galsanor.WinUtils;
 using Galsanor.Meters;
 using Galsanor.Comms.Protocols;
 using Galsanor.Comms.Protocols.M4;
-using Technolog.DevUtils;
 using Technolog.Printing;
 using Technolog.M4T;
 
