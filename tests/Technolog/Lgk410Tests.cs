@@ -297,6 +297,46 @@ namespace Tests.Technolog
 		}
 
 		[Fact]
+		public void CorrZAddsTheAveragedKToZCutToSevenCharactersAndShowsAMetersDiagnostics()
+		{
+			SetTag(1, 0x2026, new byte[] { 5, 0, 0, 0, 0, 0, 0, 0 });
+			SetTag(2, (int)SysTag.K, 0.25f);
+			SetTag(2, (int)SysTag.Z, "0.25");
+			Start("Корректировка нуля");
+			var test = Test<CorrZ>("Корректировка нуля");
+			var frame = (CorrZFrame)test.Steps[1].Control;
+			Ui.WaitFor(() => Ui.On(frame, () => frame.grid.Rows.Count) == 3);
+
+			string diag = Path.Combine(Path.GetTempPath(), "Системная диагностика прибора SN=10232 NT=3.txt");
+			File.Delete(diag);
+			string path = Environment.GetEnvironmentVariable("PATH"), display = Environment.GetEnvironmentVariable("DISPLAY");
+			Environment.SetEnvironmentVariable("PATH", Path.GetFullPath(Ui.Path("../../../../stubs/Notepad")) + ":" + path);
+			Environment.SetEnvironmentVariable("DISPLAY", "");
+			try
+			{
+				Ui.On(frame, () => Ui.Call(frame.grid, "OnCellContentClick", new DataGridViewCellEventArgs(9, 1)));
+				Ui.WaitFor(() => File.Exists(diag));
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("PATH", path);
+				Environment.SetEnvironmentVariable("DISPLAY", display);
+			}
+			Assert.Equal(new[] { "05 00 00 00 00 00 00 00", "бит 0: обрыв катушки", "бит 2: ошибка памяти" }, File.ReadAllLines(diag).Skip(1));
+
+			var rows = Ui.Field<List<CorrZ.MeterData>>(test, "corrDataList");
+			Ui.WaitFor(() => rows.All(r => r.nIterations >= 5));
+			var buttons = frame.Controls.OfType<FlowLayoutPanel>().Single().Controls.Cast<Button>();
+			Ui.On(frame, () => buttons.Single(b => b.Text == "Коррекция Z").PerformClick());
+			Assert.Equal("Проверка завершена успешно", Ui.WaitRunEnd(main));
+			Assert.Equal(new object[] { "0.00320", "0.00120", "0.5" }, new[] { 0, 1, 2 }.Select(m => Tag(m, (int)SysTag.Z)));
+			Assert.Equal("Корректировка нуля выполнена", Ui.MessagesShown().Last());
+			XmlElement ev = (XmlElement)new XmlDocument() { InnerXml = File.ReadAllText(journal) }.SelectSingleNode("/Journal/Event");
+			Assert.Equal(new[] { "CorrZ", "Z", "10231 10232 10245" }, new[] { ev.GetAttribute("Source"), ev.GetAttribute("Tag"),
+				string.Join(" ", ev.SelectNodes("Write/@SN").Cast<XmlAttribute>().Select(a => a.Value)) });
+		}
+
+		[Fact]
 		public void FlasherProgramsTheSampleHex()
 		{
 			using (var loaderLine = new Pty())

@@ -9,6 +9,12 @@
     <Test Class="Technolog.Solnelix.ReadCoeffs" Name="Коэффициенты линии" Description="Коэффициенты всех расходомеров линии" Enabled="True" Arg0="MultiDevice" />
     <Test Class="Technolog.Solnelix.ReadCoeffs" Name="Коэффициенты прибора" Description="Коэффициенты одного расходомера" Enabled="True" Arg0="SingleDevice" />
     <Test Class="Technolog.Solnelix.UpperLimit" Name="Верхний предел" Description="Ввод Gв и зависящих от него параметров" Enabled="True" />
+    <Test Class="Technolog.Solnelix.CorrZ" Name="Корректировка нуля" Description="Коррекция Z по среднему K расходомеров линии" Enabled="True" />
+    <Test Class="Technolog.M4T.Diagnostics" Name="Диагностика" Description="Диагностическая информация расходомера; описания битов - и для диагностики в корректировке нуля" Enabled="True">
+      <Param ID="bit_0" Value="обрыв катушки" />
+      <Param ID="bit_1" Value="пустая труба" />
+      <Param ID="bit_2" Value="ошибка памяти" />
+    </Test>
     <Test Class="Technolog.Solnelix.ResetTotals" Name="Сброс счётчиков" Description="Сброс итогов расходомера" Enabled="True" />
     <Test Class="Technolog.Solnelix.DOut23" Name="Цифровые выходы" Description="Проверка цифровых выходов 2 и 3 на стенде СКС-6" Enabled="True" />
     <Test Class="Technolog.Solnelix.PrintCoeffs" Name="Этикетки" Description="Пломбирование расходомеров и печать этикеток коэффициентов" Enabled="True">
@@ -22,5 +28,5 @@
     <Test Class="Technolog.Solnelix.CheckSN" Name="Штрихкод" Description="Проверка штрихкодов расходомеров" Enabled="True" />
     <Test Class="Technolog.Solnelix.Probing" Name="Зондирование" Description="Не реализовано" Enabled="False" />
   </Tests>
-  <Hash>3571F2B8A8BDED2F748F83B224F96EF3</Hash>
+  <Hash>3EEC6FE2855DF879C9553BBD6400A61F</Hash>
 </Profile>

@@ -81,10 +81,10 @@ namespace Technolog.Solnelix
                     var new_sK = Convert.ToDouble(curValues[1], NumberFormatInfo.InvariantInfo);
                     var Q = (float)curValues[2];
 
-                    // Cuts the invariant text to 7 characters, e.g. "0.51234567" becomes
-                    // "0.51234"; a shorter string makes Substring throw outside the try, ending
-                    // the loop for the rest of the meters.
-                    var writeVal = newK.ToString(System.Globalization.CultureInfo.InvariantCulture).Substring(0, 7);
+                    // Cuts the invariant text to at most 7 characters, e.g. "0.51234567" becomes
+                    // "0.51234"; a shorter one, e.g. "0.5", is written whole.
+                    var writeVal = newK.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                    writeVal = writeVal.Substring(0, Math.Min(7, writeVal.Length));
                     try
                     {
                         
