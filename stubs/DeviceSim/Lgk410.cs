@@ -1,5 +1,7 @@
 // Stand-in for a ЛГК410 flow meter on its M4 line (see M4Meter.cs; several on one line at their bus
-// addresses, seed seeds/lgk410.xml). Its flow Q wanders by up to ±0.5 % around the seed's value.
+// addresses, seed seeds/lgk410.xml). Its flow Q wanders by up to ±0.5 % around the bench's flow, the
+// value of tag 2: when that is set anew (the bench's valve turned), the flow settles to it as a
+// bench's does, the difference falling to 1/e each second.
 // The calculation-control command Start (tag 9002) restarts the calculations: the totals, volume
 // (tag 16) and running time (17), go to zero and the command tag reads 0 again. Its digital outputs
 // 2 and 3 drive the СКС-6 stand's inputs 4 and 8 (Bench.Inputs): an output signals a flow above the
@@ -23,6 +25,8 @@ namespace DeviceSim
         /// </summary>
         const int KD2 = 4, KD3 = 6, AKD2 = 8, AKD3 = 9, UV = 10;
         static readonly Random noise = new Random();
+        double flow;
+        DateTime flowAt;
 
         public Lgk410Meter(XmlElement seed) : base(seed)
         {
@@ -32,7 +36,13 @@ namespace DeviceSim
         {
             object v = base.Get(key);
             if (!key.Equals(Tuple.Create(0, Q))) return v;
-            lock (noise) return (float)v * (float)(1 + 0.01 * (noise.NextDouble() - 0.5));
+            lock (noise)
+            {
+                DateTime now = DateTime.Now;
+                flow = flowAt == default(DateTime) ? (float)v : (float)v + (flow - (float)v) * Math.Exp(-(now - flowAt).TotalSeconds);
+                flowAt = now;
+                return (float)(flow * (1 + 0.01 * (noise.NextDouble() - 0.5)));
+            }
         }
 
         public override void Set(Tuple<int, int> key, object value)

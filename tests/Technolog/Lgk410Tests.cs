@@ -336,6 +336,82 @@ namespace Tests.Technolog
 				string.Join(" ", ev.SelectNodes("Write/@SN").Cast<XmlAttribute>().Select(a => a.Value)) });
 		}
 
+		/// <summary>
+		/// Starts DMCal, enters Qэ and waits for the meters' flow to have been stable for a few samples.
+		/// </summary>
+		DMCalFrame StartDMCal(string name, string qe, out DMCal test)
+		{
+			Start(name);
+			var t = test = Test<DMCal>(name);
+			var frame = (DMCalFrame)t.Steps[0].Control;
+			Ui.WaitFor(() => Ui.On(frame, () => frame.grid.Rows.Count) == 3);
+			Ui.On(frame, () => Ui.Field<TextBox>(frame, "tbEtaFlow").Text = qe);
+			Ui.WaitFor(() => t.AllStable && t.stableSamples >= 3);
+			return frame;
+		}
+
+		void Click(DMCalFrame frame, string button)
+		{
+			Ui.On(frame, () => frame.Controls.OfType<FlowLayoutPanel>().Single().Controls.Cast<Button>().Single(b => b.Text == button).PerformClick());
+		}
+
+		[Fact]
+		public void DMCalDirectMeasureShowsEachMetersFlowAndErrorAgainstTheReference()
+		{
+			DMCal test;
+			var frame = StartDMCal("Измерение расхода", "12.5", out test);
+			var rows = Ui.Field<List<MeasureData>>(test, "metersList");
+			Assert.Equal(new[] { 10231, 10232, 10245 }, rows.Select(r => r.serialNo));
+			for (int i = 0; i < 3; i++)
+			{
+				double q = new[] { 12.5, 12.6, 12.4 }[i];
+				Assert.InRange(rows[i].Qavg.Value, q * 0.995, q * 1.005);
+				Assert.InRange(rows[i].errAvg.Value, (q - 12.5) / 12.5 * 100 - 0.5, (q - 12.5) / 12.5 * 100 + 0.5);
+			}
+			Assert.Equal("Цена импульса: 10 л/имп.", Ui.On(frame, () => frame.labelC.Text));
+			Click(frame, "Выход");
+			Assert.Equal("Проверка завершена успешно", Ui.WaitRunEnd(main));
+			Assert.Contains("<Param ID=\"storedQe\" Value=\"12.5\" />", File.ReadAllText(Program.localProfileSettingsFile.Replace('\\', '/')));
+		}
+
+		[Fact]
+		public void DMCalCalibrationAsksForCBelowQgrAndWritesTheCorrectedKNToTheSelectedMetersAndJournal()
+		{
+			Start("Юстировка");
+			var test = Test<DMCal>("Юстировка");
+			var frame = (DMCalFrame)test.Steps[0].Control;
+			Ui.WaitFor(() => test.AllStable);
+			for (int m = 0; m < 3; m++) SetTag(m, (int)SysTag.Q, new[] { 1.34f, 1.37f, 1.33f }[m]);
+			Form c = Ui.WaitForm(f => f is EnterCDialog);
+			Ui.On(c, () => ((Button)c.AcceptButton).PerformClick());
+			Ui.WaitFor(() => (float)Tag(2, (int)SysTag.C) == 1f);
+			Assert.False(test.AllStable && test.stableSamples > 3);
+
+			Ui.On(frame, () => Ui.Field<TextBox>(frame, "tbEtaFlow").Text = "1.35");
+			Ui.WaitFor(() => test.AllStable && test.stableSamples >= 3);
+			Click(frame, "Qп");
+			var rows = Ui.Field<List<MeasureData>>(test, "metersList");
+			Ui.WaitFor(() => rows.All(r => !r.Warnings.HasFlag(CalWarnings.QpEmpty)));
+			rows[1].Enabled = false;
+			Click(frame, "kN");
+			Assert.Equal("При расходе Qэ= 1.35 м3/ч произведена юстировка коэффициента kN.\r\nПреобразователей отъюстировано: 2 из 3", Ui.MessagesShown().Last());
+			Assert.Equal(new[] { 1.35 - rows[0].Qp.Value + 1.0005, 0.9991, 1.35 - rows[2].Qp.Value + 1.0016 },
+				new[] { 0, 1, 2 }.Select(m => double.Parse((string)Tag(m, (int)SysTag.KN), System.Globalization.CultureInfo.InvariantCulture)), new Comparer(1e-6));
+			XmlElement ev = (XmlElement)new XmlDocument() { InnerXml = File.ReadAllText(journal) }.SelectSingleNode("/Journal/Event");
+			Assert.Equal(new[] { "DMCal", "KN", "1.35", "10231 10245" }, new[] { ev.GetAttribute("Source"), ev.GetAttribute("Tag"), ev.GetAttribute("Qe"),
+				string.Join(" ", ev.SelectNodes("Write/@SN").Cast<XmlAttribute>().Select(a => a.Value)) });
+			Click(frame, "Выход");
+			Assert.Equal("Проверка завершена успешно", Ui.WaitRunEnd(main));
+		}
+
+		class Comparer : IEqualityComparer<double>
+		{
+			readonly double eps;
+			public Comparer(double eps) { this.eps = eps; }
+			public bool Equals(double a, double b) { return Math.Abs(a - b) < eps; }
+			public int GetHashCode(double a) { return 0; }
+		}
+
 		[Fact]
 		public void FlasherProgramsTheSampleHex()
 		{

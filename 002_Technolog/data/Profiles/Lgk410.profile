@@ -9,6 +9,20 @@
     <Test Class="Technolog.Solnelix.ReadCoeffs" Name="Коэффициенты линии" Description="Коэффициенты всех расходомеров линии" Enabled="True" Arg0="MultiDevice" />
     <Test Class="Technolog.Solnelix.ReadCoeffs" Name="Коэффициенты прибора" Description="Коэффициенты одного расходомера" Enabled="True" Arg0="SingleDevice" />
     <Test Class="Technolog.Solnelix.UpperLimit" Name="Верхний предел" Description="Ввод Gв и зависящих от него параметров" Enabled="True" />
+    <Test Class="Technolog.Solnelix.DMCal" Name="Измерение расхода" Description="Расход расходомеров линии и их погрешность против эталонного расхода" Enabled="True" Arg0="DirectMeasure">
+      <Param ID="Kst" Value="2" />
+      <Param ID="Qgr" Value="6" />
+      <Param ID="Cv" Value="10" />
+      <Param ID="Cn" Value="1" />
+      <Param ID="autoC" Value="False" />
+    </Test>
+    <Test Class="Technolog.Solnelix.DMCal" Name="Юстировка" Description="Юстировка коэффициентов расходомеров линии по эталонному расходу" Enabled="True" Arg0="Calibration">
+      <Param ID="Kst" Value="2" />
+      <Param ID="Qgr" Value="6" />
+      <Param ID="Cv" Value="10" />
+      <Param ID="Cn" Value="1" />
+      <Param ID="autoC" Value="False" />
+    </Test>
     <Test Class="Technolog.Solnelix.CorrZ" Name="Корректировка нуля" Description="Коррекция Z по среднему K расходомеров линии" Enabled="True" />
     <Test Class="Technolog.M4T.Diagnostics" Name="Диагностика" Description="Диагностическая информация расходомера; описания битов - и для диагностики в корректировке нуля" Enabled="True">
       <Param ID="bit_0" Value="обрыв катушки" />
@@ -28,5 +42,5 @@
     <Test Class="Technolog.Solnelix.CheckSN" Name="Штрихкод" Description="Проверка штрихкодов расходомеров" Enabled="True" />
     <Test Class="Technolog.Solnelix.Probing" Name="Зондирование" Description="Не реализовано" Enabled="False" />
   </Tests>
-  <Hash>3EEC6FE2855DF879C9553BBD6400A61F</Hash>
+  <Hash>6D9B12BF2396601344E664EB05B81A3E</Hash>
 </Profile>
