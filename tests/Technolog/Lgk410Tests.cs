@@ -326,8 +326,7 @@ namespace Tests.Technolog
 
 			var rows = Ui.Field<List<CorrZ.MeterData>>(test, "corrDataList");
 			Ui.WaitFor(() => rows.All(r => r.nIterations >= 5));
-			var buttons = frame.Controls.OfType<FlowLayoutPanel>().Single().Controls.Cast<Button>();
-			Ui.On(frame, () => buttons.Single(b => b.Text == "Коррекция Z").PerformClick());
+			Click(frame, "Коррекция Z");
 			Assert.Equal("Проверка завершена успешно", Ui.WaitRunEnd(main));
 			Assert.Equal(new object[] { "0.00320", "0.00120", "0.5" }, new[] { 0, 1, 2 }.Select(m => Tag(m, (int)SysTag.Z)));
 			Assert.Equal("Корректировка нуля выполнена", Ui.MessagesShown().Last());
@@ -350,9 +349,9 @@ namespace Tests.Technolog
 			return frame;
 		}
 
-		void Click(DMCalFrame frame, string button)
+		void Click(DevicesGridFrame frame, string button)
 		{
-			Ui.On(frame, () => frame.Controls.OfType<FlowLayoutPanel>().Single().Controls.Cast<Button>().Single(b => b.Text == button).PerformClick());
+			Ui.On(frame, () => frame.Controls.OfType<FlowLayoutPanel>().SelectMany(p => p.Controls.OfType<Button>()).Single(b => b.Text == button).PerformClick());
 		}
 
 		[Fact]

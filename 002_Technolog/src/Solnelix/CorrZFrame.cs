@@ -52,6 +52,15 @@ namespace Technolog.Solnelix
 			}
 		}
 
+		/// <summary>
+		/// Без ожидания: тест обновляет таблицу, держа блокировку списка расходомеров, которую ждут
+		/// и кнопки
+		/// </summary>
+		public new void RefreshTable()
+		{
+			if (InvokeRequired) BeginInvoke(new Action(grid.Refresh)); else grid.Refresh();
+		}
+
 		public void attachDataSource(List<CorrZ.MeterData> list)
 		{
 			attachDataSource(new BindingList<CorrZ.MeterData>(list));

@@ -16,13 +16,13 @@ namespace Technolog.Solnelix
 	{
 		public enum EventKind { etaFlowChanged, RestartAveraging, SampleQp, gK, kV, kN, kZ, exit, toggleSelectAll }
 
-		public readonly Panel panelTestControls = new Panel() { Dock = DockStyle.Top, Height = 56 };
-		public readonly Label labelC = new Label() { Left = 230, Top = 4, Width = 200 };
-		public readonly Label labelStableTimer = new Label() { Left = 520, Top = 4, Width = 80, Text = "---" };
-		public readonly Label label_totSQ = new Label() { Left = 520, Top = 30, Width = 80 };
-		private Label labelGauge = new Label() { Left = 4, Top = 30, Width = 420 };
-		private Label labelErrCnt = new Label() { Left = 610, Top = 30, Width = 150 };
-		private TextBox tbEtaFlow = new TextBox() { Left = 110, Top = 2, Width = 100 };
+		public readonly FlowLayoutPanel panelTestControls = new FlowLayoutPanel() { Dock = DockStyle.Top, AutoSize = true };
+		public readonly Label labelC = new Label() { AutoSize = true };
+		public readonly Label labelStableTimer = new Label() { AutoSize = true, Text = "---" };
+		public readonly Label label_totSQ = new Label() { AutoSize = true };
+		private Label labelGauge = new Label() { AutoSize = true };
+		private Label labelErrCnt = new Label() { AutoSize = true };
+		private TextBox tbEtaFlow = new TextBox() { Width = 80 };
 		private Action<EventKind> onEvent;
 		private double? etaFlow;
 		private bool settingEtaFlow;
@@ -59,9 +59,9 @@ namespace Technolog.Solnelix
 			};
 
 			panelTestControls.Controls.AddRange(new Control[] {
-				new Label() { Left = 4, Top = 4, Width = 105, Text = "Qэ, м³/ч:" }, tbEtaFlow, labelC,
-				new Label() { Left = 440, Top = 4, Width = 80, Text = "Стабильно:" }, labelStableTimer,
-				labelGauge, new Label() { Left = 440, Top = 30, Width = 80, Text = "δQ линии, %:" }, label_totSQ, labelErrCnt });
+				new Label() { AutoSize = true, Text = "Qэ, м³/ч:" }, tbEtaFlow, labelC,
+				new Label() { AutoSize = true, Text = "Стабильно:" }, labelStableTimer,
+				labelGauge, new Label() { AutoSize = true, Text = "δQ линии, %:" }, label_totSQ, labelErrCnt });
 			Controls.Add(panelTestControls);
 			tbEtaFlow.TextChanged += (s, e) =>
 			{
@@ -114,6 +114,20 @@ namespace Technolog.Solnelix
 			if (InvokeRequired) Invoke(a); else a();
 		}
 
+		/// <summary>
+		/// Без ожидания: тест обновляет экран, держа блокировку списка расходомеров, которую ждут и
+		/// кнопки
+		/// </summary>
+		private void onUiAsync(Action a)
+		{
+			if (InvokeRequired) BeginInvoke(a); else a();
+		}
+
+		public new void RefreshTable()
+		{
+			onUiAsync(grid.Refresh);
+		}
+
 		public void attachDataSource(List<MeasureData> list)
 		{
 			attachDataSource(new BindingList<MeasureData>(list));
@@ -121,12 +135,12 @@ namespace Technolog.Solnelix
 
 		public void SetLabelText(Label l, string text)
 		{
-			onUi(() => l.Text = text);
+			onUiAsync(() => l.Text = text);
 		}
 
 		public void SetLabelBackColor(Label l, Color c)
 		{
-			onUi(() => l.BackColor = c);
+			onUiAsync(() => l.BackColor = c);
 		}
 
 		public void SetAdsErrCnt(int n)

@@ -14,7 +14,7 @@ namespace Technolog.Solnelix
 			Dock = DockStyle.Fill, AutoGenerateColumns = false, AllowUserToAddRows = false, AllowUserToDeleteRows = false,
 			RowHeadersVisible = false, SelectionMode = DataGridViewSelectionMode.CellSelect
 		};
-		private FlowLayoutPanel buttons = new FlowLayoutPanel() { Dock = DockStyle.Bottom, Height = 32 };
+		private FlowLayoutPanel buttons = new FlowLayoutPanel() { Dock = DockStyle.Bottom, Height = 32, AutoSize = true };
 
 		protected DevicesGridFrame()
 		{
@@ -35,7 +35,7 @@ namespace Technolog.Solnelix
 
 		protected Button AddButton(string text, Action onClick)
 		{
-			var b = new Button() { Text = text };
+			var b = new Button() { Text = text, AutoSize = true };
 			b.Click += (s, e) => onClick();
 			buttons.Controls.Add(b);
 			return b;
