@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
@@ -13,13 +14,14 @@ using Xunit;
 namespace Tests.Technolog
 {
 	/// <summary>
-	/// The sample ЛГК410 profile against the line of three meters (NT 2, 3 and 6) and the СКС-6 stand.
+	/// The sample ЛГК410 profile against the line of three meters (NT 2, 3 and 6), the СКС-6 stand and the label printer.
 	/// </summary>
 	public class Lgk410Tests : IDisposable
 	{
 		readonly Pty line = new Pty(), standLine = new Pty();
 		readonly M4Line meters;
 		readonly Sks6Stand stand;
+		readonly LabelPrinter printer = new LabelPrinter(0);
 		readonly string journal = Ui.Path("lgk410journal.xml");
 		MainForm main;
 
@@ -27,8 +29,10 @@ namespace Tests.Technolog
 		{
 			Ui.Reset();
 			File.Delete(journal);
+			printer.Start();
 			string pp = Program.localProfileSettingsFile.Replace('\\', '/');
-			File.WriteAllText(pp, File.ReadAllText(pp).Replace("/tmp/technolog/lgk", line.A).Replace("/tmp/technolog/sks", standLine.A));
+			File.WriteAllText(pp, File.ReadAllText(pp).Replace("/tmp/technolog/lgk", line.A).Replace("/tmp/technolog/sks", standLine.A)
+				.Replace("\"printerPort\" Value=\"9101\"", "\"printerPort\" Value=\"" + printer.Port + "\""));
 			meters = new M4Line(line.B, Ui.Path("seeds/lgk410.xml"));
 			meters.Start();
 			stand = new Sks6Stand(standLine.B);
@@ -40,6 +44,7 @@ namespace Tests.Technolog
 			if (main != null) Ui.Close(main);
 			meters.Stop();
 			stand.Stop();
+			printer.Stop();
 			line.Dispose();
 			standLine.Dispose();
 			File.Delete(journal);
@@ -223,6 +228,187 @@ namespace Tests.Technolog
 			}
 			Ui.On(frame, () => Ui.Field<Button>(frame, "btnExit").PerformClick());
 			Assert.Equal("Проверка завершена успешно", Ui.WaitRunEnd(main));
+		}
+
+		/// <summary>
+		/// Runs PrintCoeffs to the print loop with S1 open at the start and S2 of one meter open after
+		/// it, prints a label for every meter and returns the labels' QR codes by serial number.
+		/// </summary>
+		Dictionary<int, string> PrintLabels()
+		{
+			SetTag(1, (int)SysTag.VRFY_SW, 1u);
+			Start("Этикетки");
+			var test = Test<PrintCoeffs>("Этикетки");
+			Func<string> switches = () => Ui.On(main, () => test.Steps[2].Control.Text);
+			Ui.WaitFor(() => switches() == "переведите все ключи \"Защита\" (S1) в положение 0");
+			Assert.Equal("", Tag(0, 2, 1));
+			for (int m = 0; m < 3; m++) SetTag(m, (int)SysTag.PROT_SW, 0u);
+			Ui.WaitFor(() => switches() == "Закрутите винты ключа S2 на всех преобразователях");
+			Assert.Equal(new object[] { "2", "050", "3", "050", "6", "050" }, new[] { 0, 1, 2 }.SelectMany(m => new[] { Tag(m, 1, 1), Tag(m, 2, 1) }));
+			SetTag(1, (int)SysTag.VRFY_SW, 0u);
+			Ui.WaitFor(() => switches() == "OK");
+
+			var frame = (PrintCoeffsFrame)test.Steps[3].Control;
+			Ui.On(frame, () => Ui.Field<Button>(frame, "buttonSelAll").PerformClick());
+			Assert.Equal("10231,10232,10245", Ui.On(frame, () => frame.textBoxSerialNo.Text));
+			Ui.On(frame, () => frame.buttonPrint.PerformClick());
+			Ui.WaitFor(() => printer.Received.Count == 1);
+			Ui.On(frame, () => Ui.Field<Button>(frame, "buttonExit").PerformClick());
+			Assert.Equal("Проверка завершена успешно", Ui.WaitRunEnd(main));
+
+			var labels = printer.Received[0].Split(new[] { "^Q" }, StringSplitOptions.RemoveEmptyEntries).Select(l => l.Split(new[] { "\r\n" }, StringSplitOptions.None));
+			return labels.ToDictionary(l => int.Parse(l[5].Substring(l[5].LastIndexOf(' ') + 1)), l => l[l.Length - 3]);
+		}
+
+		/// <summary>
+		/// Scans a code into CheckCoeffs and returns how the run ended.
+		/// </summary>
+		string CheckLabel(string code)
+		{
+			Ui.Start(main, "Проверка этикетки");
+			var frame = (CheckCoeffsFrame)Test<CheckCoeffs>("Проверка этикетки").Steps[1].Control;
+			var tbCode = Ui.Field<TextBox>(frame, "tbCode");
+			Ui.WaitFor(() => Ui.On(frame, () => tbCode.Enabled));
+			Ui.On(frame, () =>
+			{
+				tbCode.Text = code;
+				Ui.Call(frame, "tbCode_KeyDown", null, new KeyEventArgs(Keys.Enter));
+			});
+			Ui.WaitRunEnd(main);
+			return Ui.State(main, "Проверка этикетки");
+		}
+
+		[Fact]
+		public void PrintCoeffsSealsAndPrintsSignedLabelsThatCheckCoeffsTellsFromChangedOnes()
+		{
+			var qr = PrintLabels();
+			string text = Galsanor.Utils.Conversions.ROT_N(qr[10231], -1);
+			Assert.Equal(new[] { 10231, 10232, 10245 }, qr.Keys);
+			Assert.StartsWith("410|1|10231|" + DateTime.Now.ToString("dd.MM.yyyy") + "|1.0021|0.9987|1.0005|1A2B3C4D|", text);
+			Assert.Contains("|0.9994|1.0012|0.9991|2B3C4D5E|", Galsanor.Utils.Conversions.ROT_N(qr[10232], -1));
+
+			Assert.Equal("OK", CheckLabel(qr[10231]));
+			Assert.Equal("коэффициенты в приборе соответствуют содержащимся в этикетке", Ui.MessagesShown().Last());
+			Assert.Equal("Ошибка: содержимое QR-кода не соответствует цифровой подписи (подделка?)",
+				CheckLabel(Galsanor.Utils.Conversions.ROT_N(text.Replace("|1.0021|", "|1.0022|"), 1)));
+			Assert.Equal("Ошибка: серийный номер прибора не соответствует содержимому QR-кода", CheckLabel(qr[10232]));
+			SetTag(0, (int)SysTag.KZ, "1.0022");
+			Assert.Equal("Ошибка: коэффициенты прибора не соответствуют содержимому QR-кода", CheckLabel(qr[10231]));
+		}
+
+		[Fact]
+		public void CorrZAddsTheAveragedKToZCutToSevenCharactersAndShowsAMetersDiagnostics()
+		{
+			SetTag(1, 0x2026, new byte[] { 5, 0, 0, 0, 0, 0, 0, 0 });
+			SetTag(2, (int)SysTag.K, 0.25f);
+			SetTag(2, (int)SysTag.Z, "0.25");
+			Start("Корректировка нуля");
+			var test = Test<CorrZ>("Корректировка нуля");
+			var frame = (CorrZFrame)test.Steps[1].Control;
+			Ui.WaitFor(() => Ui.On(frame, () => frame.grid.Rows.Count) == 3);
+
+			string diag = Path.Combine(Path.GetTempPath(), "Системная диагностика прибора SN=10232 NT=3.txt");
+			File.Delete(diag);
+			string path = Environment.GetEnvironmentVariable("PATH"), display = Environment.GetEnvironmentVariable("DISPLAY");
+			Environment.SetEnvironmentVariable("PATH", Path.GetFullPath(Ui.Path("../../../../stubs/Notepad")) + ":" + path);
+			Environment.SetEnvironmentVariable("DISPLAY", "");
+			try
+			{
+				Ui.On(frame, () => Ui.Call(frame.grid, "OnCellContentClick", new DataGridViewCellEventArgs(9, 1)));
+				Ui.WaitFor(() => File.Exists(diag));
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("PATH", path);
+				Environment.SetEnvironmentVariable("DISPLAY", display);
+			}
+			Assert.Equal(new[] { "05 00 00 00 00 00 00 00", "бит 0: обрыв катушки", "бит 2: ошибка памяти" }, File.ReadAllLines(diag).Skip(1));
+
+			var rows = Ui.Field<List<CorrZ.MeterData>>(test, "corrDataList");
+			Ui.WaitFor(() => rows.All(r => r.nIterations >= 5));
+			Click(frame, "Коррекция Z");
+			Assert.Equal("Проверка завершена успешно", Ui.WaitRunEnd(main));
+			Assert.Equal(new object[] { "0.00320", "0.00120", "0.5" }, new[] { 0, 1, 2 }.Select(m => Tag(m, (int)SysTag.Z)));
+			Assert.Equal("Корректировка нуля выполнена", Ui.MessagesShown().Last());
+			XmlElement ev = (XmlElement)new XmlDocument() { InnerXml = File.ReadAllText(journal) }.SelectSingleNode("/Journal/Event");
+			Assert.Equal(new[] { "CorrZ", "Z", "10231 10232 10245" }, new[] { ev.GetAttribute("Source"), ev.GetAttribute("Tag"),
+				string.Join(" ", ev.SelectNodes("Write/@SN").Cast<XmlAttribute>().Select(a => a.Value)) });
+		}
+
+		/// <summary>
+		/// Starts DMCal, enters Qэ and waits for the meters' flow to have been stable for a few samples.
+		/// </summary>
+		DMCalFrame StartDMCal(string name, string qe, out DMCal test)
+		{
+			Start(name);
+			var t = test = Test<DMCal>(name);
+			var frame = (DMCalFrame)t.Steps[0].Control;
+			Ui.WaitFor(() => Ui.On(frame, () => frame.grid.Rows.Count) == 3);
+			Ui.On(frame, () => Ui.Field<TextBox>(frame, "tbEtaFlow").Text = qe);
+			Ui.WaitFor(() => t.AllStable && t.stableSamples >= 3);
+			return frame;
+		}
+
+		void Click(DevicesGridFrame frame, string button)
+		{
+			Ui.On(frame, () => frame.Controls.OfType<FlowLayoutPanel>().SelectMany(p => p.Controls.OfType<Button>()).Single(b => b.Text == button).PerformClick());
+		}
+
+		[Fact]
+		public void DMCalDirectMeasureShowsEachMetersFlowAndErrorAgainstTheReference()
+		{
+			DMCal test;
+			var frame = StartDMCal("Измерение расхода", "12.5", out test);
+			var rows = Ui.Field<List<MeasureData>>(test, "metersList");
+			Assert.Equal(new[] { 10231, 10232, 10245 }, rows.Select(r => r.serialNo));
+			for (int i = 0; i < 3; i++)
+			{
+				double q = new[] { 12.5, 12.6, 12.4 }[i];
+				Assert.InRange(rows[i].Qavg.Value, q * 0.995, q * 1.005);
+				Assert.InRange(rows[i].errAvg.Value, (q - 12.5) / 12.5 * 100 - 0.5, (q - 12.5) / 12.5 * 100 + 0.5);
+			}
+			Assert.Equal("Цена импульса: 10 л/имп.", Ui.On(frame, () => frame.labelC.Text));
+			Click(frame, "Выход");
+			Assert.Equal("Проверка завершена успешно", Ui.WaitRunEnd(main));
+			Assert.Contains("<Param ID=\"storedQe\" Value=\"12.5\" />", File.ReadAllText(Program.localProfileSettingsFile.Replace('\\', '/')));
+		}
+
+		[Fact]
+		public void DMCalCalibrationAsksForCBelowQgrAndWritesTheCorrectedKNToTheSelectedMetersAndJournal()
+		{
+			Start("Юстировка");
+			var test = Test<DMCal>("Юстировка");
+			var frame = (DMCalFrame)test.Steps[0].Control;
+			Ui.WaitFor(() => test.AllStable);
+			for (int m = 0; m < 3; m++) SetTag(m, (int)SysTag.Q, new[] { 1.34f, 1.37f, 1.33f }[m]);
+			Form c = Ui.WaitForm(f => f is EnterCDialog);
+			Ui.On(c, () => ((Button)c.AcceptButton).PerformClick());
+			Ui.WaitFor(() => (float)Tag(2, (int)SysTag.C) == 1f);
+			Assert.False(test.AllStable && test.stableSamples > 3);
+
+			Ui.On(frame, () => Ui.Field<TextBox>(frame, "tbEtaFlow").Text = "1.35");
+			Ui.WaitFor(() => test.AllStable && test.stableSamples >= 3);
+			Click(frame, "Qп");
+			var rows = Ui.Field<List<MeasureData>>(test, "metersList");
+			Ui.WaitFor(() => rows.All(r => !r.Warnings.HasFlag(CalWarnings.QpEmpty)));
+			rows[1].Enabled = false;
+			Click(frame, "kN");
+			Assert.Equal("При расходе Qэ= 1.35 м3/ч произведена юстировка коэффициента kN.\r\nПреобразователей отъюстировано: 2 из 3", Ui.MessagesShown().Last());
+			Assert.Equal(new[] { 1.35 - rows[0].Qp.Value + 1.0005, 0.9991, 1.35 - rows[2].Qp.Value + 1.0016 },
+				new[] { 0, 1, 2 }.Select(m => double.Parse((string)Tag(m, (int)SysTag.KN), System.Globalization.CultureInfo.InvariantCulture)), new Comparer(1e-6));
+			XmlElement ev = (XmlElement)new XmlDocument() { InnerXml = File.ReadAllText(journal) }.SelectSingleNode("/Journal/Event");
+			Assert.Equal(new[] { "DMCal", "KN", "1.35", "10231 10245" }, new[] { ev.GetAttribute("Source"), ev.GetAttribute("Tag"), ev.GetAttribute("Qe"),
+				string.Join(" ", ev.SelectNodes("Write/@SN").Cast<XmlAttribute>().Select(a => a.Value)) });
+			Click(frame, "Выход");
+			Assert.Equal("Проверка завершена успешно", Ui.WaitRunEnd(main));
+		}
+
+		class Comparer : IEqualityComparer<double>
+		{
+			readonly double eps;
+			public Comparer(double eps) { this.eps = eps; }
+			public bool Equals(double a, double b) { return Math.Abs(a - b) < eps; }
+			public int GetHashCode(double a) { return 0; }
 		}
 
 		[Fact]
