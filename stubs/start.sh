@@ -23,8 +23,9 @@ for name in meter sks loader spt940 spt940usb lgk spbus; do
 done
 rm -f $dir/panel; mkfifo $dir/panel
 sim=stubs/DeviceSim/bin/Debug/net48
-(tail -f $dir/panel | mono $sim/DeviceSim.exe --sks $dir/sks-dev --printer 9101 --loader $dir/loader-dev L99.05-F10 --m4 $dir/meter-dev $sim/seeds/spt944.xml \
+# the console reads the pipe opened for writing too, so that it never sees an end
+mono $sim/DeviceSim.exe --sks $dir/sks-dev --printer 9101 --loader $dir/loader-dev L99.05-F10 --m4 $dir/meter-dev $sim/seeds/spt944.xml \
   --m4 $dir/spt940-dev,$dir/spt940usb-dev $sim/seeds/spt940.xml --m4 $dir/lgk-dev $sim/seeds/lgk410.xml \
-  --spbus $dir/spbus-dev $sim/seeds/${SPBUS_SEED:-spt963.xml}) & pids+=($!)
+  --spbus $dir/spbus-dev $sim/seeds/${SPBUS_SEED:-spt963.xml} <>$dir/panel & pids+=($!)
 cd 002_Technolog/bin/Debug/net48
 mono TechnologBench.exe "$@"

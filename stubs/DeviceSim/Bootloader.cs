@@ -1,8 +1,10 @@
-// Stand-in for a meter's serial bootloader (see Program.cs): until the program answers, it says
-// its version ("L99.05-..." and ACK) once a second; then each record it is sent (':' and the bytes
-// of an Intel HEX line) is checked and written into its memory, and acknowledged with ACK (0x06),
-// or NACK (0x15) when its checksum is wrong. The first record erases the memory; 0xFF bytes
-// between records keep the loader waiting.
+// Stand-in for a meter's serial bootloader (see Program.cs): it is powered while the program's port
+// is open (the cable stand-in raises DSR then), so that the port's closing and opening again
+// stand for the meter powered anew. Once powered, until the program answers, it says its version
+// ("L99.05-..." and ACK) once a second; then each record it is sent (':' and the bytes of an
+// Intel HEX line) is checked and written into its memory, and acknowledged with ACK (0x06), or
+// NACK (0x15) when its checksum is wrong. The first record of a power-up erases the memory; 0xFF
+// bytes between records keep the loader waiting.
 using System;
 using System.Collections.Generic;
 using System.IO.Ports;
@@ -45,9 +47,17 @@ namespace DeviceSim
         private void greet()
         {
             byte[] hello = Encoding.ASCII.GetBytes(version + "\x06");
-            while (!answered && port.IsOpen)
+            bool powered = false;
+            while (port.IsOpen)
             {
-                port.Write(hello, 0, hello.Length);
+                bool line = port.DsrHolding;
+                if (line && !powered)
+                {
+                    answered = false;
+                    Records = 0;
+                }
+                powered = line;
+                if (powered && !answered) port.Write(hello, 0, hello.Length);
                 Thread.Sleep(1000);
             }
         }

@@ -239,7 +239,7 @@ namespace DeviceSim
                     {
                         dev.Set(key, value);
                         answer.AddRange(Galsanor4M.MakeTag(Galsanor4M.TAG_ACK, new byte[] { 0 }));
-                        Written?.Invoke(dev, key.Item1, key.Item2, dev.Tags[key]);
+                        Written?.Invoke(dev, key.Item1, key.Item2, dev.Tags.ContainsKey(key) ? dev.Tags[key] : value);
                     }
                 }
                 catch (M4TagException ex)

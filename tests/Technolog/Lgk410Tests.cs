@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
 using DeviceSim;
@@ -210,9 +211,8 @@ namespace Tests.Technolog
 			Start("Штрихкод");
 			CheckSNFrame frame = (CheckSNFrame)Test<CheckSN>("Штрихкод").Steps[0].Control;
 			TextBox result = Ui.Field<TextBox>(frame, "tbResult");
-			string open = "410050001010231";
-			string check = TestSet.ComputeShortHash(open, TestSet.GetSNKey("$(TECHNO)/SNKeys.xml", 1)).ToString("X4");
-			foreach (string code in new[] { open + check, open + (check == "0000" ? "0001" : "0000") })
+			// a genuine one (README) and the same forged
+			foreach (string code in new[] { "4100500010102311104", "4100500010102310000" })
 			{
 				Ui.WaitFor(() => Ui.On(frame, () => Ui.Field<TextBox>(frame, "tbCode").Enabled));
 				Ui.On(frame, () =>
@@ -222,7 +222,7 @@ namespace Tests.Technolog
 				});
 				Ui.WaitFor(() => Ui.On(frame, () => result.Text).Contains("Проверка подлинности"));
 				string text = Ui.On(frame, () => result.Text);
-				Assert.Contains(code.EndsWith(check) ? "подлинности: OK" : "подлинности: ПОДДЕЛКА", text);
+				Assert.Contains(code.EndsWith("1104") ? "подлинности: OK" : "подлинности: ПОДДЕЛКА", text);
 				Assert.Contains("Диаметр (DN):     \tD50", text);
 				Ui.On(frame, () => result.Clear());
 			}
@@ -420,10 +420,16 @@ namespace Tests.Technolog
 				File.WriteAllText(pp, File.ReadAllText(pp).Replace("/tmp/technolog/loader", loaderLine.A));
 				var loader = new Bootloader(loaderLine.B, "L10.02-F10");
 				loader.Start();
-				Start("Прошивка");
-				Assert.Equal("Проверка завершена успешно", Ui.WaitRunEnd(main));
-				Assert.Equal(File.ReadAllLines(Ui.Path("Firmware/Lgk410.hex")).Length, loader.Records);
-				Assert.Equal("F10.410v2.01", new string(Enumerable.Range(0, 12).Select(i => (char)loader.Memory[0x1D07FFE0u + (uint)i]).ToArray()));
+				// as start.sh has it: the loader is there well before the program opens its port;
+				// the second run finds it powered anew
+				Thread.Sleep(3000);
+				for (int run = 0; run < 2; run++)
+				{
+					Start("Прошивка");
+					Assert.Equal("Проверка завершена успешно", Ui.WaitRunEnd(main));
+					Assert.Equal(File.ReadAllLines(Ui.Path("Firmware/Lgk410.hex")).Length, loader.Records);
+					Assert.Equal("F10.410v2.01", new string(Enumerable.Range(0, 12).Select(i => (char)loader.Memory[0x1D07FFE0u + (uint)i]).ToArray()));
+				}
 				loader.Stop();
 			}
 		}

@@ -170,6 +170,8 @@ namespace Tests.Technolog
 				File.WriteAllText(pp, File.ReadAllText(pp).Replace("/tmp/technolog/loader", loaderLine.A));
 				var loader = new Bootloader(loaderLine.B, "L99.05-F10");
 				loader.Start();
+				// as start.sh has it: the loader is there well before the program opens its port
+				Thread.Sleep(3000);
 				string[] hex = File.ReadAllLines(Ui.Path("Firmware/Spt944.hex"));
 				Start("Прошивка");
 				Assert.Equal("Проверка завершена успешно", Ui.WaitRunEnd(main));
@@ -188,9 +190,6 @@ namespace Tests.Technolog
 					string[] changed = (string[])hex.Clone();
 					changed[c.Item1] = c.Item2;
 					File.WriteAllLines(bad, changed);
-					loader.Stop();
-					loader = new Bootloader(loaderLine.B, "L99.05-F10");
-					loader.Start();
 					Test<Flasher>().firmwarePath = new RelativeFilename(bad);
 					Ui.Answer = DialogResult.No;
 					Ui.Start(main, "Прошивка");

@@ -65,8 +65,12 @@ namespace Tests.Technolog
 		public void FlasherWritesTheImagePageByPageAndRefusesAnotherDevicesFile()
 		{
 			byte[] image = File.ReadAllBytes(Ui.Path("Firmware/Spt940.bin"));
+			// as DeviceSim shows the writes
+			int pages = 0;
+			meter.Written += (d, ch, ord, v) => { if (ord >= 32768) pages++; };
 			Ui.Start(main, "Прошивка");
 			Assert.Equal("Проверка завершена успешно", Ui.WaitRunEnd(main));
+			Assert.Equal(image.Length / 2048, pages);
 			Assert.Equal(image, meter.Devices[0].FirmwarePages.Values.SelectMany(p => p));
 			Assert.Equal("Галсанор СПТ940 940 v1.3.0", meter.Devices[0].Get(Tuple.Create(0, 0x2060)));
 
