@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -83,6 +84,41 @@ namespace Tests.Comms
 			Assert.All(r, x => Assert.Equal(((Connection.MonitorEvent)x[0]).timestamp, x[1]));
 			Assert.True(events[0].timestamp < events[1].timestamp && events[2].timestamp < events[3].timestamp);
 			Assert.Matches(@"^\+\d+\.\d{3}$", (string)r[1][2]);
+		}
+
+		[Fact]
+		public void FilterShowsTheRowsOfTheChosenConnection()
+		{
+			using (Pty one = new Pty(), two = new Pty())
+			using (Connection a = Pty.Open(one.A), b = Pty.Open(two.A))
+			{
+				Action<Connection, Connection.MonitorEvent> feed = (c, e) => { if (e.evtType == EvtType.exchangeOut) form.AddEvent(e); };
+				Galsanor.Comms.Monitor.Instance.MonitorEvent += feed;
+				Func<string[]> shown = () => Ui.On(form, () => dgv.Rows.Cast<DataGridViewRow>().Where(r => r.Visible).Select(r => ((string)r.Cells[4].Value).Trim()).ToArray());
+				var filter = Ui.Field<ToolStripComboBox>(form, "filterComboBox");
+				try
+				{
+					a.Write(Pty.Hex("01"), 0, 1);
+					b.Write(Pty.Hex("02"), 0, 1);
+					waitRows(2);
+					Ui.On(form, () => filter.ComboBox.DroppedDown = true);
+					object[] items = Ui.On(form, () => filter.Items.Cast<object>().ToArray());
+					Assert.Equal("[все]", items[0]);
+					Assert.Subset(new HashSet<object>(items), new HashSet<object> { one.A, two.A });
+					Ui.On(form, () => { filter.ComboBox.DroppedDown = false; filter.SelectedItem = one.A; });
+					Assert.Equal(new[] { "01" }, shown());
+					a.Write(Pty.Hex("03"), 0, 1);
+					b.Write(Pty.Hex("04"), 0, 1);
+					waitRows(4);
+					Assert.Equal(new[] { "01", "03" }, shown());
+					Ui.On(form, () => filter.SelectedIndex = 0);
+					Assert.Equal(new[] { "01", "02", "03", "04" }, shown());
+				}
+				finally
+				{
+					Galsanor.Comms.Monitor.Instance.MonitorEvent -= feed;
+				}
+			}
 		}
 
 		string decode(int row)

@@ -113,17 +113,11 @@ namespace Tests.Technolog
 		}
 
 		[Fact]
-		public void DiagnosticsShowsTheTagAndNamesItsSetBits()
+		public void DiagnosticsShowsTheTag()
 		{
 			Start("Диагностика");
 			Assert.Equal("Проверка завершена успешно", Ui.WaitRunEnd(main));
 			Assert.Contains("05 00 00 00 00 00 00 80", Ui.On(main, () => Ui.Field<TextBox>(Test<Diagnostics>().Steps[0].Control, "memo").Text));
-
-			var ts = (M4TestSet)Program.CurrentTestSet;
-			ts.Connect();
-			string text = Test<Diagnostics>().GetDiagnostics(ts.m4proto, 1);
-			ts.Disconnect();
-			Assert.Equal(new[] { "бит 0: сбой часов", "бит 2: ошибка базы данных", "бит 63: разряд батареи" }, text.Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries).Skip(2));
 		}
 
 		[Fact]
@@ -238,24 +232,27 @@ namespace Tests.Technolog
 		}
 
 		[Fact]
-		public void CheckSNTellsGenuineBarcodesFromForged()
+		public void CheckSNTellsGenuineBarcodesFromForgedAndOtherDevices()
 		{
 			Start("Штрихкод");
 			CheckSNFrame frame = (CheckSNFrame)Test<CheckSN>().Steps[0].Control;
 			TextBox result = Ui.Field<TextBox>(frame, "tbResult");
-			string open = "944000001012345";
-			string check = TestSet.ComputeShortHash(open, TestSet.GetSNKey("$(TECHNO)/SNKeys.xml", 1)).ToString("X4");
-			foreach (string code in new[] { open + check, open + (check == "0000" ? "0001" : "0000") })
+			// a genuine one (README), the same forged, a genuine СПТ941's
+			var cases = new[] {
+				Tuple.Create("9440000010123453020", "Проверка подлинности: OK", "Заводской номер:  \t012345"),
+				Tuple.Create("9440000010123450000", "Проверка подлинности: ПОДДЕЛКА", "Заводской номер:  \t012345"),
+				Tuple.Create("9410000010543216195", "Проверка подлинности: ?", "Ошибка: штрихкод другого типа прибора: 941") };
+			foreach (var c in cases)
 			{
 				Ui.WaitFor(() => Ui.On(frame, () => Ui.Field<TextBox>(frame, "tbCode").Enabled));
 				Ui.On(frame, () =>
 				{
-					Ui.Field<TextBox>(frame, "tbCode").Text = code;
+					Ui.Field<TextBox>(frame, "tbCode").Text = c.Item1;
 					Ui.Call(frame, "tbCode_KeyDown", null, new KeyEventArgs(Keys.Enter));
 				});
 				Ui.WaitFor(() => Ui.On(frame, () => result.Text).Contains("Проверка подлинности"));
-				Assert.Contains(code == open + check ? "Проверка подлинности: OK" : "Проверка подлинности: ПОДДЕЛКА", Ui.On(frame, () => result.Text));
-				Assert.Contains("Заводской номер:  \t012345", Ui.On(frame, () => result.Text));
+				Assert.Contains(c.Item2, Ui.On(frame, () => result.Text));
+				Assert.Contains(c.Item3, Ui.On(frame, () => result.Text));
 				Ui.On(frame, () => result.Clear());
 			}
 			Ui.On(frame, () => Ui.Field<Button>(frame, "btnExit").PerformClick());

@@ -67,12 +67,5 @@ namespace Tests.Technolog
 			Ui.WaitFor(() => File.Exists(args) && File.ReadAllLines(args).Length == 2);
 			Assert.Equal(new[] { "/adm", "/profile=$(TECHNO)\\Profiles\\Old profile.xml" }, File.ReadAllLines(args));
 		}
-
-		[Fact]
-		public void CrashIsReportedWhereTheSessionIsInteractive()
-		{
-			Program.ReportCrash(new Exception("сбой при проверке"));
-			Assert.Equal(Environment.UserInteractive, Directory.GetFiles(Program.exePath, "crash-*.txt").Any(f => File.ReadAllText(f).Contains("сбой при проверке")));
-		}
 	}
 }

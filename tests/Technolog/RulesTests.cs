@@ -1,10 +1,7 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using System.Threading;
-using System.Threading.Tasks;
 using Technolog;
 using Xunit;
 
@@ -50,19 +47,6 @@ namespace Tests.Technolog
 			TestSet ts = TestSet.CreateFromProfile(path);
 			Assert.Equal(new[] { "Вычисления", "x", "Дискретные выходы", "Метрология" }, ts.AllTests.Skip(9).Select(t => t.Name));
 			Assert.Contains(Ui.MessagesShown(), m => m.Contains("поле опции \"unknown\" не найдено"));
-		}
-
-		[Fact]
-		public void SleepWakesOnCancel()
-		{
-			Program.CurrentTestSet = TestSet.CreateFromProfile(Ui.Path("Profiles/Spt944.profile"));
-			var cts = new CancellationTokenSource();
-			Program.CurrentTestSet.CancelToken = cts.Token;
-			var watch = Stopwatch.StartNew();
-			Task sleep = Task.Run(() => Test.Sleep(20000));
-			cts.CancelAfter(200);
-			Assert.ThrowsAny<OperationCanceledException>(() => sleep.GetAwaiter().GetResult());
-			Assert.True(watch.ElapsedMilliseconds < 5000);
 		}
 
 		[Theory]

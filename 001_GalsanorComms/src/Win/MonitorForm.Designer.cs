@@ -109,6 +109,8 @@ namespace Galsanor.Comms.Win
             this.filterComboBox.Name = "filterComboBox";
             this.filterComboBox.Size = new System.Drawing.Size(180, 31);
             this.filterComboBox.ToolTipText = "Фильтр";
+            this.filterComboBox.DropDown += new System.EventHandler(this.comboBox1_DropDown);
+            this.filterComboBox.SelectedIndexChanged += new System.EventHandler(this.comboBox1_SelectedIndexChanged);
             // 
             // clearToolStripButton
             // 

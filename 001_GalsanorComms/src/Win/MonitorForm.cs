@@ -203,11 +203,17 @@ namespace Galsanor.Comms.Win
 
         private void comboBox1_SelectedIndexChanged(object sender, EventArgs e)
         {
-            string filterText = "";
-            if (!string.IsNullOrWhiteSpace(filterComboBox.Text))
-                if (filterComboBox.Text != ALL_ITEMS)
-                    filterText = string.Format("address='{0}'", filterComboBox.Text.Replace("'", "''"));
-            ((System.Data.DataTable)dgv.DataSource).DefaultView.RowFilter = filterText;
+            foreach (DataGridViewRow r in dgv.Rows)
+                filterRow(r);
+        }
+
+        /// <summary>
+        /// Shows the row only when the filter is empty or "[все]", or names the row's address.
+        /// </summary>
+        void filterRow(DataGridViewRow r)
+        {
+            string filterText = filterComboBox.Text;
+            r.Visible = string.IsNullOrWhiteSpace(filterText) || filterText == ALL_ITEMS || filterText == r.Cells[colAddr.Index].Value as string;
         }
 
         private void dgv_Scroll(object sender, ScrollEventArgs e)
@@ -238,6 +244,7 @@ namespace Galsanor.Comms.Win
                 Convert.ToString(evt.data?.Length), null, info);
 
             setRowHeight(r);
+            filterRow(r);
 
             rl.Add(r);
         }
@@ -431,8 +438,10 @@ namespace Galsanor.Comms.Win
             if (rows.Length > 0)
                 dgv.Rows.AddRange(rows);
 
-            if (scrollToolStripButton.Checked && dgv.RowCount > 0)
-                dgv.FirstDisplayedScrollingRowIndex = dgv.RowCount - 1;
+            // the last row may be hidden by the filter, and a hidden row cannot be scrolled to
+            int lastShown = dgv.Rows.GetLastRow(DataGridViewElementStates.Visible);
+            if (scrollToolStripButton.Checked && lastShown >= 0)
+                dgv.FirstDisplayedScrollingRowIndex = lastShown;
         }
 
         private void dgv_CellClick(object sender, DataGridViewCellEventArgs e)

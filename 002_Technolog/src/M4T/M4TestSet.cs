@@ -258,8 +258,9 @@ namespace Technolog.M4T
 		/// <summary>
 		/// Проверка штрихкода: 15 цифр открытой части (код прибора - 3, DN - 3, код производителя -
 		/// 3, заводской номер - 6) и 4 шестнадцатеричные цифры проверочного кода (HMAC открытой
-		/// части на ключе производителя). Возвращает текст ошибки или null; genuine - null, если
-		/// подлинность проверить нельзя (нет ключа).
+		/// части на ключе производителя). Возвращает текст ошибки или null; штрихкод другого типа
+		/// прибора - ошибка формата; genuine - null, если подлинность проверить нельзя (нет ключа,
+		/// другой тип прибора).
 		/// </summary>
 		public string CheckBarcode(string code, out string devCode, out int dn, out string mfg, out int serial, out bool formatOk, out bool? genuine)
 		{
@@ -272,6 +273,8 @@ namespace Technolog.M4T
 			dn = Convert.ToInt32(code.Substring(3, 3));
 			mfg = code.Substring(6, 3);
 			serial = Convert.ToInt32(code.Substring(9, 6));
+			formatOk = devCode == BarDevCode;
+			if (!formatOk) return "штрихкод другого типа прибора: " + devCode;
 			try
 			{
 				byte[] key = GetSNKey(snKeysFile?.RelativePath, Convert.ToInt32(mfg));
@@ -281,7 +284,6 @@ namespace Technolog.M4T
 			{
 				return ex.Message;
 			}
-			if (devCode != BarDevCode) return "штрихкод другого типа прибора: " + devCode;
 			return genuine == true ? null : "проверочный код не совпадает";
 		}
 	}
