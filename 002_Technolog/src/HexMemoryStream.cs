@@ -26,7 +26,8 @@ namespace Technolog
 		/// <param name="typeOfRecord">вид записи (01 - конец файла, 04 - расширенный адрес и т. п.)</param>
 		private Byte[] HexParseLine(String line, out byte typeOfRecord, out int addr)
 		{
-			byte[] lineBytes = new byte[256];
+			// count, two address bytes, type, up to 255 data bytes and the checksum
+			byte[] lineBytes = new byte[4 + 255];
 			byte byteCnt;
 			if (line.Length < 3 || !line.StartsWith(":") || !Byte.TryParse(line.Substring(1, 2), System.Globalization.NumberStyles.HexNumber, null, out byteCnt))
 				throw new Exception("некорректное начало строки в hex-файле: " + line);
@@ -76,12 +77,12 @@ namespace Technolog
 			lns.AddRange(File.ReadAllLines(FileName));
 			try
 			{
-				// With a limit, the stream is first filled with 0xFF over imageBase..imageLimit,
-				// so gaps read as 0xFF and the image has a fixed size.
+				// The stream is emptied first. With a limit, it is then filled with 0xFF over
+				// imageBase..imageLimit, so gaps read as 0xFF and the image has a fixed size.
+				this.SetLength(0);
 				if (imageLimit > 0)
 				{
 					int imageSize = imageLimit - imageBase + 1;
-					this.SetLength(0);
 					byte[] theImage = Enumerable.Repeat((byte)0xFF, imageSize).ToArray();
 					this.Write(theImage, 0, imageSize);
 				}

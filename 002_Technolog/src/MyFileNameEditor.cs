@@ -35,22 +35,24 @@ namespace Technolog
                 IWindowsFormsEditorService editorService = (IWindowsFormsEditorService)provider.GetService(typeof(IWindowsFormsEditorService));
                 if (editorService != null)
                 {
-                    ofd = new OpenFileDialog();
-                    if (!String.IsNullOrEmpty(Convert.ToString(value)))
+                    using (ofd = new OpenFileDialog())
                     {
-                        // The dialog opens in the folder of the current value, with macros
-                        // expanded first.
-                        string initialDir = Path.GetDirectoryName(RelativeFilename.InterpretRelativePath(value.ToString()));
-                        ofd.InitialDirectory = initialDir;
-                    }
-                    if (!String.IsNullOrEmpty(sFilters))
-                    {
-                        ofd.Filter = sFilters;
-                    }
-                    ofd.FileName = "";
-                    if (ofd.ShowDialog() == System.Windows.Forms.DialogResult.OK)
-                    {
-						return new RelativeFilename(ofd.FileName);
+                        if (!String.IsNullOrEmpty(Convert.ToString(value)))
+                        {
+                            // The dialog opens in the folder of the current value, with macros
+                            // expanded first.
+                            string initialDir = Path.GetDirectoryName(RelativeFilename.InterpretRelativePath(value.ToString()));
+                            ofd.InitialDirectory = initialDir;
+                        }
+                        if (!String.IsNullOrEmpty(sFilters))
+                        {
+                            ofd.Filter = sFilters;
+                        }
+                        ofd.FileName = "";
+                        if (ofd.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+                        {
+                            return new RelativeFilename(ofd.FileName);
+                        }
                     }
                 }
 

@@ -154,8 +154,8 @@ namespace Technolog
         }
 
         /// <summary>
-        /// Loads settings and the starting profile. Any exception, including an unsupported
-        /// extension, replaces the settings with defaults and writes them back to disk.
+        /// Loads settings and the starting profile. Any exception replaces the settings with
+        /// defaults and writes them back to disk; an unsupported extension is only reported.
         /// </summary>
         public static void Init(string forcedProfile, bool saveSettings)
             {
@@ -195,7 +195,9 @@ namespace Technolog
                         }
                     else
                         {
-                        throw new Exception(@"неподдерживаемый тип профиля: '" + initialSet + "'");
+                        // Reported like a profile that fails to load: the settings stay.
+                        MessageBox.Show(@"неподдерживаемый тип профиля: '" + initialSet + "'", Application.ProductName,
+                            MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                     }
                 }
             }

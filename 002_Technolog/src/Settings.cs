@@ -136,11 +136,14 @@ namespace Technolog {
 		/// <param name="filename">имя файла</param>
 		public void Save(string filename) {
 			StreamWriter sw = File.CreateText(filename);
-			Type _type = this.GetType();
-			// The writer is closed only inside this branch.
-			if (_type.IsSerializable) {
-				XmlSerializer xs = new XmlSerializer(_type);
-				xs.Serialize(sw, this);
+			try {
+				Type _type = this.GetType();
+				if (_type.IsSerializable) {
+					XmlSerializer xs = new XmlSerializer(_type);
+					xs.Serialize(sw, this);
+				}
+			} finally {
+				// The writer is closed even when serialization throws.
 				sw.Close();
 			}
 		}

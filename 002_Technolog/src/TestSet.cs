@@ -586,6 +586,7 @@ namespace Technolog
 
                 HMACSHA256 hm = new HMACSHA256(keyBytes);
                 byte[] hash = hm.ComputeHash(data);
+                hm.Dispose();
 
                 UInt16 res = 0;
                 for (Int32 i = 0; i < (hash.Length / 2); i++)

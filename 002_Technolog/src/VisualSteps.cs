@@ -28,7 +28,6 @@ namespace Technolog
             textBox.AutoSize = false;
             textBox.Width = Width;
             textBox.Height = Height;
-            textBox.Width = 400;
 
             // Keeps the default font size and changes only the family, so columns line up.
             textBox.Font = new Font(FontFamily.GenericMonospace, textBox.Font.Size);
@@ -195,6 +194,15 @@ namespace Technolog
 
         private void Timer_Tick(Object arg)
         {
+            // The timer calls back on a thread-pool thread, so the tick is passed on to the
+            // form's thread; there a tick that comes after blinking has stopped changes nothing.
+            if (base.OwnerTest.OwnerSet.OwnerForm.InvokeRequired)
+            {
+                base.OwnerTest.OwnerSet.OwnerForm.BeginInvoke(new TimerCallback(Timer_Tick), arg);
+                return;
+            }
+            if (!blinking)
+                return;
             // The cycle is 20 ticks of 100 ms, which is 2 s. Ticks 0–6 (0.7 s) are red and ticks
             // 7–19 (1.3 s) are normal. The counter is never reset, so the phase carries over
             // between blinks.
@@ -244,9 +252,15 @@ namespace Technolog
                 {
                     timer.Change(Timeout.Infinite, Timeout.Infinite); 
                 }
-                // The default colour is restored after the timer is stopped, so the label does not
-                // stay red.
-                if (!blinking) label.ForeColor = defColor; 
+                // The default colour is restored after the timer is stopped, on the form's thread
+                // after the ticks already passed there, so the label does not stay red.
+                if (!blinking)
+                {
+                    if (base.OwnerTest.OwnerSet.OwnerForm.InvokeRequired)
+                        base.OwnerTest.OwnerSet.OwnerForm.Invoke(new Action(() => label.ForeColor = defColor));
+                    else
+                        label.ForeColor = defColor;
+                }
             }
         }
     }

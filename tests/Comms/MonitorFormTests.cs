@@ -202,6 +202,14 @@ namespace Tests.Comms
 			Ui.WaitFor(() => File.Exists(Path.Combine(dir, "b.mevt")) && new FileInfo(Path.Combine(dir, "b.mevt")).Length > 0);
 			Thread.Sleep(300);
 			Assert.Equal(File.ReadAllText(Path.Combine(dir, "a.mevt")), File.ReadAllText(Path.Combine(dir, "b.mevt")));
+
+			// a file that is no monitor file is reported, and live rows go on
+			File.WriteAllText(Path.Combine(dir, "c.mevt"), "no monitor file");
+			int shownBefore = Ui.MessagesShown().Length;
+			click("toolStripButtonLoad", Path.Combine(dir, "c.mevt"));
+			Ui.WaitFor(() => Ui.MessagesShown().Length > shownBefore);
+			form.AddEvent(evt(EvtType.exchangeOut, "10 01 3F BF 16"));
+			Assert.Equal("10 01 3F BF 16", ((string)waitRows(1)[0][4]).Trim());
 		}
 	}
 }

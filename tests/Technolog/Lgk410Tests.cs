@@ -106,6 +106,14 @@ namespace Tests.Technolog
 			Assert.Equal(new object[] { (byte)2, 10231, 50, "60", 0u }, new object[] { test.NT, test.SN, test.DN, test.Qmax, test.S2 });
 			Assert.InRange(test.Q, 12.4, 12.6);
 
+			// the search pressed again while the test ends searches anew
+			Ui.Start(main, "Идентификация");
+			var frame = (IdentificationFrame)test.Steps[1].Control;
+			Ui.WaitFor(() => Ui.On(frame, () => frame.searchButton.Enabled));
+			Ui.On(frame, () => frame.searchButton.PerformClick());
+			Assert.Equal("Проверка завершена успешно", Ui.WaitRunEnd(main));
+			Assert.Equal(2, rows.Count);
+
 			meters.Stop();
 			Ui.Start(main, "Идентификация");
 			Ui.WaitRunEnd(main);
@@ -137,6 +145,15 @@ namespace Tests.Technolog
 			Assert.Equal(new object[] { "1.0005", 0u, "1.0012" }, new[] { Tag(0, (int)SysTag.KN), Tag(0, (int)SysTag.CAL_MODE), Tag(1, (int)SysTag.KV) });
 			Assert.Equal(new object[] { 1.0005, "0", 1.0012 }, new object[] { rows[0].kN, rows[0].CalMode, rows[1].kV });
 			Assert.Single(new XmlDocument() { InnerXml = File.ReadAllText(journal) }.SelectNodes("//Event"));
+
+			// a read that fails does not stop later edits from being written
+			var q = Tuple.Create(0, (int)SysTag.Q);
+			object q6 = meters.Devices[2].Tags[q];
+			meters.Devices[2].Tags.Remove(q);
+			Assert.ThrowsAny<Exception>(() => Click(frame, "Считать"));
+			meters.Devices[2].Tags[q] = q6;
+			Edit(frame.grid, 2, "kZ", "1.0031");
+			Assert.Equal("1.0031", Tag(2, (int)SysTag.KZ));
 
 			Ui.On(frame, () => frame.exitButton.PerformClick());
 			Assert.Equal("Проверка завершена успешно", Ui.WaitRunEnd(main));
@@ -294,6 +311,9 @@ namespace Tests.Technolog
 			Assert.Equal("Ошибка: серийный номер прибора не соответствует содержимому QR-кода", CheckLabel(qr[10232]));
 			SetTag(0, (int)SysTag.KZ, "1.0022");
 			Assert.Equal("Ошибка: коэффициенты прибора не соответствуют содержимому QR-кода", CheckLabel(qr[10231]));
+			// a genuine label does not pass a device that could not be read
+			meters.Stop();
+			Assert.Equal("Ошибка: коэффициенты прибора не считаны", CheckLabel(qr[10231]));
 		}
 
 		[Fact]

@@ -80,6 +80,11 @@ namespace Tests.Technolog
 			Program.AdmMode = true;
 			Program.Init(path, false);
 			Assert.Equal("Подделка", Program.CurrentTestSet.Name);
+
+			// a profile of an unknown type is refused, and the settings stay
+			Program.Init(Path.ChangeExtension(path, ".txt"), false);
+			Assert.Contains(Ui.MessagesShown(), m => m.StartsWith("неподдерживаемый тип профиля"));
+			Assert.Equal("$(TECHNO)\\Profiles\\Spt944.profile", Settings.Load(Program.settingsFile).Profile);
 		}
 	}
 }

@@ -201,8 +201,9 @@ namespace Galsanor.Comms.Connections
             connDetails = null;
             // Reset before dialing so that a reason left from an earlier call is not reported for
             // this one.
-            DisconnectReason = null;
+            // The mode is reset first: its setter writes a reason, which is then cleared.
             DisconnectMode = DisconnectModes.Unknown;
+            DisconnectReason = null;
 
             // найти модем 
             var wmo = Galsanor.Comms.Win.ModemManager.Instance.GetModemByName(ModemName);

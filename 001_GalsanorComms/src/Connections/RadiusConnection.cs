@@ -238,8 +238,8 @@ namespace Galsanor.Comms.Connections
             connDetails = null;
             srvSession = RadiusManager.GetServerSession(serverHost, serverPort, username, password, null);
             srvSession.RegisterConnection(this);
-            // Output queued before the open is dropped.
-            base.PurgeComms(PurgeFlags.Sending);
+            // Output queued before the open is dropped, and so is input left from an earlier open.
+            base.PurgeComms(PurgeFlags.Sending | PurgeFlags.Receiving);
         }
 
         /// <summary>

@@ -138,7 +138,7 @@ namespace Galsanor.Comms.Connections
 
         public override void SetParams(BaudRate BaudRate, int DataBits, StopBits StopBits, Parity Parity)
         {
-            if (this.BaudRate == BaudRate.Undefined)
+            if (BaudRate == BaudRate.Undefined)
                 throw new ArgumentException("incorrect BaudRate");
             port.SetParams((int)BaudRate, DataBits, StopBits, Parity);
 

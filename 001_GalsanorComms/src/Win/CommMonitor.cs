@@ -58,6 +58,9 @@ namespace Galsanor.Comms.Win
 
             if (!monStarted)
             {
+                // Set at once, so a second call made before the monitor thread has run only
+                // brings the window to the front once it exists.
+                monStarted = true;
                 // Windows Forms needs an STA thread with its own Application.Run, so the monitor
                 // is kept apart from the caller's thread.
                 var tarr = new Thread(monAppRunFunc);
@@ -94,8 +97,8 @@ namespace Galsanor.Comms.Win
             form = new MonitorForm(darkTheme);
             form.FormClosing += monForm_Closing;
             Monitor.Instance.MonitorEvent += CommManager_MonitorEvent;
-            // Set only after the form exists and the handler is attached, so events are never sent
-            // to a null form.
+            // Set again after the form exists and the handler is attached; events are sent only
+            // to a form that exists.
             monStarted = true;
             Application.Run(form);
         }
@@ -111,8 +114,10 @@ namespace Galsanor.Comms.Win
         /// </summary>
         private static void CommManager_MonitorEvent(Connection sender, Connection.MonitorEvent mEvt)
         {
-            if (monStarted)
-                form.AddEvent(mEvt);
+            // Stop may clear the field on another thread, so the form is taken once.
+            var f = form;
+            if (monStarted && f != null)
+                f.AddEvent(mEvt);
         }
 
         internal static Connection[] GetConnections()

@@ -87,6 +87,7 @@ namespace Galsanor.Comms.Win
             // Scale factor from 96 DPI, e.g. 1.5 at 144 DPI, applied to row height, column widths
             // and toolbar icons.
             dpiScalingFactor = grD.DpiX / 96.0;
+            grD.Dispose();
 
             defaultRowHeight = (int)(16 * dpiScalingFactor);
             dgv.RowTemplate.Height = defaultRowHeight;
@@ -555,6 +556,8 @@ namespace Galsanor.Comms.Win
                 else
                 {
                     sb.AppendLine("=== пакет M4 legacy ===");
+                    // the packet before may have been an extended one
+                    pkt.Extended = false;
 
                     int? dLen = null;
                     if (fDir == FlowDir.Response)
@@ -793,26 +796,36 @@ namespace Galsanor.Comms.Win
                 if (ofd.ShowDialog(this) == DialogResult.OK)
                 {
                     using (new WaitCursor())
+                    using (var f = new System.IO.FileStream(ofd.FileName, System.IO.FileMode.Open))
                     {
-                        var f = new System.IO.FileStream(ofd.FileName, System.IO.FileMode.Open);
-                        lock (incomingEvents)
+                        try
                         {
-                            // The timer is stopped while the file is loaded so that a tick cannot
-                            // mix live rows into the loaded ones.
-                            timer.Enabled = false;
-                            clearAll();
+                            lock (incomingEvents)
+                            {
+                                // The timer is stopped while the file is loaded so that a tick cannot
+                                // mix live rows into the loaded ones.
+                                timer.Enabled = false;
+                                clearAll();
 
-                            var xmlSettings = new XmlReaderSettings() { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null };
-                            // DTD processing is prohibited and no resolver is set, so the XML file
-                            // cannot pull in external content.
-                            var events = (Connection.MonitorEvent[])serializer.Deserialize(XmlReader.Create(f, xmlSettings));
+                                var xmlSettings = new XmlReaderSettings() { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null };
+                                // DTD processing is prohibited and no resolver is set, so the XML file
+                                // cannot pull in external content.
+                                var events = (Connection.MonitorEvent[])serializer.Deserialize(XmlReader.Create(f, xmlSettings));
 
-                            incomingEvents.AddRange(events);
-                            ieHead = incomingEvents.Count;
-                            var rows = getDgvRows(events);
-                            dgv.Rows.AddRange(rows);
+                                incomingEvents.AddRange(events);
+                                ieHead = incomingEvents.Count;
+                                var rows = getDgvRows(events);
+                                dgv.Rows.AddRange(rows);
 
+                                timer.Enabled = true;
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            // A file that is no monitor file is only reported, and live rows go on.
                             timer.Enabled = true;
+                            MessageBox.Show(this, ex.Message, title, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                            return;
                         }
                         f.Close();
                         // The base title saved in the constructor keeps the file name from being

@@ -70,29 +70,34 @@ namespace Galsanor.Comms.Win
 		public static Radius.CallResult AcquireBus(string sessionId, string busId, out int queuedPos)
 		{
 			RadiusUserSession s;
-			if (!sessions.TryGetValue(sessionId, out s))
-			{
-				queuedPos = -1;
-				return new Radius.CallResult(Radius.ResultCode.S_CONNECT_ERROR);
-			}
+			// Sessions are added and removed under this lock on other threads, so they are looked
+			// up under it too.
+			lock (sessions)
+				if (!sessions.TryGetValue(sessionId, out s))
+				{
+					queuedPos = -1;
+					return new Radius.CallResult(Radius.ResultCode.S_CONNECT_ERROR);
+				}
 			return s.userSession.AcquireBus(busId, out queuedPos);
 		}
 		
 		public static Radius.CallResult ReleaseBus(string sessionId, string busId)
 		{
 			RadiusUserSession s;
-			if (!sessions.TryGetValue(sessionId, out s))
-				return new Radius.CallResult(Radius.ResultCode.S_CONNECT_ERROR);
+			lock (sessions)
+				if (!sessions.TryGetValue(sessionId, out s))
+					return new Radius.CallResult(Radius.ResultCode.S_CONNECT_ERROR);
 			return s.userSession.ReleaseBus(busId);
 		}
 		
 		public static Radius.CallResult IsSessionAlive(string sessionId, out bool sessionAlive)
 		{
 			RadiusUserSession s;
-			if (!sessions.TryGetValue(sessionId, out s)) {
-				sessionAlive = false;
-				return new Radius.CallResult(Radius.ResultCode.S_CONNECT_ERROR);
-			}
+			lock (sessions)
+				if (!sessions.TryGetValue(sessionId, out s)) {
+					sessionAlive = false;
+					return new Radius.CallResult(Radius.ResultCode.S_CONNECT_ERROR);
+				}
 			// An existing but closed session still returns Success, with sessionAlive set to
 			// false.
 			sessionAlive = ((s.userSession != null) && (s.userSession as System.ServiceModel.IClientChannel).State == System.ServiceModel.CommunicationState.Opened);
@@ -102,8 +107,9 @@ namespace Galsanor.Comms.Win
 		public static Radius.CallResult Send(string sessionId, string busId, byte[] data)
 		{
 			RadiusUserSession s;
-			if (!sessions.TryGetValue(sessionId, out s))
-				return new Radius.CallResult(Radius.ResultCode.S_CONNECT_ERROR);
+			lock (sessions)
+				if (!sessions.TryGetValue(sessionId, out s))
+					return new Radius.CallResult(Radius.ResultCode.S_CONNECT_ERROR);
 			return s.userSession.Send(busId, data);
 		}
 	}

@@ -76,11 +76,13 @@ namespace Galsanor.Comms.Win
 		
 		void Radius.IUserSessionCallback.OnTimeslot(string busId, TimeSpan period, bool busOwnerChanged)
 		{
-			// Exceptions stop here and never propagate back into the server callback.
+			// Exceptions stop here and never propagate back into the server callback. The map is
+			// read under its lock, as connections register and leave on other threads.
 			try {
 				RadiusConnection rc;
-				if (connections.TryGetValue(busId, out rc))
-					rc.OnTimeslot(period, busOwnerChanged);
+				lock (connections)
+					if (connections.TryGetValue(busId, out rc))
+						rc.OnTimeslot(period, busOwnerChanged);
 			} catch (Exception) { }
 		}
 		
@@ -88,8 +90,9 @@ namespace Galsanor.Comms.Win
 		{
 			try {
 				RadiusConnection rc;
-				if (connections.TryGetValue(busId, out rc))
-					rc.OnData(data);
+				lock (connections)
+					if (connections.TryGetValue(busId, out rc))
+						rc.OnData(data);
 			}
 			catch (Exception) { }
 		}

@@ -365,8 +365,10 @@ namespace Galsanor.Comms.Win
 		        dcb.PackedValues &= ~((int)3 << 4);
 		        // For example, DTR ENABLE (1) gives 0x10.
 		        dcb.PackedValues |= ((byte)useDTR & 3) << 4;
-		        if (IsOpen)
-			        SetCommState(hPort, ref dcb);
+		        // A state the driver rejects is reported like rejected timeouts, so no caller takes
+		        // it for applied.
+		        if (IsOpen && !SetCommState(hPort, ref dcb))
+			        throw new Exception(string.Format("SetCommState failed (hPort = {0})", hPort));
         }
         /// <summary>
         /// Set params 
@@ -402,8 +404,8 @@ namespace Galsanor.Comms.Win
 			pReadBuf = Marshal.AllocHGlobal(READ_BUF_LEN);
 			
 			writeOverlapped = (new Overlapped()).Pack(null, null);
-			// Write never waits for completion, so no event is attached.
-			writeOverlapped->EventHandle = IntPtr.Zero;
+			// Writes attach writeEvent so GetOverlappedResult can wait for them to finish.
+			writeOverlapped->EventHandle = writeEvent.SafeWaitHandle.DangerousGetHandle();
 			
 			
 		    dcb = new DCB();
@@ -420,29 +422,60 @@ namespace Galsanor.Comms.Win
                 IntPtr.Zero
             );
             if (hPort == (IntPtr)INVALID_HANDLE_VALUE)
-                throwLastWinError();
+            {
+                // The port stays closed, and what was set up for it above is released.
+                int err = Marshal.GetLastWin32Error();
+                hPort = IntPtr.Zero;
+                Close();
+                throwWinError(err);
+            }
             SetupComm(hPort, 8192, 8192);
+            // The driver's own DCB (its length, XON/XOFF characters and limits) is the base that
+            // updateCommState changes.
+            dcb.DCBlength = Marshal.SizeOf(typeof(DCB));
+            GetCommState(hPort, ref dcb);
             // hPort is already set at this point, so IsOpen is true and both the state and the
-            // timeouts reach the driver.
-            updateCommState();
-            updateCommTimeouts();
+            // timeouts reach the driver. If the driver refuses them, the port is closed again.
+            try
+            {
+                updateCommState();
+                updateCommTimeouts();
+            }
+            catch
+            {
+                Close();
+                throw;
+            }
         }
 		
-		internal void Close()
+		internal unsafe void Close()
         {
             // Pending I/O is cancelled and both queues are purged before the handle is closed.
-            // Resetting hPort makes IsOpen false.
-            CancelIo(hPort);
-            PurgeComms(true, true);
-            CloseHandle(hPort);
-            Marshal.FreeHGlobal(pReadBuf);
+            // Resetting hPort makes IsOpen false. Whatever is released is reset too, so a second
+            // Close (Dispose after Close) frees nothing twice.
+            if (hPort != IntPtr.Zero)
+            {
+                CancelIo(hPort);
+                PurgeComms(true, true);
+                CloseHandle(hPort);
+            }
+            if (pReadBuf != IntPtr.Zero)
+                Marshal.FreeHGlobal(pReadBuf);
+            pReadBuf = IntPtr.Zero;
             hPort = IntPtr.Zero;
+            if (readOverlapped != null)
+                Overlapped.Free(readOverlapped);
+            if (writeOverlapped != null)
+                Overlapped.Free(writeOverlapped);
+            readOverlapped = writeOverlapped = null;
         }
         public void Dispose()
         {
             // The flag is set first, so any later use of the port throws ObjectDisposedException.
             _IsDisposed = true;
             Close();
+            writeEvent.Close();
+            readEvent.Close();
         }
         
         internal int BytesAvailable
@@ -465,17 +498,20 @@ namespace Galsanor.Comms.Win
         	writeOverlapped->OffsetHigh = 0;
 			writeOverlapped->OffsetLow = 0;
             uint numBytesWritten = 0;
+            int numBytesDone;
             bool res;
             fixed (byte* pBuf = buf)
             {
                 res = WriteFile(hPort, (IntPtr)(pBuf + start),
                     count, out numBytesWritten, writeOverlapped);
+                // ERROR_IO_PENDING is the normal start of an overlapped write. Write waits for it
+                // to finish while buf is still pinned, so the OVERLAPPED is free for the next call.
+                if (!res && Marshal.GetLastWin32Error() == ERROR_IO_PENDING)
+                    res = GetOverlappedResult(hPort, writeOverlapped, out numBytesDone, true);
             }
             if (!res)
             {
                 int errCode = Marshal.GetLastWin32Error();
-                // ERROR_IO_PENDING is the normal start of an overlapped write. Write returns
-                // without waiting for it to finish.
                 if (errCode != ERROR_IO_PENDING)
                     throwWinError(errCode);
             }

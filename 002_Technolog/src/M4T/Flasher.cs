@@ -35,11 +35,13 @@ namespace Technolog.M4T
 		/// </summary>
 		void KeepaliveTimer_Elapsed(object sender, ElapsedEventArgs e)
 		{
-			if (port != null)
-			{
-				byte[] probeData = new byte[] { 0xFF };
-				port.Write(probeData, 0, 1);
-			}
+			// A tick that comes after the timer was stopped under the same lock writes nothing.
+			lock (KeepaliveTimer)
+				if (port != null && KeepaliveTimer.Enabled)
+				{
+					byte[] probeData = new byte[] { 0xFF };
+					port.Write(probeData, 0, 1);
+				}
 		}
 
 		/// <summary>
@@ -215,8 +217,9 @@ namespace Technolog.M4T
 				finally
 				{
 					// The keepalive is stopped before any packet is sent, so no 0xFF byte lands
-					// between packet bytes.
-					KeepaliveTimer.Enabled = false;
+					// between packet bytes; the lock waits out a tick that is writing.
+					lock (KeepaliveTimer)
+						KeepaliveTimer.Enabled = false;
 				}
 
 				if (!loadingConfirmed)

@@ -201,7 +201,8 @@ namespace Technolog.Solnelix
 			#region show label data
 
 			// The serial-number check and the coefficient comparison are skipped when the device
-			// could not be read (dev_sn is null).
+			// could not be read (dev_sn is null); the label's data are still shown, and the test
+			// then fails.
 			if ( dev_sn != null && dev_sn.Value != cd.sn )
 				throw new ETestFailure( "серийный номер прибора не соответствует содержимому QR-кода" );
 
@@ -235,6 +236,8 @@ namespace Technolog.Solnelix
 				else
 					throw new ETestFailure( "коэффициенты прибора не соответствуют содержимому QR-кода" );
 			}
+			else
+				throw new ETestFailure( "коэффициенты прибора не считаны" );
 
 			#endregion
 		}

@@ -208,9 +208,11 @@ namespace Technolog.Solnelix
                             if (m.K > m.Kmax) m.Kmax = m.K;
                             if (m.K < m.Kmin) m.Kmin = m.K;
                             //сумма K для среднего значения
+                            var prevKavg = m.nIterations > 1 ? m.accK / (m.nIterations - 1) : m.K;
                             m.accK += m.K;
                             //сумма квадратов отклонений для стандартного отклонения относительно среднего
-                            m.accSq += (m.K - m.Kavg) * (m.K - m.Kavg);
+                            //(от прежнего и от нового среднего, по Уэлфорду)
+                            m.accSq += (m.K - prevKavg) * (m.K - m.Kavg);
 
                             // Cancellation is checked inside the lock after each meter, so a
                             // cancel can end the run partway through a pass.

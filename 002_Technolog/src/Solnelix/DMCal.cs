@@ -748,7 +748,7 @@ namespace Technolog.Solnelix
                                 if (stabTime == DateTime.MinValue || (DateTime.Now - stabTime).TotalMinutes < 3) warn = warn | CalWarnings.ShortStableTime;
                                 // sD1e stays null until Qэ has been given once during stable
                                 // averaging. Until then these two checks are skipped.
-                                if (md.sD1e != null && Math.Abs(md.Q - md.Qavg.Value) > Math.Abs(md.sD1e.Value * 3))
+                                if (md.sD1e != null && Math.Abs((md.Q - md.Qavg.Value) / md.Qavg.Value * 100) > Math.Abs(md.sD1e.Value * 3))
                                 {
                                     warn = warn | CalWarnings.QSignificantlyDiffersFromQavg;
                                 }

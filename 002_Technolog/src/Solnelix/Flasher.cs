@@ -50,8 +50,11 @@ namespace Technolog.Solnelix
 	    void KeepaliveTimer_Elapsed(object sender, ElapsedEventArgs e)
 	    {
             byte[] buf = {0xFF};
-            // port is null outside InternalExecute, so a late tick writes nothing.
-            port?.Write(buf, 0, 1);
+            // port is null outside InternalExecute, so a late tick writes nothing; nor does one
+            // that comes after the timer was stopped under the same lock.
+            lock (KeepaliveTimer)
+                if (KeepaliveTimer.Enabled)
+                    port?.Write(buf, 0, 1);
 	    }
 
 	    /// <summary>
@@ -188,8 +191,9 @@ namespace Technolog.Solnelix
 				finally
 				{
 					// The keepalive must stop before packets go out so no 0xFF byte lands inside a
-					// packet.
-					KeepaliveTimer.Enabled = false;
+					// packet; the lock waits out a tick that is writing.
+					lock (KeepaliveTimer)
+						KeepaliveTimer.Enabled = false;
 				}
 
 				if (!okFirmware)

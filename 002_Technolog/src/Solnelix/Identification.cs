@@ -254,6 +254,9 @@ namespace Technolog.Solnelix {
             // Inquire.
             lock(identList) {
                 identList.Clear();
+                // The search runs anew under the same lock, so the test never sees the list
+                // half filled; Inquire enables both buttons again when it ends.
+                Inquire();
             }
         }
 
@@ -298,9 +301,10 @@ namespace Technolog.Solnelix {
                 cFrame.RefreshTable();
                 Sleep(500);
                 // This check runs after the table refresh and pause, so an empty table is still
-                // shown before the test fails.
-                if(identList.Count == 0)
-                    throw new Exception("приборы не обнаружены");
+                // shown before the test fails. It waits for a search the operator has started.
+                lock(identList)
+                    if(identList.Count == 0)
+                        throw new Exception("приборы не обнаружены");
             } finally {
                 cFrame.SetEnabled(cFrame.searchButton, false);
                 cFrame.SetEnabled(cFrame.exitButton, false);

@@ -294,6 +294,8 @@ namespace Technolog.Solnelix
                                 }
                                 catch ( Exception ex)
                                 {
+                                    // the printer is not held until the next print run
+                                    labelPrinter.Disconnect();
                                     Test.MessageBoxInvoke(ex.Message, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                                 }
                             }

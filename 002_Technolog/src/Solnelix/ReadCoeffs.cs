@@ -136,26 +136,36 @@ namespace Technolog.Solnelix
             lock (identList)
             {
                 listUpdating = true;
-                foreach (var dev in devs)
+                // cleared even when a read fails, so later edits are written back again
+                try
                 {
-                    var tvals = ts.readTags(dev.nt, nvals, addrs);
+                    foreach (var dev in devs)
+                    {
+                        // the keep-alive poll of the test thread uses the same link
+                        object[] tvals;
+                        lock (connLock)
+                            tvals = ts.readTags(dev.nt, nvals, addrs);
 
-                    // Single throws if no record, or more than one, has this serial number, so
-                    // duplicate serial numbers across devices fail the read.
-                    var idRec = identList.Single(x => x.SN == dev.serialNo);
-                    idRec.Qmax = Convert.ToString(tvals[0]);
-                    idRec.Q = Convert.ToDouble(tvals[1]);
-                    idRec.Z = Convert.ToDouble(tvals[2]);
-                    idRec.kZ = Convert.ToDouble(tvals[3]);
-                    idRec.kV = Convert.ToDouble(tvals[4]);
-                    idRec.kN = Convert.ToDouble(tvals[5]);
-                    idRec.gK = Convert.ToDouble(tvals[6]);
-                    // Shown as eight hex digits, for example 255 becomes 000000FF; the value must
-                    // unbox as UInt32 or the cast throws.
-                    idRec.ZS2 = ((UInt32)tvals[7]).ToString("X8");
-                    idRec.CalMode = Convert.ToString(tvals[8]);
+                        // Single throws if no record, or more than one, has this serial number, so
+                        // duplicate serial numbers across devices fail the read.
+                        var idRec = identList.Single(x => x.SN == dev.serialNo);
+                        idRec.Qmax = Convert.ToString(tvals[0]);
+                        idRec.Q = Convert.ToDouble(tvals[1]);
+                        idRec.Z = Convert.ToDouble(tvals[2]);
+                        idRec.kZ = Convert.ToDouble(tvals[3]);
+                        idRec.kV = Convert.ToDouble(tvals[4]);
+                        idRec.kN = Convert.ToDouble(tvals[5]);
+                        idRec.gK = Convert.ToDouble(tvals[6]);
+                        // Shown as eight hex digits, for example 255 becomes 000000FF; the value must
+                        // unbox as UInt32 or the cast throws.
+                        idRec.ZS2 = ((UInt32)tvals[7]).ToString("X8");
+                        idRec.CalMode = Convert.ToString(tvals[8]);
+                    }
                 }
-                listUpdating = false;
+                finally
+                {
+                    listUpdating = false;
+                }
             }
         }
 
