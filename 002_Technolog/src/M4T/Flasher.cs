@@ -53,9 +53,9 @@ namespace Technolog.M4T
 			string ret = "";
 			for (int i = 0; i < len; i++)
 			{
-				int offsetIncremented = offset + i;
-				if (buf[offsetIncremented] >= 0x20 && buf[offsetIncremented] < 0x80)
-					ret += ((char)buf[offsetIncremented]).ToString();
+				int index = offset + i;
+				if (buf[index] >= 0x20 && buf[index] < 0x80)
+					ret += ((char)buf[index]).ToString();
 				else
 					ret += " ";
 			}
@@ -65,9 +65,6 @@ namespace Technolog.M4T
 		protected override void InternalExecute()
 		{
 			M4TestSet set = OwnerSet as M4TestSet;
-
-			const byte LOADER_ACK = 0x06;
-			const byte LOADER_NACK = 0x15;
 
 			byte[] recvBuffer = new byte[128];
 			int recvPointer = 0;
@@ -167,17 +164,17 @@ namespace Technolog.M4T
 
 					stIdent.Active = true;
 
-					HexMemoryStream psm = new HexMemoryStream();
-					psm.LoadFromFile(filePath, 0x1D020000, 0x1D07FFFF);
-					byte[] psmArr = psm.ToArray();
+					HexMemoryStream program = new HexMemoryStream();
+					program.LoadFromFile(filePath, 0x1D020000, 0x1D07FFFF);
+					byte[] programBytes = program.ToArray();
 
-					HexMemoryStream huge = new HexMemoryStream();
-					huge.LoadFromFile(filePath, 0x1FC08000, 0x1FC08FFF);
-					byte[] hugeArr = huge.ToArray();
+					HexMemoryStream bootRegion = new HexMemoryStream();
+					bootRegion.LoadFromFile(filePath, 0x1FC08000, 0x1FC08FFF);
+					byte[] bootRegionBytes = bootRegion.ToArray();
 
 					// The 12-character identifier sits at 0x1D07FFE0, offset 0x5FFE0 of the image
 					// loaded from 0x1D020000.
-					string id = getReadableString(psmArr, 0x5FFE0, 12);
+					string id = getReadableString(programBytes, 0x5FFE0, 12);
 					stIdent.Text = id;
 
 					if (id.Substring(0, 3).ToUpper() != "F10")
@@ -188,26 +185,26 @@ namespace Technolog.M4T
 					// The sum starts at this seed, adds every program byte except the last four
 					// and every byte of the second region, then is negated in two's complement. A
 					// sum of 0x10 gives 0xFFFFFFF0.
-					uint initialCrcValue = 0x001FCD01;
+					uint checksum = 0x001FCD01;
 
-					for (int i = 0; i < psmArr.Length - 4; i++)
+					for (int i = 0; i < programBytes.Length - 4; i++)
 					{
-						initialCrcValue += psmArr[i];
+						checksum += programBytes[i];
 					}
 
-					for (int i = 0; i < hugeArr.Length; i++)
+					for (int i = 0; i < bootRegionBytes.Length; i++)
 					{
-						initialCrcValue += hugeArr[i];
+						checksum += bootRegionBytes[i];
 					}
 
-					initialCrcValue = ~initialCrcValue;
-					initialCrcValue += 1;
+					checksum = ~checksum;
+					checksum += 1;
 
 					// The stored value is the last four bytes of the program image, read
 					// little-endian.
-					uint crcFromFile = BitConverter.ToUInt32(psmArr, psmArr.Length - 4);
+					uint storedChecksum = BitConverter.ToUInt32(programBytes, programBytes.Length - 4);
 
-					if (initialCrcValue != crcFromFile)
+					if (checksum != storedChecksum)
 					{
 						if (MessageBox.Show("Ошибка контрольной суммы загружаемого ПО\r\nВсе равно загрузить?",
 							Application.ProductName, MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes)
@@ -287,14 +284,14 @@ namespace Technolog.M4T
 						port.Write(packet, 0, packet.Length);
 						retVal = port.ReadByte();
 
-						if (retVal != 0x15)
+						if (retVal != LOADER_NACK)
 						{
 							break;
 						}
 						NackCounter++;
 					}
 
-					if (retVal != 0x06)
+					if (retVal != LOADER_ACK)
 					{
 						throw new ETestFailure("нет подтверждения программирования FLASH");
 					}
