@@ -121,7 +121,7 @@ namespace Technolog.Spt940
         internal class mVar
         {
             internal string name;
-            internal int? idx;
+            internal int? recordIndex;
             internal string rangeVarName;
             internal FloatRange range;
             internal int rowIndex;
@@ -130,7 +130,7 @@ namespace Technolog.Spt940
             public mVar(string name, int? inRecordIndex, string rangeVarName)
             {
                 this.name = name;
-                this.idx = inRecordIndex;
+                this.recordIndex = inRecordIndex;
                 this.rangeVarName = rangeVarName;
             }
         }
@@ -311,8 +311,8 @@ namespace Technolog.Spt940
 
                 foreach (mVar v in devVars)
                 {
-                    if (v.idx != null)
-                        v.value = (float)inRecord.values[(int)v.idx];
+                    if (v.recordIndex != null)
+                        v.value = (float)inRecord.values[(int)v.recordIndex];
                 }
 
                 // чтение меток относительного доступа
@@ -340,14 +340,14 @@ namespace Technolog.Spt940
                 try
                 {
                     // находим поле результата
-                    FieldInfo tagVar = testVars.SingleOrDefault(x => x.Name == v.name);
-                    if (tagVar == null)
+                    FieldInfo resultVar = testVars.SingleOrDefault(x => x.Name == v.name);
+                    if (resultVar == null)
                         throw new Exception("внутренняя ошибка: отсутствует переменная-результат " + v.name);
 
                     // форматируем и проверяем входимость в диапазон
                     string s = v.value.ToString("0." + new string('0',v.range.FractionalDigits));
                     cFrame.SetCell(2, v.rowIndex, s);
-                    tagVar.SetValue(this, s);
+                    resultVar.SetValue(this, s);
                     isTestOk = v.range.Check(devVars[di].value);
                 }
                 catch (FormatException)

@@ -43,9 +43,9 @@ namespace Technolog.Spt940
             // DeviceVersion is expected to hold at least four space-separated words, with the type
             // in the third and the version in the fourth. Fewer words throws
             // IndexOutOfRangeException.
-            string[] ss = ts.DeviceVersion.Split(' ');
-            string devType = ss[2];
-            string devVer = ss[3];
+            string[] versionWords = ts.DeviceVersion.Split(' ');
+            string devType = versionWords[2];
+            string devVer = versionWords[3];
             try
             {
                 uint inBootloader = Convert.ToUInt32(ts.readTag(255, 0, 8225));
@@ -66,19 +66,19 @@ namespace Technolog.Spt940
                 throw new Exception("некорректный размер файла");
             int verEndOffset = VER_OFFSET;
             // The ID string starts at VER_OFFSET and ends at the first zero byte. If no zero byte
-            // comes before the end of the file, sss stays null and the file is rejected.
+            // comes before the end of the file, firmwareIdent stays null and the file is rejected.
             while (verEndOffset < data.Length)
                 if (data[verEndOffset] != 0)
                     verEndOffset++;
                 else
                     break;
-            string sss = null;
+            string firmwareIdent = null;
             if (verEndOffset < data.Length)
-                sss = Encoding.ASCII.GetString(data, VER_OFFSET, verEndOffset - VER_OFFSET);
+                firmwareIdent = Encoding.ASCII.GetString(data, VER_OFFSET, verEndOffset - VER_OFFSET);
 
-            if (String.IsNullOrEmpty(sss))
+            if (String.IsNullOrEmpty(firmwareIdent))
                 throw new Exception("некорректный или отсутствующий идентификатор загружаемого ПО");
-            string[] firmwareVerInfo = sss.Split(' ');
+            string[] firmwareVerInfo = firmwareIdent.Split(' ');
             string fwType = firmwareVerInfo[0];
             if (fwType != devType)
                 throw new Exception("идентификатор загружаемого ПО (" + fwType + ") не соответствует целевому прибору");

@@ -33,11 +33,11 @@ namespace Technolog.Spt940
             {
                 try
                 {
-                    byte[] invoke = ts.ConnectUSB();
+                    byte[] ident = ts.ConnectUSB();
                     // A 3-second read timeout, so a stalled reply fails the request instead of
                     // hanging the test.
                     ts.conn.ReadTimeout = 3000;
-                    stConnect.Text = "OK, ответ " + BitConverter.ToString(invoke).Replace('-',' ');
+                    stConnect.Text = "OK, ответ " + BitConverter.ToString(ident).Replace('-',' ');
                 }
                 catch (Exception e)
                 {
@@ -52,7 +52,7 @@ namespace Technolog.Spt940
                     ts.readTags(255, new int[3], new int[] { 0x2040, 0x2041, 0x2042 });
                     // With iterations of zero or less the loop never runs and no division takes
                     // place.
-                    stCheck.Progress = (int)((i + 1) * 100.0 / (double)iterations);
+                    stCheck.Progress = (int)((i + 1) * 100.0 / iterations);
                 }
             }
             finally
