@@ -35,16 +35,16 @@ namespace Technolog.M4T
                 int savedTimeout = ts.conn.ReadTimeout;
                 ts.conn.ReadTimeout = 500;
 
-                object daq = null;
+                object state = null;
                 try
                 {
                     // Up to five attempts; each communication error is swallowed and retried, so
-                    // daq stays null only if every attempt failed.
+                    // state stays null only if every attempt failed.
                     for (int retries = 0; retries < 5; ++retries)
                     {
                         try
                         {
-                            daq = ts.readTag(0xff, 0, this.switchStateTagNo);
+                            state = ts.readTag(0xff, 0, this.switchStateTagNo);
                             break;
                         }
                         catch (Galsanor.Comms.ECommException) { }
@@ -52,16 +52,16 @@ namespace Technolog.M4T
 
                     // Accepts only a UInt32 of 0 or 1; anything else, including null when all five
                     // reads failed, aborts the test with the raw value in the message.
-                    if (!(daq is UInt32) || (UInt32)daq > 1)
+                    if (!(state is UInt32) || (UInt32)state > 1)
                         throw new Exception(
-                            string.Format("недопустимое значение переменной {0} ({1}) : '{2}'", this.switchStateTagNo, this.switchName, (daq == null ? "null" : Convert.ToString(daq))));
+                            string.Format("недопустимое значение переменной {0} ({1}) : '{2}'", this.switchStateTagNo, this.switchName, (state == null ? "null" : Convert.ToString(state))));
                 }
                 finally
                 {
                     ts.conn.ReadTimeout = savedTimeout;
                 }
 
-                return Convert.ToBoolean(daq);
+                return Convert.ToBoolean(state);
             }
         }
 

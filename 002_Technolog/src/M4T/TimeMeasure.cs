@@ -53,7 +53,7 @@ namespace Technolog.M4T
 			stResults = new VSUserControl( this, 2, null, cFrame, UserControlHeightMode.Fixed );
 		}
 
-		float readTime()
+		float readF1()
 		{
 			var F1 = ( float )ts.readTag( 0xFF, 0, TAG_F1 );
 			// The number of decimals comes from the range. For example, FractionalDigits = 3 gives
@@ -95,7 +95,7 @@ namespace Technolog.M4T
 			{
 				Sleep( 1000 );
 
-				F1 = readTime();
+				F1 = readF1();
 				stWait.Progress = ( i + 1 ) * 100 / 16;
 
 				if ( nr_F1.Check( F1 ) )

@@ -70,7 +70,7 @@ namespace Sks
             buf.Add((byte)Cmd);
             buf.AddRange(Args);
             buf.AddRange(terminate);
-            int ar = RetLength + 2;
+            int replyLength = RetLength + 2;
             Exception lastEx = null;
             // Up to three attempts; after the third failure the last error message is wrapped into
             // a single exchange error.
@@ -80,13 +80,13 @@ namespace Sks
                 {
 
                     sp.Write(buf.ToArray(), 0, buf.Count);
-                    byte[] r = readBlk(ar);
+                    byte[] reply = readBlk(replyLength);
                     // The reply is RetLength data bytes followed by a two-character "OK"; any
                     // other trailer counts as a failed exchange and is retried.
-                    if (Encoding.ASCII.GetString(r, r.Length - 2, 2).ToUpper() != "OK")
+                    if (Encoding.ASCII.GetString(reply, reply.Length - 2, 2).ToUpper() != "OK")
                         throw new Exception(@"нет подтверждения");
                     byte[] result = new byte[RetLength];
-                    Array.Copy(r, result, RetLength);
+                    Array.Copy(reply, result, RetLength);
                     return result;
                 }
                 catch (Exception ex)
@@ -188,7 +188,7 @@ namespace Sks
 
         public void Set_DO(byte mask)
         {
-            SetRAM(105, (byte)(mask & 0x0f));
+            SetRAM(105, mask & 0x0f);
         }
 
         public void Setup_N(int Channel, int PulseCount, int PulseParams)
