@@ -65,8 +65,6 @@ namespace Technolog.M4T
 					CheckCancel();
 
 					ts.readTags( 255, new int[ 3 ], new int[] { 0x2040, 0x2041, 0x2042 } );
-					// Uses floating point so the percentage is correct for any iteration count.
-					// With iterations <= 0 the loop does not run.
 					stCheck.Progress = ( int )( ( i + 1 ) * 100.0 / iterations );
 				}
 			}

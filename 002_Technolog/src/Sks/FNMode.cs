@@ -6,9 +6,12 @@ namespace Sks
 	public enum FNMode: byte
 	{
 		/// <summary>
-		/// The underlying type is byte, so each mode fits in one byte; only 0 and 1 are defined.
+		/// Меры частоты F
 		/// </summary>
 		F = 0,
+		/// <summary>
+		/// Меры количества импульсов N
+		/// </summary>
 		N = 1
 	}
 }

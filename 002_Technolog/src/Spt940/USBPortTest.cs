@@ -50,8 +50,6 @@ namespace Technolog.Spt940
                 {
                     CheckCancel();
                     ts.readTags(255, new int[3], new int[] { 0x2040, 0x2041, 0x2042 });
-                    // With iterations of zero or less the loop never runs and no division takes
-                    // place.
                     stCheck.Progress = (int)((i + 1) * 100.0 / iterations);
                 }
             }

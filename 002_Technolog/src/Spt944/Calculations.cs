@@ -10,9 +10,6 @@ namespace Technolog.Spt944
     /// </summary>
     class Calculations : Test
     {
-        /// <summary>
-        /// Pulse counts and control values are stored as double, like the measure values below.
-        /// </summary>
         [Parameter(Name = "СКС6 число импульсов N0")]
         public double sks_N0_count;
 
@@ -51,10 +48,6 @@ namespace Technolog.Spt944
         [Parameter(Name = "Диапазон Gm1")]
         public FloatRange nr_Gm1;
 
-        /// <summary>
-        /// Each range pairs with a TV1_ and a TV2_ result of the same suffix. For example, nr_t1
-        /// pairs with TV1_t1 and TV2_t1.
-        /// </summary>
         [Parameter(Name = "Диапазон Gm2")]
         public FloatRange nr_Gm2;
 
@@ -111,9 +104,6 @@ namespace Technolog.Spt944
         [Result(Name = "Диапазон Qг")]
         public Single TV1_Gм1;
 
-        /// <summary>
-        /// Results are Single, while the parameters above are double.
-        /// </summary>
         [Result(Name = "ТВ1_Gм1")]
         public Single TV1_Gm1;
 
@@ -168,9 +158,6 @@ namespace Technolog.Spt944
         [Result(Name = "ТВ1_Qг")]
         public Single TV1_Qg;
 
-        /// <summary>
-        /// The TV2 results repeat the TV1 list in the same order, Gm1 through Qg.
-        /// </summary>
         [Result(Name = "ТВ2_Gм1")]
         public Single TV2_Gm1;
 
@@ -225,9 +212,6 @@ namespace Technolog.Spt944
         [Result(Name = "ТВ2_Qг")]
         public Single TV2_Qg;
 
-        /// <summary>
-        /// Only passes its arguments to Test.
-        /// </summary>
         public Calculations(TestSet Set, String Name, String Description, String[] Args) :
             base(Set, Name, Description, Args)
         {

@@ -6,9 +6,6 @@ namespace Technolog.Spt944
 {
     class DigitalInputs : Test
     {
-        /// <summary>
-        /// Declares no parameters or results; any behaviour comes from the Test base class.
-        /// </summary>
         public DigitalInputs(TestSet Set, String Name, String Description, String[] Args) :
             base(Set, Name, Description, Args)
         {

@@ -5,8 +5,7 @@ using System.Windows.Forms;
 namespace Technolog.Spt944
 {
     /// <summary>
-    /// Uses the same SKS6 measures as Calculations, but its ranges are per channel and it declares
-    /// no Result fields.
+    /// The СКС-6 measures and the ranges of the values measured on TV1 and TV2.
     /// </summary>
     class Metrology : Test
     {
@@ -31,10 +30,6 @@ namespace Technolog.Spt944
         [Parameter(Name = "СКС6 мера F1", Editor = EditorKind.SKS6_F)]
         public double sks_F1;
 
-        /// <summary>
-        /// These names use G1–G3, unlike nr_Gm1–Gm3 in Calculations. Fields with equal display
-        /// names in the two tests are still separate fields.
-        /// </summary>
         [Parameter(Name = "Диапазон TV1_G1")]
         public FloatRange nr_TV1_G1;
 
@@ -66,9 +61,6 @@ namespace Technolog.Spt944
         public FloatRange nr_TV1_P3;
 
 
-        /// <summary>
-        /// The TV2 block mirrors TV1 with ten ranges each; there are no V, M or Q ranges here.
-        /// </summary>
         [Parameter(Name = "Диапазон TV2_G1")]
         public FloatRange nr_TV2_G1;
 
