@@ -7,9 +7,6 @@ namespace Technolog
 	/// </summary>
 	public class ETestFailure : Exception
 	{
-		/// <summary>
-		/// Thrown when a circuit test fails.
-		/// </summary>
 		public ETestFailure() : base() {}
 		public ETestFailure(string Message) : base(Message) {}
 	}

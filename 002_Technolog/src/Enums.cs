@@ -7,10 +7,6 @@ namespace Technolog
 	/// </summary>
 	public enum TestState
 	{
-		/// <summary>
-		/// The Description strings are user-facing text; values are implicit, 0 to 4 in declaration
-		/// order.
-		/// </summary>
 		[Description("Ожидание")]
 		Idle,
 		[Description("Выполняется")]
@@ -28,7 +24,7 @@ namespace Technolog
 	/// </summary>
 	public enum ParameterStorageType
 	{
-		/// <summary>Локальная память устройства.</summary>
+		/// <summary>Локальные настройки рабочего места (profileParams.xml).</summary>
 		Local = 0,
 		/// <summary>Пользовательский профиль приложения.</summary>
 		Profile = 1

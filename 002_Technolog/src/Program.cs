@@ -189,8 +189,6 @@ namespace Technolog
                         }
                     else if (ext == ".xml")
                         {
-                        // Init runs before Application.Run, so SwitchToLegacy takes its
-                        // Environment.Exit path here.
                         SwitchToLegacy(initialSet);
                         }
                     else
