@@ -31,16 +31,16 @@ namespace Technolog {
          string fmt = "0." + new string('#', significantDigits);
          this.Min = fMin.ToString(fmt, System.Globalization.CultureInfo.InvariantCulture);
          this.Max = fMax.ToString(fmt, System.Globalization.CultureInfo.InvariantCulture);
-         int minFrDC = frDigCnt(this.Min);
-         int maxFrDC = frDigCnt(this.Max);
-         this.FractionalDigits = Math.Max(minFrDC, maxFrDC);
+         int minDigits = fractionalDigitCount(this.Min);
+         int maxDigits = fractionalDigitCount(this.Max);
+         this.FractionalDigits = Math.Max(minDigits, maxDigits);
       }
 
       public static FloatRange FromString(string rangeStr) {
          if (String.IsNullOrEmpty(rangeStr)) return null;
          // Split only at the first "..", e.g. "0.5 .. 1.25"; any text after it stays in the right
          // part.
-         string[] parts = rangeStr.ToString().Split(new string[] { ".." }, 2, StringSplitOptions.None);
+         string[] parts = rangeStr.Split(new string[] { ".." }, 2, StringSplitOptions.None);
          if (parts.Length != 2) throw new Exception("FloatRange: некорректная входная строка: " + rangeStr);
          FloatRange res = new FloatRange();
          CultureInfo ci = CultureInfo.InvariantCulture;
@@ -49,14 +49,14 @@ namespace Technolog {
          res.Min = parts[0].Trim();
          res.Max = parts[1].Trim();
          if (res.fMin > res.fMax) throw new Exception("FloatRange: левая граница диапазона должна быть меньше или равна правой: " + rangeStr);
-         res.FractionalDigits = frDigCnt(res.Min);
+         res.FractionalDigits = fractionalDigitCount(res.Min);
          // Both bounds must be written with the same number of decimals, e.g. "0.50..1.25" is
          // accepted but "0.5..1.25" is not.
-         if (res.FractionalDigits != frDigCnt(res.Max)) throw new Exception("FloatRange: количество знаков в дробных частях не совпадает: " + rangeStr);
+         if (res.FractionalDigits != fractionalDigitCount(res.Max)) throw new Exception("FloatRange: количество знаков в дробных частях не совпадает: " + rangeStr);
          return res;
       }
 
-      private static int frDigCnt(string sDbl) {
+      private static int fractionalDigitCount(string sDbl) {
          // Counts characters after the '.', so the text must be in invariant format with no spaces
          // after it.
          if (!sDbl.Contains(".")) return 0;

@@ -39,12 +39,12 @@ namespace Technolog
 			}
 			// The checksum makes the sum of all record bytes 0 mod 256; the count is subtracted
 			// here, the rest in the loop.
-			byte checkSumm = unchecked((byte)-byteCnt);
+			byte checkSum = unchecked((byte)-byteCnt);
 			for (int i = 0; i < byteCnt + 3; i++)
 			{
-				checkSumm -= lineBytes[i];
+				checkSum -= lineBytes[i];
 			}
-			if (checkSumm != lineBytes[byteCnt + 3]) throw new Exception("ошибка контрольной суммы в строке hex-файла: " + line);
+			if (checkSum != lineBytes[byteCnt + 3]) throw new Exception("ошибка контрольной суммы в строке hex-файла: " + line);
 			typeOfRecord = lineBytes[2];
 			switch (typeOfRecord)
 			{
@@ -73,8 +73,8 @@ namespace Technolog
 		/// </summary>
 		private void LoadHex(String FileName)
 		{
-			List<String> lns = new List<string>();
-			lns.AddRange(File.ReadAllLines(FileName));
+			List<String> lines = new List<string>();
+			lines.AddRange(File.ReadAllLines(FileName));
 			try
 			{
 				// The stream is emptied first. With a limit, it is then filled with 0xFF over
@@ -86,11 +86,11 @@ namespace Technolog
 					byte[] theImage = Enumerable.Repeat((byte)0xFF, imageSize).ToArray();
 					this.Write(theImage, 0, imageSize);
 				}
-				for (int i = 0; i < lns.Count; i++)
+				for (int i = 0; i < lines.Count; i++)
 				{
-					int addr; byte tOfR;
-					byte[] data = HexParseLine(lns[i], out tOfR, out addr);
-					if (tOfR == 0 && data != null && data.Length > 0)
+					int addr; byte typeOfRecord;
+					byte[] data = HexParseLine(lines[i], out typeOfRecord, out addr);
+					if (typeOfRecord == 0 && data != null && data.Length > 0)
 					{
 						// Only the start address is tested; a record starting inside the window
 						// can still write past imageLimit and grow the stream.
@@ -105,7 +105,7 @@ namespace Technolog
 							this.Write(data, 0, data.Length);
 						}
 					}
-					else if (tOfR == 1) break;//Если встретился End Of File, то закончить обработку
+					else if (typeOfRecord == 1) break;//Если встретился End Of File, то закончить обработку
 				}
 			}
 			catch (Exception e)
