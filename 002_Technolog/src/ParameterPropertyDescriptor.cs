@@ -12,28 +12,28 @@ namespace Technolog
         private object _obj = null;
         private FieldInfo _fi = null;
 
-        private ParameterAttribute psa;
+        private ParameterAttribute paramAttr;
 
         /// <summary>
         /// Shows a field (not a property) of obj in a property grid; the field must carry
-        /// ParameterAttribute, otherwise psa is null and the members below throw.
+        /// ParameterAttribute, otherwise paramAttr is null and the members below throw.
         /// </summary>
         internal ParameterPropertyDescriptor(object obj, FieldInfo fieldInfo)
             : base(fieldInfo.Name, null)
         {
             _obj = obj;
             _fi = fieldInfo;
-            psa = Attribute.GetCustomAttribute(_fi, typeof(ParameterAttribute)) as ParameterAttribute;
+            paramAttr = Attribute.GetCustomAttribute(_fi, typeof(ParameterAttribute)) as ParameterAttribute;
         }
         public override Type PropertyType { get { return _fi.FieldType; } }
-        public override string DisplayName { get { return psa.Name ?? _fi.Name; } }
+        public override string DisplayName { get { return paramAttr.Name ?? _fi.Name; } }
         public override System.ComponentModel.TypeConverter Converter
         {
             get
             {
                 // Editor kinds with no converter listed here use the default converter for the
                 // field type.
-                switch (psa.Editor)
+                switch (paramAttr.Editor)
                 {
                     case EditorKind.SKS6_I: return new Sks.Sks6_I_TypeConverter();
                     case EditorKind.SKS6_R: return new Sks.Sks6_R_TypeConverter();
@@ -49,14 +49,14 @@ namespace Technolog
 			if (this._fi.FieldType == typeof(FloatRange)) 
 				 return new FloatRangeUITypeEditor();
 
-			switch (psa.Editor) {
-                case EditorKind.FileSelector: return new MyFileNameEditor(psa.ExtraParams);
+			switch (paramAttr.Editor) {
+                case EditorKind.FileSelector: return new MyFileNameEditor(paramAttr.ExtraParams);
                 case EditorKind.SerialPort: return new Galsanor.WinUtils.SerialPortUITypeEditor();
             }
 
             return base.GetEditor(editorBaseType);
         }
-        public override string Description { get { return psa.Description; } }
+        public override string Description { get { return paramAttr.Description; } }
 
         public override void SetValue(object component, object value)
         {

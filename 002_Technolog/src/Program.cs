@@ -75,7 +75,7 @@ namespace Technolog
         static void Main(string[] args)
             {
             string forcedProfile = null;
-            bool syncLocalProfileParams = false;
+            bool switchProfile = false;
             foreach (string s in args)
             {
                 // Options are matched in lower case, but values are cut from the original argument
@@ -114,7 +114,7 @@ namespace Technolog
                     forcedProfile = RelativeFilename.InterpretRelativePath(s.Substring(i + 1, s.Length - i - 1));
                     // Only /switchprofile makes Init save the chosen profile as the default;
                     // /profile affects this run alone.
-                    syncLocalProfileParams = arg.StartsWith("/switch");
+                    switchProfile = arg.StartsWith("/switch");
                 }
                 else
                 {
@@ -148,7 +148,7 @@ namespace Technolog
 
             // Init runs before MainForm is created, so Settings and CurrentTestSet are ready when
             // the form is built.
-            Init(forcedProfile, syncLocalProfileParams);
+            Init(forcedProfile, switchProfile);
 
             Application.Run(new MainForm());
         }
@@ -163,10 +163,10 @@ namespace Technolog
             {
                 Settings = Settings.Load(settingsFile);
 
-                string initialSet = forcedProfile;
+                string initialProfile = forcedProfile;
                 if (String.IsNullOrEmpty(forcedProfile))
                 {
-                    initialSet = Settings.Profile;
+                    initialProfile = Settings.Profile;
                 }
                 else
                 {
@@ -178,23 +178,23 @@ namespace Technolog
                         Settings.Save(settingsFile);
                     }
                 }
-                if (!String.IsNullOrEmpty(initialSet))
+                if (!String.IsNullOrEmpty(initialProfile))
                     {
                     // The extension check is case-sensitive, so ".PROFILE" is reported as
                     // unsupported.
-                    string ext = Path.GetExtension(initialSet);
+                    string ext = Path.GetExtension(initialProfile);
                     if (ext == TECHNOLOG_PROFILE_EXT)
                         {
-                        LoadProfile(initialSet);
+                        LoadProfile(initialProfile);
                         }
                     else if (ext == ".xml")
                         {
-                        SwitchToLegacy(initialSet);
+                        SwitchToLegacy(initialProfile);
                         }
                     else
                         {
                         // Reported like a profile that fails to load: the settings stay.
-                        MessageBox.Show(@"неподдерживаемый тип профиля: '" + initialSet + "'", Application.ProductName,
+                        MessageBox.Show(@"неподдерживаемый тип профиля: '" + initialProfile + "'", Application.ProductName,
                             MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                     }
                 }

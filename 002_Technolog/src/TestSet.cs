@@ -301,12 +301,12 @@ namespace Technolog
         /// <summary>
         /// Программно изменить порядок следования асинхронных тестов (используется при создании "динамического" профиля)
         /// </summary>
-        /// <param name="tag">Перемещаемый тест</param>
+        /// <param name="test">Перемещаемый тест</param>
         /// <param name="destination">Тест, после которого размещается перемещаемый</param>
-        internal void MoveTest(Test tag, Test destination)
+        internal void MoveTest(Test test, Test destination)
         {
-            _tests.Remove(tag);
-            _tests.Insert(_tests.IndexOf(destination) + 1, tag);
+            _tests.Remove(test);
+            _tests.Insert(_tests.IndexOf(destination) + 1, test);
         }
 
 
