@@ -27,8 +27,8 @@ namespace Tests.Technolog
 		public SPBusTests()
 		{
 			Ui.Reset();
-			string pp = Program.localProfileSettingsFile.Replace('\\', '/');
-			File.WriteAllText(pp, File.ReadAllText(pp).Replace("/tmp/technolog/spbus", line.A).Replace("/tmp/technolog/sks", standLine.A));
+			string settingsFile = Program.localProfileSettingsFile.Replace('\\', '/');
+			File.WriteAllText(settingsFile, File.ReadAllText(settingsFile).Replace("/tmp/technolog/spbus", line.A).Replace("/tmp/technolog/sks", standLine.A));
 			stand = new Sks6Stand(standLine.B);
 			stand.Start();
 		}

@@ -813,40 +813,40 @@ namespace Technolog.Spg761_3
             stResults.Active = true;
 
             // К считыванию допускаются тэги, для которых заданы диапазоны
-            mVar[] ttags = devVars.Where(x => x.range != null).ToArray();
-            List<string> mtg = new List<string>();
-            foreach (mVar mv in ttags)
-                mtg.Add(mv.tag);
+            mVar[] rangedVars = devVars.Where(x => x.range != null).ToArray();
+            List<string> tagNames = new List<string>();
+            foreach (mVar mv in rangedVars)
+                tagNames.Add(mv.tag);
 
-            // Метки считанных тэгов
-            string[] rtags = new string[mtg.Count];
+            // Значения считанных тэгов
+            string[] tagValues = new string[tagNames.Count];
             
-                // rtags is indexed in parallel with ttags below, so ReadTags must return one
-                // string per requested tag, in the same order.
+                // tagValues is indexed in parallel with rangedVars below, so ReadTags must return
+                // one string per requested tag, in the same order.
                 if (noprobe == false)
-                    rtags = ts.ReadTags(mtg.ToArray());
+                    tagValues = ts.ReadTags(tagNames.ToArray());
 
             // Признак ошибкт измерения
             bool fail = false;
 
             // Преобразование результатов
-            for (int i = 0; i < ttags.Length; i++)
+            for (int i = 0; i < rangedVars.Length; i++)
             {
-                mVar t = ttags[i];
+                mVar t = rangedVars[i];
                 bool tfail = false;
                 try
                 {
                     // An empty reply is replaced with visible text, so the operator sees that the
                     // device returned nothing rather than a blank cell.
-                    if (String.IsNullOrEmpty(rtags[i]))
-                        rtags[i] = "[пустая строка]";
-                    MyFrame.SetCell(3, t.rowIndex, rtags[i]);
+                    if (String.IsNullOrEmpty(tagValues[i]))
+                        tagValues[i] = "[пустая строка]";
+                    MyFrame.SetCell(3, t.rowIndex, tagValues[i]);
                     // The device value is parsed with the invariant culture, so it must use a dot
                     // as the decimal separator. The placeholder text set above for an empty reply
                     // cannot be parsed, so it ends up in the FormatException path and that row is
                     // marked failed.
-                    double d = Convert.ToDouble(rtags[i], CultureInfo.InvariantCulture);
-                    ttags[i].value = d;
+                    double d = Convert.ToDouble(tagValues[i], CultureInfo.InvariantCulture);
+                    rangedVars[i].value = d;
 
                     // Запись результата в переменые теста:
                     string to = t.caption.Replace(" ", "");
@@ -874,7 +874,7 @@ namespace Technolog.Spg761_3
                     fres.SetValue(this, val);
 
                     // The range is not null here, because only variables with a range were put
-                    // into ttags.
+                    // into rangedVars.
                     tfail = !t.range.Check(d);
                 }
                 catch (FormatException) { tfail = true; }

@@ -82,11 +82,11 @@ namespace Technolog.Spg761_3
             // is only available after it.
             base.Connect();
             //Проверка соответсвия исполнения
-            string r761 = "761.3v";
+            string prefix761_3 = "761.3v";
             // Both the 761.3 and 761.4 identification prefixes are accepted for this profile. Any
             // other connected device stops the test set.
-            string r762 = "761.4v";
-            if (!this.DevIdent.StartsWith(r761) && !this.DevIdent.StartsWith(r762))
+            string prefix761_4 = "761.4v";
+            if (!this.DevIdent.StartsWith(prefix761_3) && !this.DevIdent.StartsWith(prefix761_4))
                 throw new Exception("тип подключенного прибора не соответствует профилю");
 
         }

@@ -559,9 +559,9 @@ namespace Technolog.Spt963
 				MyFrame.SetCell(1, i, mv.name);
 				// The range field must exist under exactly rangeVarName, otherwise the step stops
 				// with an internal error.
-				var fi1 = fields.SingleOrDefault(x => x.Name == mv.rangeVarName);
-				if (fi1 == null) throw new Exception("внутренняя ошибка: отсутствует переменная-диапазон " + mv.rangeVarName);
-				mv.range = (FloatRange)fi1.GetValue(this);
+				var rangeField = fields.SingleOrDefault(x => x.Name == mv.rangeVarName);
+				if (rangeField == null) throw new Exception("внутренняя ошибка: отсутствует переменная-диапазон " + mv.rangeVarName);
+				mv.range = (FloatRange)rangeField.GetValue(this);
 				if (mv.range != null) MyFrame.SetCell(2, i, mv.range.ToString());
 				mv.rowIndex = i;
 				tagNames[i] = mv.tag;
@@ -572,7 +572,7 @@ namespace Technolog.Spt963
 			for (int i = 0; i < devVars.Length; i++)
 			{
 				mVar mv = devVars[i];
-				bool rangeCheck = false;
+				bool rangeFail = false;
 				string tagValueText = tagValues[i];
 				try
 				{
@@ -580,31 +580,31 @@ namespace Technolog.Spt963
 					// The result field name is the display name with Cyrillic т and п replaced by
 					// Latin t and p, for example "dWп3" becomes "dWp3".
 					String latName = mv.name.Replace('т', 't').Replace('п', 'p');
-					var fi2 = fields.SingleOrDefault(x => x.Name == latName);
-					if (fi2 == null) throw new Exception("внутренняя ошибка: отсутствует переменная-результат " + latName);
-					rangeCheck = !mv.range.Check(mv.value);
+					var resultField = fields.SingleOrDefault(x => x.Name == latName);
+					if (resultField == null) throw new Exception("внутренняя ошибка: отсутствует переменная-результат " + latName);
+					rangeFail = !mv.range.Check(mv.value);
 					// The shown precision follows the range, for example FractionalDigits 3 gives
 					// format "0.000", so 12.3456 is shown as "12.346".
 					string valueText = mv.value.ToString("0." + new string('0', mv.range.FractionalDigits));
 					MyFrame.SetCell(3, mv.rowIndex, valueText);
-					fi2.SetValue(this, valueText);
+					resultField.SetValue(this, valueText);
 				}
 				catch (FormatException) //Если в Tag Number - слово ERROR
 				{
-					rangeCheck = true;
+					rangeFail = true;
 				}
 				// A range failure only marks the row. All rows are shown before the step fails
 				// below. An archive mismatch, by contrast, fails the step at once.
-				if (rangeCheck)
+				if (rangeFail)
 				{
 					MyFrame.SetCell(4, mv.rowIndex, "!");
 					hadFail = true;
 				}
 				MyFrame.RefreshGrid();
 
-				int ch, nn, vv;
+				int ch, ord, idx;
 				// Only the channel part of the tag is used to find the archive column.
-				ts.SplitTagName(mv.tag, out ch, out nn, out vv);
+				ts.SplitTagName(mv.tag, out ch, out ord, out idx);
 				bool archiveMatched = false;
 				// The search stops at the first descriptor whose channel matches and whose ordinal
 				// is base+k. Copy k is checked for ordinal base+k. If no descriptor matches, the

@@ -318,11 +318,11 @@ namespace Technolog.Spt963
             // Only channels whose range parameter is set are read and judged. Rows with a null
             // range keep their tag and name in the grid but get no value and can never fail.
             var curVars = devVars.Where(x => x.range != null).ToArray();
-            var ss = new List<string>();
-            foreach (var v in curVars) ss.Add(v.tag);
+            var tagNames = new List<string>();
+            foreach (var v in curVars) tagNames.Add(v.tag);
             // The reply is matched to curVars by position, so res[i] must belong to curVars[i].
             // The tag list is built in that same order for this reason.
-            var res = ts.ReadTags(ss.ToArray());
+            var res = ts.ReadTags(tagNames.ToArray());
             bool failed = false;
             for (int i = 0; i < curVars.Length; i++)
             {
