@@ -475,7 +475,7 @@ namespace Technolog.Spt963
 			// The stand gets 15 s to settle before the device is reset and starts counting. The
 			// wait is done as 1 s sleeps.
 			for (int i = 0; i < 15; i++) Sleep(1 * 1000);
-			stSks.Text = stSks.Text = PrevSksText;
+			stSks.Text = PrevSksText;
 
 			ts.WriteTag("026н01", "1");
 			Sleep(2 * 1000);

@@ -24,10 +24,9 @@ namespace Technolog.Spt963
         internal override void Connect()
         {
             base.Connect();
-            var devid = "963v";
             // The device identifier must begin with "963v". Otherwise the step stops with an error
             // before any test runs against the wrong model.
-            if (!DevIdent.StartsWith(devid))
+            if (!DevIdent.StartsWith("963v"))
                 throw new Exception("тип подключенного прибора не соответствует профилю");
         }
 
