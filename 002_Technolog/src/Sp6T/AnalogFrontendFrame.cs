@@ -145,15 +145,15 @@ namespace Technolog.Sp6T
         public void SetIRF(string[] aI, string[] aR, string[] aF) 
         {
             // Each value is checked against the range stored by the most recent SetRanges call.
-            showSigs(aI, nrI, 0);
-            showSigs(aR, nrR, 8);
-            showSigs(aF, nrF, 12);
+            showSigs(aI, nrI, I_ROWS_START);
+            showSigs(aR, nrR, R_ROWS_START);
+            showSigs(aF, nrF, F_ROWS_START);
             RefreshGrid();
         }
 
         public void SetN(string[] aN)
         {
-            showSigs(aN, nrN, 16);
+            showSigs(aN, nrN, N_ROWS_START);
             RefreshGrid();
         }
 
