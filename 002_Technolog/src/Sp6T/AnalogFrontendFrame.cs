@@ -126,14 +126,10 @@ namespace Technolog.Sp6T
                 return;
             }
 
-            // Nothing limits the array length to its block. For example, 9 current values would
-            // also write into row 8, the first resistance row.
             for (int i = 0; i < values.Length; i++)
             {
                 grid.Rows[startRow + i].Cells[VALUE_COL_IDX].Value = values[i];
-                // Parsing uses the invariant culture, so values must use '.' as the decimal point;
-                // a text that does not parse throws FormatException. The "!" mark is only ever set
-                // here, never cleared, so it stays until ResetVisuals blanks the column.
+                // Values use '.' as the decimal point; the "!" mark stays until ResetVisuals.
                 if (!range.Check(Convert.ToDouble(values[i], CultureInfo.InvariantCulture)))
                 {
                     grid.Rows[startRow + i].Cells[EXCL_COL_IDX].Value = "!";

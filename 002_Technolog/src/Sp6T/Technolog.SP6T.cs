@@ -17,8 +17,7 @@ namespace Technolog.SP6T
 	}
 
 	/// <summary>
-	/// These options combine as bits: value 3 sets both DontChangeBaudrate and
-	/// DontWaitConfirmation.
+	/// Параметры переключения режима БД прибора.
 	/// </summary>
 	[Flags]
 	internal enum DBModeSwitchOptions

@@ -741,8 +741,7 @@ namespace Technolog.Spg761_3
         /// </summary>
         protected override void InternalExecute()
         {
-            // This flag is never set to true in this method, so the tags are always read and a
-            // failure always throws.
+            // Признак работы без опроса прибора
             bool noprobe = false;
             // Набор АЦПУ и СКС
             ts = OwnerSet as SPBusTestSet;
@@ -759,8 +758,7 @@ namespace Technolog.Spg761_3
                 MyFrame.SetCell(1, i, v.caption);
 
                 // Range fields are found by name through reflection, so the name stored in each
-                // mVar must match a public instance field exactly. A misspelt name stops the test
-                // here, before the stand is touched.
+                // mVar must match a public instance field exactly.
                 FieldInfo fdiap = fields.SingleOrDefault(x => x.Name == v.rangeVarName);
                 if (fdiap == null)
                     throw new Exception("внутренняя ошибка: отсутствует переменная-диапазон " + v.rangeVarName);
@@ -857,10 +855,6 @@ namespace Technolog.Spg761_3
                     // prefix, as with "Tнв" giving "Tnv".
                     string topar = to.TrimEnd('0', '1', '2', '3', '4', '5', '6', '7', '8', '9');
                     string tosens = to.Substring(topar.Length, to.Length - topar.Length);
-                    // Every caption prefix must be a key in resTransDict, otherwise this lookup
-                    // throws KeyNotFoundException. That exception is not caught by the
-                    // FormatException handler below, so it aborts the whole test rather than
-                    // marking one row.
                     string resultVarName = resTransDict[topar] + tosens;
                     FieldInfo fres = fields.SingleOrDefault(x => x.Name == resultVarName);
                     if (fres == null)
@@ -873,8 +867,6 @@ namespace Technolog.Spg761_3
                     MyFrame.SetCell(3, t.rowIndex, val);
                     fres.SetValue(this, val);
 
-                    // The range is not null here, because only variables with a range were put
-                    // into rangedVars.
                     tfail = !t.range.Check(d);
                 }
                 catch (FormatException) { tfail = true; }

@@ -406,9 +406,7 @@ namespace Technolog.Spt963
 		               };
 
 		/// <summary>
-		/// One checked total. range, rowIndex and value are filled during InternalExecute. devVars
-		/// shares these objects with spt963vars, so values from a previous run stay on them until
-		/// overwritten.
+		/// One checked total. range, rowIndex and value are filled during InternalExecute.
 		/// </summary>
 		internal class mVar
 		{
@@ -435,8 +433,6 @@ namespace Technolog.Spt963
 		{
 			stSks = new VSLabel(this, 0, "Установка мер стенда СКС6", "");
 			stWait = new VSProgressBar(this, 1, "Ожидание результатов измерений");
-			// This is the same array, not a copy. The frame is sized from its length, so rows
-			// added to spt963vars get grid rows automatically.
 			devVars = spt963vars;
 			stRead = new VSLabel(this, 2, "Чтение результатов", "");
 			this.MyFrame = new Spt6ResultsFrame(devVars.Length);
@@ -446,12 +442,9 @@ namespace Technolog.Spt963
 
 		protected override void InternalExecute()
 		{
-			// OwnerSet must be an SPBusTestSet. Any other set leaves ts null, and the next line
-			// fails.
 			ts = OwnerSet as Technolog.SP6T.SPBusTestSet;
 
-			// Range and result fields are found by name through reflection. Renaming a public
-			// field breaks the lookups below at run time, not at compile time.
+			// Range and result fields are found by name through reflection.
 			var fields = GetType().GetFields(BindingFlags.Instance | BindingFlags.Public);
 
 			MyFrame.ResetVisuals();
@@ -536,9 +529,8 @@ namespace Technolog.Spt963
 
 				if (realDateTime != firstHourDateTime) throw new ETestFailure("некорректная датировка архивной записи");
 			}
-			// The loop runs over the length of copy 0. A shorter copy 1 or 2 throws
-			// IndexOutOfRangeException. That exception is caught and reported, like a mismatch,
-			// against the header name of that column.
+			// The three copies must agree field by field; a difference is reported against the
+			// header name of that field.
 			for (int i = 0; i < HRArchives[0].Length; i++)
 			{
 				try
@@ -619,9 +611,7 @@ namespace Technolog.Spt963
 							if (ade.ordinal == mv.hourArchiveOrdinal + k)
 							{
 								// The values are compared as exact doubles. The archive text must
-								// parse to the same value as the total, with no tolerance. A
-								// non-numeric archive entry throws FormatException, which is not
-								// caught here.
+								// parse to the same value as the total, with no tolerance.
 								if (Convert.ToDouble(HRArchives[k][j], CultureInfo.InvariantCulture) != mv.value)
 								throw new ETestFailure(
 									"Архивное значение не совпадает с тотальным:\r\n" +

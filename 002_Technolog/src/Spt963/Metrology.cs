@@ -272,8 +272,7 @@ namespace Technolog.Spt963
                 var v = devVars[i];
                 MyFrame.SetCell(0, i, v.tag);
                 MyFrame.SetCell(1, i, v.name);
-                // Each mVar names its limits field by string, so renaming a range field breaks the
-                // lookup at run time, not at compile time.
+                // The limits field is found by the name the mVar holds.
                 var f = flds.SingleOrDefault(x => x.Name == v.rangeVarName);
                 if (f == null)
                     throw new Exception("внутренняя ошибка: отсутствует переменная-диапазон " + v.rangeVarName);
@@ -288,8 +287,7 @@ namespace Technolog.Spt963
             ts.Connect();
 
             stSks.Active = true;
-            // Measurements are taken in the Verify database mode. The profile's measurementsDbMode
-            // gives the same mode, but this call names it directly.
+            // Measurements are taken in the Verify database mode.
             ts.SwitchDbMode(Spt6DbMode.Verify, DBModeSwitchOptions.None);
             stSks.Text = "...";
 
@@ -306,8 +304,7 @@ namespace Technolog.Spt963
 
             // задержка 
             stWait.Active = true;
-            // Fixed settling wait of 18 one-second ticks, about 18 s, before reading. Progress
-            // goes 5, 11, ... 100 through integer division.
+            // Fixed settling wait of 18 one-second ticks, about 18 s, before reading.
             for (int i = 0; i < 18; i++)
             {
                 stWait.Progress = (i + 1) * 100 / 18;
@@ -334,8 +331,7 @@ namespace Technolog.Spt963
 
                     // The Cyrillic channel name is transliterated letter by letter to find the
                     // matching public result field, e.g. "Qт2" becomes "Qt2" and "Tхв" becomes
-                    // "Thv". A letter missing from this map leaves no matching field, and the step
-                    // throws.
+                    // "Thv".
                     var latName = v.name.Replace('т', 't').Replace('п', 'p').Replace('о', 'o').Replace('х', 'h').Replace('в', 'v').Replace('н', 'n');
                     var f = (from x in flds where x.Name == latName select x).SingleOrDefault();
                     if (f == null) throw new Exception("внутренняя ошибка: отсутствует переменная-результат " + latName);
