@@ -51,8 +51,6 @@ namespace Galsanor.Comms.Connections
         public override BaudRate BaudRate
         {
             get { return (BaudRate)port.BaudRate; }
-            // Unreachable while CanChangeBaudrate is false; callers are expected to check that
-            // flag first.
             set
             {
                 // сюда не должны попадать - из-за свойства CanChangeBaudrate

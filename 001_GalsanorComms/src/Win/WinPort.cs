@@ -555,7 +555,6 @@ namespace Galsanor.Comms.Win
 
         internal void PurgeComms(bool purgeTx, bool purgeRx)
 		{
-			// purgeRx assigns and purgeTx ORs, so both true gives 0x000F and both false gives 0.
 			uint param = 0;
 			if (purgeRx)
 				param = PURGE_RXABORT | PURGE_RXCLEAR;
@@ -572,7 +571,6 @@ namespace Galsanor.Comms.Win
 	        if (FormatMessage(0x3200 //FORMAT_MESSAGE_FROM_SYSTEM | FORMAT_MESSAGE_ARGUMENT_ARRAY | FORMAT_MESSAGE_IGNORE_INSERTS 
 	        			, new HandleRef(null, IntPtr.Zero), errorCode, 0, sb, sb.Capacity, IntPtr.Zero) != 0)
 	            return sb.ToString();
-	        // For example, code 31 gives "0x0000001F".
 	        return "неизвестная ошибка: 0x"+errorCode.ToString("X8");
         }
 

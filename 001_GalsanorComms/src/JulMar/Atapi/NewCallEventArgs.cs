@@ -18,8 +18,7 @@ namespace JulMar.Atapi
 		public readonly Privilege Privilege;
 
 		/// <summary>
-		/// Both fields are readonly and set only here, and this constructor is reachable only from
-		/// within the assembly.
+		/// Creates the arguments for a call that has arrived.
 		/// </summary>
 		internal NewCallEventArgs(TapiCall call, Privilege priv)
 		{
