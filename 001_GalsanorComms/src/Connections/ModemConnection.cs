@@ -125,17 +125,17 @@ namespace Galsanor.Comms.Connections
                     {
                         using (StreamReader sr = new StreamReader(fs, Encoding.Unicode))
                         {
-                            string line = sr.ReadToEnd();
+                            string log = sr.ReadToEnd();
                             // Everything up to and including the " - Opening Modem" line is cut
                             // off, so only the part from this call onward is shown; if the marker
                             // is absent the whole file is returned.
-                            int skipLineIdx = line.IndexOf(" - Opening Modem");
+                            int skipLineIdx = log.IndexOf(" - Opening Modem");
                             if (skipLineIdx >= 0)
-                                skipLineIdx = line.IndexOf(Environment.NewLine, skipLineIdx);
+                                skipLineIdx = log.IndexOf(Environment.NewLine, skipLineIdx);
                             if (skipLineIdx >= 0)
-                                line = line.Substring(skipLineIdx + Environment.NewLine.Length);
+                                log = log.Substring(skipLineIdx + Environment.NewLine.Length);
 
-                            return ">>> протокол работы TAPI: >>>\r\n" + line;
+                            return ">>> протокол работы TAPI: >>>\r\n" + log;
                         }
                     }
                 }
@@ -149,13 +149,13 @@ namespace Galsanor.Comms.Connections
         /// Case-insensitive substring search; lineIdx is -1 and the result is null when nothing
         /// matches.
         /// </summary>
-        string findLine(string[] tapiLog, string v, out int lineIdx)
+        string findLine(string[] tapiLog, string text, out int lineIdx)
         {
             lineIdx = 0;
             while (lineIdx < tapiLog.Length)
             {
                 var line = tapiLog[lineIdx];
-                if (line.ToLower().Contains(v.ToLower()))
+                if (line.ToLower().Contains(text.ToLower()))
                     return line;
 
                 lineIdx++;
@@ -165,17 +165,17 @@ namespace Galsanor.Comms.Connections
             return null;
         }
 
-        string getMsgPart(string stl)
+        string getMsgPart(string line)
         {
             string patt = " - ";
-            if (stl == null)
+            if (line == null)
                 return null;
 
             // Requires the separator after position 0, so a line that starts with " - " yields
             // null.
-            int pattIdx = stl.IndexOf(patt);
+            int pattIdx = line.IndexOf(patt);
             if (pattIdx > 0)
-                return stl.Substring(pattIdx + patt.Length);
+                return line.Substring(pattIdx + patt.Length);
 
             return null;
         }
@@ -204,18 +204,18 @@ namespace Galsanor.Comms.Connections
             DisconnectReason = null;
 
             // найти модем 
-            var wmo = Galsanor.Comms.Win.ModemManager.Instance.GetModemByName(ModemName);
-            if (wmo == null)
+            var modem = Galsanor.Comms.Win.ModemManager.Instance.GetModemByName(ModemName);
+            if (modem == null)
                 throw new Galsanor.Comms.ECommException(ExcSeverity.Critical, CommError.RadiusError, string.Format("модем \"{0}\" отключен или не установлен", ModemName));
 
-            activeLine = wmo.Line;
+            activeLine = modem.Line;
 
             // The log is truncated before dialing so that the text read later covers only this
             // call.
-            if (wmo.LoggingEnabled && !string.IsNullOrEmpty(wmo.LogFile))
+            if (modem.LoggingEnabled && !string.IsNullOrEmpty(modem.LogFile))
                 try
                 {
-                    System.IO.File.WriteAllBytes(wmo.LogFile, new byte[0]);   // сбрасываем лог
+                    System.IO.File.WriteAllBytes(modem.LogFile, new byte[0]);   // сбрасываем лог
                 }
                 catch { }
 
@@ -241,7 +241,7 @@ namespace Galsanor.Comms.Connections
 
                 // The log is read before the result is checked so that it can go with either the
                 // success details or the error.
-                var tapiLog = getTapiLog(wmo);
+                var tapiLog = getTapiLog(modem);
 
                 if (waitResult == WaitHandle.WaitTimeout)
                     throw new Galsanor.Comms.ECommException(ExcSeverity.Critical, CommError.TimeoutError, "соединение не установлено за отведенное время");
@@ -289,8 +289,8 @@ namespace Galsanor.Comms.Connections
                 {
                     // Busy, no answer and no dial tone are self-explanatory, so the TAPI log is
                     // attached only for the other reasons.
-                    bool cr = !commonDiscReasons.Contains(DisconnectMode);
-                    throw new Galsanor.Comms.ECommException(ExcSeverity.Critical, CommError.TimeoutError, DisconnectReason, cr ? tapiLog : null);
+                    bool attachLog = !commonDiscReasons.Contains(DisconnectMode);
+                    throw new Galsanor.Comms.ECommException(ExcSeverity.Critical, CommError.TimeoutError, DisconnectReason, attachLog ? tapiLog : null);
                 }
 
             }
@@ -305,7 +305,7 @@ namespace Galsanor.Comms.Connections
                     throw ex;
 
                 #region Протокол работы модема
-                var tapiLog = getTapiLog(wmo);
+                var tapiLog = getTapiLog(modem);
                 if (string.IsNullOrEmpty(tapiLog))
                     tapiLog = ex.StackTrace;
                 #endregion
@@ -412,11 +412,11 @@ namespace Galsanor.Comms.Connections
             else
             {
                 DisconnectReason = translateDisconnectReason(DisconnectMode);
-                string tmDesc = DisconnectMode.ToString();
+                string modeName = DisconnectMode.ToString();
                 // The enum name is added in brackets whenever the text differs, for example "номер
                 // занят (Busy)".
-                if (DisconnectReason != tmDesc)
-                    DisconnectReason += " (" + tmDesc + ")";
+                if (DisconnectReason != modeName)
+                    DisconnectReason += " (" + modeName + ")";
             }
         }
 
@@ -431,8 +431,8 @@ namespace Galsanor.Comms.Connections
                 {
                     if (csea.CallState == CallState.Disconnected)
                     {
-                        DisconnectedCallStateEventArgs dseq = (DisconnectedCallStateEventArgs)csea;
-                        DisconnectMode = dseq.Mode;
+                        DisconnectedCallStateEventArgs disconnected = (DisconnectedCallStateEventArgs)csea;
+                        DisconnectMode = disconnected.Mode;
                     }
 
                     // Both Idle and Disconnected count as completion, so the waiting open ends on

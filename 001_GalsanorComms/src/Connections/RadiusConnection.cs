@@ -146,7 +146,7 @@ namespace Galsanor.Comms.Connections
         /// <summary>
         /// Получает таймслот, хранит периуд использования ресурсов (связи)
         /// </summary>
-        /// <param name="Interval"></param>
+        /// <param name="allowedInterval"></param>
         internal void OnTimeslot(TimeSpan allowedInterval, bool busOwnerChanged)
         {
             // A zero interval means no slot was granted; MinValue marks "no slot" for
@@ -160,7 +160,7 @@ namespace Galsanor.Comms.Connections
         /// <summary>
         /// Получает данные из-под процедуры приема
         /// </summary>
-        /// <param name="buf"></param>
+        /// <param name="data"></param>
         internal void OnData(byte[] data)
         {
             lock (rcvBuf)

@@ -63,9 +63,9 @@ namespace Galsanor.Comms.Win
                 monStarted = true;
                 // Windows Forms needs an STA thread with its own Application.Run, so the monitor
                 // is kept apart from the caller's thread.
-                var tarr = new Thread(monAppRunFunc);
-                tarr.SetApartmentState(ApartmentState.STA);
-                tarr.Start();
+                var thread = new Thread(monAppRunFunc);
+                thread.SetApartmentState(ApartmentState.STA);
+                thread.Start();
             }
             else
             {
@@ -96,7 +96,7 @@ namespace Galsanor.Comms.Win
             Thread.CurrentThread.SetApartmentState(ApartmentState.STA);
             form = new MonitorForm(darkTheme);
             form.FormClosing += monForm_Closing;
-            Monitor.Instance.MonitorEvent += CommManager_MonitorEvent;
+            Monitor.Instance.MonitorEvent += Monitor_MonitorEvent;
             // Set again after the form exists and the handler is attached; events are sent only
             // to a form that exists.
             monStarted = true;
@@ -105,14 +105,14 @@ namespace Galsanor.Comms.Win
 
         static void monForm_Closing(object sender, FormClosingEventArgs e)
         {
-            Monitor.Instance.MonitorEvent -= CommManager_MonitorEvent;
+            Monitor.Instance.MonitorEvent -= Monitor_MonitorEvent;
             monStarted = false;
         }
 
         /// <summary>
         /// Raised on connection threads; AddEvent is expected to marshal to the form thread.
         /// </summary>
-        private static void CommManager_MonitorEvent(Connection sender, Connection.MonitorEvent mEvt)
+        private static void Monitor_MonitorEvent(Connection sender, Connection.MonitorEvent mEvt)
         {
             // Stop may clear the field on another thread, so the form is taken once.
             var f = form;

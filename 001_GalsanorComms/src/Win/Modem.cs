@@ -57,10 +57,10 @@ namespace Galsanor.Comms.Win
                     this.Port = Convert.ToString(regKey.GetValue("attachedTo"));
 
                     // Modem log enabled / disabled
-                    byte[] set = (byte[])regKey.GetValue("Logging", null);
+                    byte[] logging = (byte[])regKey.GetValue("Logging", null);
                     // Only the first byte of the registry value is read; a missing or empty value
                     // counts as disabled, any nonzero first byte as enabled.
-                    this.loggingEnabled = (set != null && set.Length > 0 && set[0] != 0) ? true : false;
+                    this.loggingEnabled = (logging != null && logging.Length > 0 && logging[0] != 0) ? true : false;
                     this.LogFile = Convert.ToString(regKey.GetValue("LoggingPath"));
                 }
                 catch { }

@@ -268,15 +268,15 @@ namespace Galsanor.Comms.Win
             PortName = portName;
             init();
         }
-        public WinPort(string portName, Int32 br, Parity none, Int32 v, StopBits stopBits)
+        public WinPort(string portName, Int32 baudRate, Parity parity, Int32 dataBits, StopBits stopBits)
         {
             _IsDisposed = false;
             init();
             PortName = portName;
             // The port is not open yet, so these setters only fill dcb.
-            BaudRate = br;
-            Parity = none;
-            DataBits = v;
+            BaudRate = baudRate;
+            Parity = parity;
+            DataBits = dataBits;
             StopBits = stopBits;
         }
         private IntPtr hPort;
