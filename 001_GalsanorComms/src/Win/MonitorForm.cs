@@ -252,21 +252,21 @@ namespace Galsanor.Comms.Win
 
         void setRowHeight(DataGridViewRow r)
         {
-            var e = r.Cells[colEvtObj.Index].Value as Connection.MonitorEvent;
-            var d = r.Cells[colBtn.Index] as DataGridViewButtonCellEx;
+            var evt = r.Cells[colEvtObj.Index].Value as Connection.MonitorEvent;
+            var btnCell = r.Cells[colBtn.Index] as DataGridViewButtonCellEx;
 
             // Rows without data keep the default height and hide the decode button.
-            if (e == null || e.data == null || e.data.Length == 0)
+            if (evt == null || evt.data == null || evt.data.Length == 0)
             {
-                d.VisibleEx = false;
+                btnCell.VisibleEx = false;
                 return;
             }
             else
-                d.VisibleEx = true;
+                btnCell.VisibleEx = true;
 
             // Rounds up to whole lines of DATA_WIDTH bytes: 70 bytes give (70 + 31) / 32 = 3
             // lines, so 3 row heights.
-            int linesCount = (e.data.Length + DATA_WIDTH - 1) / DATA_WIDTH;
+            int linesCount = (evt.data.Length + DATA_WIDTH - 1) / DATA_WIDTH;
 
             // The height is capped at MAX_LINES_IN_ROW lines; a 200-byte packet (7 lines) still
             // gets only 5 row heights, and the full dump stays available in the tooltip and decode
@@ -391,15 +391,15 @@ namespace Galsanor.Comms.Win
                 {
                     flushRxAcc(ldr);
 
-                    string evtLn = evt.info;
-                    string hexLn = null;
+                    string evtText = evt.info;
+                    string txtLines = null;
 
                     if (evt.evtType == Connection.MonitorEventType.exchangeOut)
                     {
-                        evtLn = toLines(byteArrayToHex(evt.data, 0, evt.data.Length), 96);
-                        hexLn = toLines(byteArrayToText(evt.data, 0, evt.data.Length), DATA_WIDTH);
+                        evtText = toLines(byteArrayToHex(evt.data, 0, evt.data.Length), 96);
+                        txtLines = toLines(byteArrayToText(evt.data, 0, evt.data.Length), DATA_WIDTH);
                     }
-                    appendRowToList(ldr, evt, evtLn, hexLn);
+                    appendRowToList(ldr, evt, evtText, txtLines);
                     lastEvt = evt.Clone();
                 }
             }
@@ -524,7 +524,7 @@ namespace Galsanor.Comms.Win
             return null;
         }
 
-        void describePacket4(FlowDir fDir, byte[] buf, out string title, out string desc)
+        void describeM4Packet(FlowDir fDir, byte[] buf, out string title, out string desc)
         {
             var sb = new StringBuilder();
             var pkt = new M4Packet();
@@ -679,7 +679,7 @@ namespace Galsanor.Comms.Win
             desc = sb.ToString();
         }
 
-        void describePacket6(byte[] bytes, out string title, out string desc)
+        void describeSPBusPacket(byte[] bytes, out string title, out string desc)
         {
             title = "--- магистральный протокол СПСеть ---";
             SPBusPacket pkt = SPBusPacket.Parse(bytes, 0, 0);
@@ -739,10 +739,10 @@ namespace Galsanor.Comms.Win
             title = "";
             try
             {
-                var lt = detectProtocol(rawPkt);
-                if (lt != null && lt == BusProtocolType.SPBus)
-                    describePacket6(rawPkt, out title, out description);
-                else if (lt != null && lt == BusProtocolType.Galsanor4)
+                var protocol = detectProtocol(rawPkt);
+                if (protocol != null && protocol == BusProtocolType.SPBus)
+                    describeSPBusPacket(rawPkt, out title, out description);
+                else if (protocol != null && protocol == BusProtocolType.Galsanor4)
                 {
                     FlowDir fDir;
                     // The direction chooses the legacy data length table: only responses have
@@ -754,7 +754,7 @@ namespace Galsanor.Comms.Win
                     else
                         throw new Exception("wrong event type");
 
-                    describePacket4(fDir, rawPkt, out title, out description);
+                    describeM4Packet(fDir, rawPkt, out title, out description);
                 }                    
             }
             catch (Exception ex)
