@@ -294,7 +294,7 @@ namespace Galsanor.Comms.Win
         {
             var arr = new byte[len];
             for (int i = 0; i < len; i++)
-                arr[i] = (b[i] >= DATA_WIDTH) ? b[i] : (byte)'.';
+                arr[i] = (b[i] >= ' ') ? b[i] : (byte)'.';
             return System.Text.Encoding.GetEncoding(866).GetString(arr);
         }
 
@@ -507,7 +507,7 @@ namespace Galsanor.Comms.Win
                     return BusProtocolType.SPBus;
             }
 
-            if (rawPkt[0] == 0x10 && rawPkt[2] == 0x90 && rawPkt.Length > 6)
+            if (rawPkt[0] == 0x10 && rawPkt[2] == (byte)M4Opcode.VendorSpecific && rawPkt.Length > 6)
             {
                 // Bytes 5 and 6 hold a little-endian length; an extended packet has 7 header
                 // bytes, lg payload bytes and a 2-byte CRC, e.g. lg = 3 means 12 bytes in total.
@@ -616,17 +616,17 @@ namespace Galsanor.Comms.Win
                             {
                                 switch (tag)
                                 {
-                                    case 0x04: tagName = "OCTET STRING"; break;
-                                    case 0x4A: tagName = "PNUM"; break;
+                                    case Galsanor4M.TAG_OCTETS: tagName = "OCTET STRING"; break;
+                                    case Galsanor4M.TAG_PNUM: tagName = "PNUM"; break;
                                     // The flags size in bits is taken from the tag length minus
                                     // two header bytes: a 4-byte tag gives FLAGS_16.
-                                    case 0x4B: tagName = "FLAGS_" + ((tagLength - 2) * 8); break;
-                                    case 0x46: tagName = "ACK"; break;
-                                    case 0x55: tagName = "ERR"; break;
+                                    case Galsanor4M.TAG_FLAGS: tagName = "FLAGS_" + ((tagLength - 2) * 8); break;
+                                    case Galsanor4M.TAG_ACK: tagName = "ACK"; break;
+                                    case Galsanor4M.TAG_ERR: tagName = "ERR"; break;
                                     default: tagName = tagVal.GetType().Name; break;
                                 }
 
-                                if (tag == 0x4B)
+                                if (tag == Galsanor4M.TAG_FLAGS)
                                     tagValName = Conversions.ArrayToString((byte[])tagVal, ",");
                                 else if (tagVal is byte[])
                                 {
