@@ -351,18 +351,18 @@ namespace Galsanor.Comms.Win
 		        if ((parity == Parity.Even) || (parity == Parity.Odd))
 			        dcb.PackedValues |= fParity;
 		        else
-			        dcb.PackedValues &= ~((int)fParity);
-		        dcb.PackedValues &= ~((int)fErrorChar); // Disable error replacement.
+			        dcb.PackedValues &= ~fParity;
+		        dcb.PackedValues &= ~fErrorChar; // Disable error replacement.
 		        dcb.ErrorChar = 0;
 		        dcb.StopBits = (byte)stopBits;
 		        // Cleared so line errors do not abort later reads and writes until ClearCommError
 		        // is called.
-		        dcb.PackedValues &= ~((int)fAbortOnError); // disable that stuff
+		        dcb.PackedValues &= ~fAbortOnError; // disable that stuff
 		        // The two-bit field is cleared before the new mode is ORed in, so no bits of the
 		        // old mode survive. For example, RTS HANDSHAKE (2) gives 0x2000.
-		        dcb.PackedValues &= ~((int)3 << 12);
+		        dcb.PackedValues &= ~(3 << 12);
 		        dcb.PackedValues |= ((byte)useRTS & 3) << 12;
-		        dcb.PackedValues &= ~((int)3 << 4);
+		        dcb.PackedValues &= ~(3 << 4);
 		        // For example, DTR ENABLE (1) gives 0x10.
 		        dcb.PackedValues |= ((byte)useDTR & 3) << 4;
 		        // A state the driver rejects is reported like rejected timeouts, so no caller takes
