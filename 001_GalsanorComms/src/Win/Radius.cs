@@ -1,6 +1,0 @@
-using Galsanor;
-using Galsanor.Comms.Connections;
-
-namespace Galsanor.Comms.Win
-{
-}
