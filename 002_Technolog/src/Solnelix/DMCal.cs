@@ -156,15 +156,15 @@ namespace Technolog.Solnelix
         /// <summary>
         /// Enabled is set the same way for every meter. If at most half are enabled, all become
         /// enabled; otherwise all become disabled. With 5 meters and 2 enabled, 2 &lt;= 5/2 = 2, so
-        /// all are enabled. The local counts enabled meters, not disabled ones.
+        /// all are enabled.
         /// </summary>
         void toggleSelectAll()
         {
             lock (metersList)
             {
-                var numDisabled = 0;
-                foreach (var md in metersList) if (md.Enabled) numDisabled++;
-                var newValue = numDisabled <= metersList.Count / 2;
+                var numEnabled = 0;
+                foreach (var md in metersList) if (md.Enabled) numEnabled++;
+                var newValue = numEnabled <= metersList.Count / 2;
                 foreach (var md in metersList)
                 {
                     md.Enabled = newValue;
@@ -349,10 +349,10 @@ namespace Technolog.Solnelix
                         log(string.Format("пр. №{0}, NT={1} калибровка НЕ выполнена: не введено значение Qп", md.device.serialNo, md.device.nt));
                         continue;
                     }
-                    var tags = ts.readTags(md.device.nt, tag, SysTag.K);
+                    var values = ts.readTags(md.device.nt, tag, SysTag.K);
                     // readTags returns values in request order: the calibrated tag first, then K.
-                    var curCal = Convert.ToDouble(tags[0], System.Globalization.NumberFormatInfo.InvariantInfo);
-                    var curK = Convert.ToDouble(tags[1], System.Globalization.NumberFormatInfo.InvariantInfo);
+                    var curCal = Convert.ToDouble(values[0], System.Globalization.NumberFormatInfo.InvariantInfo);
+                    var curK = Convert.ToDouble(values[1], System.Globalization.NumberFormatInfo.InvariantInfo);
                     var newCal = calFunc(md, curCal);
                     var newCalStr = realToCoeffString(newCal);
                     writeProtectedTagWithRetries(md.device.serialNo.ToString(), md.device.nt, tag, newCalStr);
@@ -566,7 +566,7 @@ namespace Technolog.Solnelix
                 Cn_set = false;
                 var autoCSuspendedByUserV = false;
                 var autoCSuspendedByUserN = false;
-                var isFirstQ = false;
+                var firstQHandled = false;
                 runAllowed = true;
                 AllStable = false;
 
@@ -574,35 +574,35 @@ namespace Technolog.Solnelix
 
                 doConnect();
 
-                var ans = ts.GetAttachedDevices(false);
+                var devs = ts.GetAttachedDevices(false);
                 // The test cannot run without at least one meter.
-                if (ans.Length == 0) throw new ETestFailure("приборы не обнаружены");
+                if (devs.Length == 0) throw new ETestFailure("приборы не обнаружены");
 
-                foreach (var meterAddr in ans)
+                foreach (var dev in devs)
                 {
                     // Read tags
-                    var rTagCodes = new int[] { 0x2020, 0x01, 0x09, 0x0B, 0x2041, 0x0F };
-                    var rTagTypes = new int[rTagCodes.Length];
-                    for (int i = 0; i < rTagTypes.Length; i++) rTagTypes[i] = 0;
-                    var buf = ts.readTags(meterAddr.nt, rTagTypes, rTagCodes);
-                    var mfgCode = Convert.ToString(buf[0]);
-                    var fCertQ = Convert.ToSingle(buf[1], System.Globalization.NumberFormatInfo.InvariantInfo);
-                    var fQ = Convert.ToSingle(buf[2], System.Globalization.NumberFormatInfo.InvariantInfo);
-                    var dia = (int)Convert.ToUInt32(buf[3]);
-                    var verBits = Convert.ToByte(buf[4]);
-                    var orificeType = Convert.ToString(buf[5]) == "1" ? Orifice.Thick : Orifice.Thin;
+                    var ordinals = new int[] { 0x2020, 0x01, 0x09, 0x0B, 0x2041, 0x0F };
+                    var channels = new int[ordinals.Length];
+                    for (int i = 0; i < channels.Length; i++) channels[i] = 0;
+                    var values = ts.readTags(dev.nt, channels, ordinals);
+                    var version = Convert.ToString(values[0]);
+                    var qmax = Convert.ToSingle(values[1], System.Globalization.NumberFormatInfo.InvariantInfo);
+                    var qmin = Convert.ToSingle(values[2], System.Globalization.NumberFormatInfo.InvariantInfo);
+                    var dia = (int)Convert.ToUInt32(values[3]);
+                    var mfgCode = Convert.ToByte(values[4]);
+                    var orificeType = Convert.ToString(values[5]) == "1" ? Orifice.Thick : Orifice.Thin;
                     #region process dia and Qmin
 					// All meters must share one nonzero DN and one Qmin. The first meter defines
 					// both, and a mismatch aborts the test before polling starts.
-					if (dia == 0) throw new Exception("не задан параметр \"DN\" у расходомера с заводским номером " + meterAddr.serialNo);
+					if (dia == 0) throw new Exception("не задан параметр \"DN\" у расходомера с заводским номером " + dev.serialNo);
 					if (commonDia == Diameter.Undefined) commonDia = (Diameter)dia;
-					if (commonQmin == null) commonQmin = fQ;
+					if (commonQmin == null) commonQmin = qmin;
                     
                     if (dia != (int)commonDia) throw new Exception("обнаружены расходомеры с различающимися DN");
-                    if (fQ != commonQmin) throw new Exception("обнаружены расходомеры с различающимися Qmin");
+                    if (qmin != commonQmin) throw new Exception("обнаружены расходомеры с различающимися Qmin");
                     #endregion
                     // Add to list;
-                    var md = new MeasureData(meterAddr, verBits, mfgCode, fCertQ, dia, orificeType);
+                    var md = new MeasureData(dev, mfgCode, version, qmax, dia, orificeType);
                     metersList.Add(md);
                 }
                 dFrame.attachDataSource(metersList);
@@ -816,7 +816,7 @@ namespace Technolog.Solnelix
                         // without asking the user. The matching flag is set so the switching below
                         // does not prompt again in the same range. Between Qgr and 1.05*Qgr
                         // nothing is chosen.
-                        if (!isFirstQ)
+                        if (!firstQHandled)
                         {
                             if (Math.Abs(avgQ) > Math.Abs(Qgr * 1.05))
                             {
@@ -829,7 +829,7 @@ namespace Technolog.Solnelix
                                 autoCSuspendedByUserN = true;
                             }
 
-                            isFirstQ = true;
+                            firstQHandled = true;
                         }
 
 
@@ -901,7 +901,7 @@ namespace Technolog.Solnelix
         double? requestUserC(double proposedC)
         {
             ts.PlayAlertSound();
-            using (var ff = new EnterCDialog(proposedC))
+            using (var dlg = new EnterCDialog(proposedC))
             {
                 // The poll loop is blocked while the modal dialog is shown, so the timer reads
                 // meter 0 every 3 s to keep the connection busy. It is stopped again however the
@@ -909,9 +909,9 @@ namespace Technolog.Solnelix
                 adsKeepaliveTimer.Change(3000, 3000);
                 try
                 {
-                    MainForm.Instance.Invoke(new Action<Form>(showForm), ff);
-                    if (ff.DialogResult != System.Windows.Forms.DialogResult.OK) return null;
-                    return ff.C;
+                    MainForm.Instance.Invoke(new Action<Form>(showForm), dlg);
+                    if (dlg.DialogResult != System.Windows.Forms.DialogResult.OK) return null;
+                    return dlg.C;
                 }
                 finally
                 {
