@@ -581,7 +581,7 @@ namespace Technolog.Solnelix
                 foreach (var dev in devs)
                 {
                     // Read tags
-                    var ordinals = new int[] { 0x2020, 0x01, 0x09, 0x0B, 0x2041, 0x0F };
+                    var ordinals = new int[] { (int)SysTag.SYSVER, (int)SysTag.GV, 0x09, (int)SysTag.DN, 0x2041, 0x0F };
                     var channels = new int[ordinals.Length];
                     for (int i = 0; i < channels.Length; i++) channels[i] = 0;
                     var values = ts.readTags(dev.nt, channels, ordinals);

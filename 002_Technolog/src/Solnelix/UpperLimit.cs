@@ -66,11 +66,11 @@ namespace Technolog.Solnelix
                                                        NORTATRA410TestSet.fmDefs_Std.Single(x => x.Qmax == upperLimit);
             var listTags = new System.Collections.Generic.List<TagWriteData>
                             {
-                                new TagWriteData { channel = 0, ordinal = 1, value = upperLimit.ToString() },
+                                new TagWriteData { channel = 0, ordinal = (int)SysTag.GV, value = upperLimit.ToString() },
                                 new TagWriteData { channel = 0, ordinal = 9, value = fmDef.Gn.ToString() },
                                 new TagWriteData { channel = 0, ordinal = 10, value = fmDef.Gno.ToString() },
-                                new TagWriteData { channel = 0, ordinal = 11, value = fmDef.DN.ToString() },
-                                new TagWriteData { channel = 0, ordinal = 0, value = fmDef.C_ltrpp.ToString() }
+                                new TagWriteData { channel = 0, ordinal = (int)SysTag.DN, value = fmDef.DN.ToString() },
+                                new TagWriteData { channel = 0, ordinal = (int)SysTag.C, value = fmDef.C_ltrpp.ToString() }
                             };
             // The precision tag is written only when the operator picked a level.
             if (precision != PrecisionLevel.Undefined)
