@@ -69,7 +69,7 @@ namespace Technolog.Solnelix
                 var elapsed = DateTime.Now - startTime;
                 // The iteration count of the first meter is logged for the whole session; an empty
                 // list throws here.
-                var testSetResultId = ts.postEvent(GetType().Name, SysTag.Z, null, (int)elapsed.TotalSeconds, corrDataList[0].nIterations);
+                var eventId = ts.postEvent(GetType().Name, SysTag.Z, null, (int)elapsed.TotalSeconds, corrDataList[0].nIterations);
                 foreach (var m in corrDataList)
                 {
                     //читаем текущие значения Z, K и Q, добавляем к K прибора измеренную "ошибку нуля"
@@ -77,13 +77,13 @@ namespace Technolog.Solnelix
                     var lastZ = Convert.ToSingle(curValues[0], NumberFormatInfo.InvariantInfo);
                     // The new Z is the averaged K added to the current Z, e.g. Kavg 0.0123 and Z
                     // 0.5 give 0.5123.
-                    var newK = m.Kavg + lastZ;
-                    var new_sK = Convert.ToDouble(curValues[1], NumberFormatInfo.InvariantInfo);
+                    var newZ = m.Kavg + lastZ;
+                    var curK = Convert.ToDouble(curValues[1], NumberFormatInfo.InvariantInfo);
                     var Q = (float)curValues[2];
 
                     // Cuts the invariant text to at most 7 characters, e.g. "0.51234567" becomes
                     // "0.51234"; a shorter one, e.g. "0.5", is written whole.
-                    var writeVal = newK.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                    var writeVal = newZ.ToString(System.Globalization.CultureInfo.InvariantCulture);
                     writeVal = writeVal.Substring(0, Math.Min(7, writeVal.Length));
                     try
                     {
@@ -91,8 +91,7 @@ namespace Technolog.Solnelix
                         // A failed write is reported per meter and the remaining meters are still
                         // processed.
                         ts.writeProtectedTag(m.SN.ToString(), m.NT, SysTag.Z, writeVal);
-                        //post_write
-                        ts.postWriteTag(testSetResultId, m.SN, null, new_sK, null, m.sK, Q, null, lastZ, newK);
+                        ts.postWriteTag(eventId, m.SN, null, curK, null, m.sK, Q, null, lastZ, newZ);
                     }
                     catch (Exception ex)
                     {
@@ -167,8 +166,7 @@ namespace Technolog.Solnelix
                             var prevValue = m.K;
                             try
                             {
-                                var currentK = ts.readTag(m.NT, SysTag.K);
-                                m.K = (float)currentK;
+                                m.K = (float)ts.readTag(m.NT, SysTag.K);
                                 m.commError = null;
                                 readKErrcnt = 0;
                             }
