@@ -135,27 +135,27 @@ namespace Technolog.Solnelix {
                     if(ids.Length == 0)
                         throw new ETestFailure(stDiscovery.Text);
 
-                    // These tags are read in this order, so oo[0] is the version, oo[1] the
-                    // maximum flow, oo[2] the S2 state, oo[3] the ZS2 code and oo[4] the checksum.
+                    // These tags are read in this order, so values[0] is the version, values[1] the
+                    // maximum flow, values[2] the S2 state, values[3] the ZS2 code and values[4]
+                    // the checksum.
                     // Reordering this array shifts every index used below.
                     SysTag[] sysTags = new SysTag[] { SysTag.SYSVER, SysTag.GV, SysTag.VRFY_SW, SysTag.ZS2_Code, SysTag.FW_CSUM };
-                    // Each tag is read with a super address of 0, and the three arrays stay
-                    // index-aligned.
-                    int[] superAdr = new int[sysTags.Length];
-                    int[] tagIndex = new int[sysTags.Length];
+                    // Each tag is read in channel 0, and the three arrays stay index-aligned.
+                    int[] channels = new int[sysTags.Length];
+                    int[] ordinals = new int[sysTags.Length];
                     for(int i = 0; i < sysTags.Length; i++) {
-                        superAdr[i] = 0;
-                        tagIndex[i] = (ushort)sysTags[i];
+                        channels[i] = 0;
+                        ordinals[i] = (ushort)sysTags[i];
                     }
 
                     foreach(M410Id id in ids) {
-                        object[] oo = ts.readTags(id.nt, superAdr, tagIndex);
+                        object[] values = ts.readTags(id.nt, channels, ordinals);
                         int dn;
                         int arhdn;
                         string soft, subsoft, version;
                         // Diameter and firmware version are both taken from the version tag. A
                         // diameter of 0 is shown as an empty cell and is later recorded as 0.
-                        NORTATRA410TestSet.splitVerTag(Convert.ToString(oo[0]), out dn, out arhdn, out soft, out subsoft, out version);
+                        NORTATRA410TestSet.splitVerTag(Convert.ToString(values[0]), out dn, out arhdn, out soft, out subsoft, out version);
                         // The casts to uint need the read to return boxed uint values, or an
                         // InvalidCastException stops the whole search.
                         var idRec = new IdentData() {
@@ -163,10 +163,10 @@ namespace Technolog.Solnelix {
                             SN = id.serialNo,
                             DN = dn != 0 ? dn : (int?)null,
                             FW_Version = soft,
-                            Qmax = Convert.ToString(oo[1]),
-                            S2 = (uint)oo[2],
-                            ZS2 = ((uint)oo[3]).ToString("X8"),
-                            FW_Checksum = ((uint)oo[4]).ToString("X4")
+                            Qmax = Convert.ToString(values[1]),
+                            S2 = (uint)values[2],
+                            ZS2 = ((uint)values[3]).ToString("X8"),
+                            FW_Checksum = ((uint)values[4]).ToString("X4")
                         };
                         // Rows are added one device at a time, so the table fills in while the
                         // search runs.

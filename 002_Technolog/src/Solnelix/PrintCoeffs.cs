@@ -453,14 +453,14 @@ namespace Technolog.Solnelix
             {
                 SysTag.GV, SysTag.KZ, SysTag.KV, SysTag.KN, SysTag.ZS2_Code, SysTag.CAL_MODE, SysTag.VRFY_SW, SysTag.PROT_SW
             };
-            int[] tagValues = new int[tagIds.Length];
-            int[] chNo = new int[tagIds.Length];
+            int[] ordinals = new int[tagIds.Length];
+            int[] channels = new int[tagIds.Length];
             for (int i = 0; i < tagIds.Length; i++)
             {
-                chNo[i] = 0;
+                channels[i] = 0;
                 // Tag ids are passed as their ushort numbers, all on channel 0; the order here
                 // fixes the index used for each reply field below.
-                tagValues[i] = (ushort)tagIds[i];
+                ordinals[i] = (ushort)tagIds[i];
             }
             lock (devDataList)
             {
@@ -471,7 +471,7 @@ namespace Technolog.Solnelix
                     CoeffsDataP cdp = devDataList.Single(x => x.SN == d.serialNo);
                     try
                     {
-                        object[] rsp = ts.readTags(d.nt, chNo, tagValues);
+                        object[] rsp = ts.readTags(d.nt, channels, ordinals);
                         cdp.Qmax = Convert.ToString(rsp[0]);
                         cdp.kZ = rsp[1].ToString();
                         cdp.kV = rsp[2].ToString();

@@ -122,13 +122,13 @@ namespace Technolog.Solnelix
             // The order of this array fixes the tvals indexes used below: GV is 0, Q is 1 and so
             // on up to CAL_MODE at 8.
             var tags = new SysTag[] { SysTag.GV, SysTag.Q, SysTag.Z, SysTag.KZ, SysTag.KV, SysTag.KN, SysTag.GK, SysTag.ZS2_Code, SysTag.CAL_MODE };
-            var nvals = new int[tags.Length];
-            var addrs = new int[tags.Length];
+            var channels = new int[tags.Length];
+            var ordinals = new int[tags.Length];
 
             for (int i = 0; i < tags.Length; i++)
             {
-                nvals[i] = 0;
-                addrs[i] = (ushort)tags[i];
+                channels[i] = 0;
+                ordinals[i] = (ushort)tags[i];
             }
 
             // Taken on identList because edit handling locks it too, so a write-back cannot run
@@ -144,7 +144,7 @@ namespace Technolog.Solnelix
                         // the keep-alive poll of the test thread uses the same link
                         object[] tvals;
                         lock (connLock)
-                            tvals = ts.readTags(dev.nt, nvals, addrs);
+                            tvals = ts.readTags(dev.nt, channels, ordinals);
 
                         // Single throws if no record, or more than one, has this serial number, so
                         // duplicate serial numbers across devices fail the read.
