@@ -161,7 +161,7 @@ namespace Technolog.Solnelix
 
                     HexMemoryStream id = new HexMemoryStream();
 				    id.LoadFromFile(f, 0x1FC01000, 0x1FC01FFF);
-                    byte[] IndrData = id.ToArray();
+                    byte[] IdData = id.ToArray();
 
 					// The 12-byte ident sits at offset 0x7FFE0 of the program region, near its
 					// end.
@@ -176,13 +176,13 @@ namespace Technolog.Solnelix
 					uint chksum = 0x1FDA41;
 					for (int i = 0; i < ProgramData.Length - 4; i++)
 						chksum += ProgramData[i];
-                    for (int i = 0; i < IndrData.Length; i++)
-                        chksum += IndrData[i];
+                    for (int i = 0; i < IdData.Length; i++)
+                        chksum += IdData[i];
                     chksum= ~chksum + 1;
                     // The expected value is the little-endian uint in the last 4 bytes of the
                     // program region.
-                    uint sum = BitConverter.ToUInt32(ProgramData, ProgramData.Length - 4);
-                    if (chksum != sum)
+                    uint storedChksum = BitConverter.ToUInt32(ProgramData, ProgramData.Length - 4);
+                    if (chksum != storedChksum)
 					{
 						if (Test.MessageBoxInvoke("Ошибка контрольной суммы загружаемого ПО\r\nВсе равно загрузить?", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != System.Windows.Forms.DialogResult.Yes)
 							okFirmware = false;
@@ -204,12 +204,12 @@ namespace Technolog.Solnelix
 				// The first record triggers the flash erase, so a 20 s timeout allows for it.
 				port.ReadTimeout = 20000;
 				string s = intelHex[0]; //строка начальной записи
-				byte[] tmp = PreparePacket(s);
+				byte[] packet = PreparePacket(s);
 				// Up to three tries; a third NACK or any byte other than ACK/NACK fails the test.
 				for (int i = 0; i < 3; i++)
 				{
 					CheckCancel();
-					port.Write(tmp, 0, tmp.Length);
+					port.Write(packet, 0, packet.Length);
 					port.Read(buffer, 0, 1);
 					if (buffer[0] == LOADER_ACK)
 						break;
@@ -234,12 +234,12 @@ namespace Technolog.Solnelix
                     // Starting at i = 1, the last line shows 100 %.
                     stFlash.Progress = (int)(100 * (i + 1) / (double)intelHex.Count);
                     s = intelHex[i];
-					tmp = PreparePacket(s);
+					packet = PreparePacket(s);
 
 				    int ack = 0;
                     for (int a = 0; a < 3; a++)
                     {
-                        port.Write(tmp, 0, tmp.Length);
+                        port.Write(packet, 0, packet.Length);
                         ack = port.ReadByte();
                         if (ack == LOADER_NACK)
                         {
@@ -272,13 +272,13 @@ namespace Technolog.Solnelix
 		/// </summary>
 		private byte[] PreparePacket(string HexLine)
 		{
-			var aryBuf = new List<byte>();
-			aryBuf.Add((byte)':');
+			var packet = new List<byte>();
+			packet.Add((byte)':');
 			for (int i = 0; i < (HexLine.Length - 1) / 2; i++)
 			{
-				aryBuf.Add(byte.Parse(HexLine.Substring(1 + i * 2, 2), System.Globalization.NumberStyles.HexNumber));
+				packet.Add(byte.Parse(HexLine.Substring(1 + i * 2, 2), System.Globalization.NumberStyles.HexNumber));
 			}
-			return aryBuf.ToArray();
+			return packet.ToArray();
 		}
 	}
 }
