@@ -34,11 +34,11 @@ namespace Technolog.Solnelix
         {
             // A null value for AKD2/AKD3 is written when turning the outputs off, the same value
             // the cleanup restores for AKD2.
-            string kdValue = state ? "2" : null;
+            string akdValue = state ? "2" : null;
             ts.writeTag(255, UserTag.KD2, "3");
-            ts.writeTag(255, UserTag.AKD2, kdValue);
+            ts.writeTag(255, UserTag.AKD2, akdValue);
             ts.writeTag(255, UserTag.KD3, "3");
-            ts.writeTag(255, UserTag.AKD3, kdValue);
+            ts.writeTag(255, UserTag.AKD3, akdValue);
         }
 
         protected override void InternalExecute()

@@ -36,7 +36,7 @@ namespace Technolog.Solnelix
 
         private NORTATRA410TestSet ts;
 
-        private BindingList<CoeffsData> identList;
+        private BindingList<CoeffsData> coeffsList;
 
         private M410Id[] devs;
 
@@ -131,9 +131,9 @@ namespace Technolog.Solnelix
                 ordinals[i] = (ushort)tags[i];
             }
 
-            // Taken on identList because edit handling locks it too, so a write-back cannot run
+            // Taken on coeffsList because edit handling locks it too, so a write-back cannot run
             // while records are refreshed.
-            lock (identList)
+            lock (coeffsList)
             {
                 listUpdating = true;
                 // cleared even when a read fails, so later edits are written back again
@@ -148,7 +148,7 @@ namespace Technolog.Solnelix
 
                         // Single throws if no record, or more than one, has this serial number, so
                         // duplicate serial numbers across devices fail the read.
-                        var idRec = identList.Single(x => x.SN == dev.serialNo);
+                        var idRec = coeffsList.Single(x => x.SN == dev.serialNo);
                         idRec.Qmax = Convert.ToString(tvals[0]);
                         idRec.Q = Convert.ToDouble(tvals[1]);
                         idRec.Z = Convert.ToDouble(tvals[2]);
@@ -180,8 +180,8 @@ namespace Technolog.Solnelix
             // before it is set to true.
             cFrame.SetEnabled(cFrame.exitButton, false);
 
-            identList = new BindingList<CoeffsData>();
-            identList.ListChanged += IdentList_ListChanged;
+            coeffsList = new BindingList<CoeffsData>();
+            coeffsList.ListChanged += CoeffsList_ListChanged;
 
             ts = (NORTATRA410TestSet)OwnerSet;
             ts.OpenConnection(null);
@@ -221,11 +221,11 @@ namespace Technolog.Solnelix
                             NT = dev.nt,
                             SN = dev.serialNo
                         };
-                        // identList is bound to the grid, so additions are made on the frame's UI
+                        // coeffsList is bound to the grid, so additions are made on the frame's UI
                         // thread.
                         cFrame.Invoke((MethodInvoker)delegate()
                         {
-                            identList.Add(idRec);
+                            coeffsList.Add(idRec);
                         });
                     }
 
@@ -247,7 +247,7 @@ namespace Technolog.Solnelix
                 if (devs.Length == 0)
                     throw new ETestFailure(stConnect.Text);
 
-                cFrame.attachDataSource(identList);
+                cFrame.attachDataSource(coeffsList);
 
                 // Polls every 100 ms and reads Q from the first device once more than 5 seconds
                 // have passed since the last exchange, keeping the link from idling out.
@@ -272,7 +272,7 @@ namespace Technolog.Solnelix
             }
         }
 
-        private void IdentList_ListChanged(object sender, ListChangedEventArgs e)
+        private void CoeffsList_ListChanged(object sender, ListChangedEventArgs e)
         {
             // Only edits to an existing record are written back; additions and resets are ignored.
             if (e.ListChangedType == ListChangedType.ItemChanged)
@@ -284,9 +284,9 @@ namespace Technolog.Solnelix
                 if (listUpdating)
                     return;
 
-                lock (identList)
+                lock (coeffsList)
                 {
-                    var rec = identList[e.NewIndex];
+                    var rec = coeffsList[e.NewIndex];
                     var prop = e.PropertyDescriptor.Name;
                     var val = e.PropertyDescriptor.GetValue(rec);
                     SysTag stag;
