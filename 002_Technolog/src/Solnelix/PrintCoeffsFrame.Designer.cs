@@ -18,7 +18,7 @@ namespace Technolog.Solnelix
 		private System.Windows.Forms.DataGridViewTextBoxColumn colKV;
 		private System.Windows.Forms.DataGridViewTextBoxColumn colKN;
 		private System.Windows.Forms.DataGridViewTextBoxColumn colZS2;
-		private System.Windows.Forms.DataGridViewTextBoxColumn colProtSw;
+		private System.Windows.Forms.DataGridViewTextBoxColumn colS2;
         private System.Windows.Forms.DataGridViewTextBoxColumn colS1;
 		private System.Windows.Forms.DataGridViewTextBoxColumn commState;
 
@@ -57,7 +57,7 @@ namespace Technolog.Solnelix
 			this.colKV = new System.Windows.Forms.DataGridViewTextBoxColumn();
 			this.colKN = new System.Windows.Forms.DataGridViewTextBoxColumn();
 			this.colZS2 = new System.Windows.Forms.DataGridViewTextBoxColumn();
-			this.colProtSw = new System.Windows.Forms.DataGridViewTextBoxColumn();
+			this.colS2 = new System.Windows.Forms.DataGridViewTextBoxColumn();
 			this.colS1 = new System.Windows.Forms.DataGridViewTextBoxColumn();
 			this.commState = new System.Windows.Forms.DataGridViewTextBoxColumn();
 			((System.ComponentModel.ISupportInitialize)(this.grid)).BeginInit();
@@ -79,7 +79,7 @@ namespace Technolog.Solnelix
 			        	this.colKV,
 			        	this.colKN,
 			        	this.colZS2,
-			        	this.colProtSw,
+			        	this.colS2,
 			        	this.colS1,
 			        	this.commState});
 			this.grid.Location = new System.Drawing.Point(3, 4);
@@ -192,15 +192,15 @@ namespace Technolog.Solnelix
 			this.colZS2.ReadOnly = true;
 			this.colZS2.Width = 70;
 			//
-			// colProtSw
+			// colS2
 			//
-			this.colProtSw.DataPropertyName = "SwS2";
+			this.colS2.DataPropertyName = "SwS2";
 			dataGridViewCellStyle3.Alignment = System.Windows.Forms.DataGridViewContentAlignment.MiddleCenter;
-			this.colProtSw.DefaultCellStyle = dataGridViewCellStyle3;
-			this.colProtSw.HeaderText = "ключ S2";
-			this.colProtSw.Name = "colProtSw";
-			this.colProtSw.ReadOnly = true;
-			this.colProtSw.Width = 50;
+			this.colS2.DefaultCellStyle = dataGridViewCellStyle3;
+			this.colS2.HeaderText = "ключ S2";
+			this.colS2.Name = "colS2";
+			this.colS2.ReadOnly = true;
+			this.colS2.Width = 50;
 			//
 			// colS1
 			//
