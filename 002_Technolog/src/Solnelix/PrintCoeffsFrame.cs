@@ -63,7 +63,7 @@ namespace Technolog.Solnelix
 
 		    // Any commState other than "OK", null included, turns the cell yellow; the default
 		    // color is set back otherwise.
-		    if(row.commState != "OK")
+		    if(row.commState != PrintCoeffs.COMMS_OK_STR)
 		    {
 			    e.CellStyle.BackColor = Color.Yellow;
 			    return;
