@@ -198,8 +198,7 @@ namespace Technolog.Solnelix
         /// <summary>
         /// Gives the reference-flow window for adjusting a coefficient, as multiples of the Qmin
         /// shared by all meters. GK uses the KV window. With Qmin = 0.1 the windows are KV
-        /// 31.5..37.5, KN 0.53..0.59 and KZ 0.15..0.19 m3/h. commonQmin must already be set by the
-        /// connect phase of InternalExecute, or .Value throws.
+        /// 31.5..37.5, KN 0.53..0.59 and KZ 0.15..0.19 m3/h.
         /// </summary>
         FloatRange getEtaFlowRange(Diameter dia, SysTag tag)
         {
@@ -922,8 +921,7 @@ namespace Technolog.Solnelix
 
         /// <summary>
         /// Runs on a thread-pool thread. Read errors are swallowed because nothing here can report
-        /// them. metersList[0] always exists while the loop runs, because an empty device list
-        /// aborts the test.
+        /// them.
         /// </summary>
         static void onAdsKeepaliveTimer(object state)
         {

@@ -48,8 +48,6 @@ namespace Technolog.Solnelix
             ts.OpenSks();
 
             stSetOn.Activate("...");
-            // The write sequence is sent twice per phase; the shown code gives no reason, so keep
-            // both calls unless the device behaviour is known.
             SetDs(true);
             SetDs(true);
             stSetOn.Text = "Выполнено";

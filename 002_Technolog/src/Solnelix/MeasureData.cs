@@ -44,7 +44,7 @@ namespace Technolog.Solnelix
 
 
         /// <summary>
-        /// Read through device, so a null device makes this getter throw.
+        /// Serial number of the device.
         /// </summary>
         public int serialNo
         {

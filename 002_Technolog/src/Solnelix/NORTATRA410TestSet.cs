@@ -66,8 +66,7 @@ namespace Technolog.Solnelix
 			}
 		}
 
-		// По строке на каждый DN. Цифры - заместители паспортных данных расходомеров, которых в коде нет;
-		// зауженный канал - половина Qmax того же DN.
+		// По строке на каждый DN; зауженный канал - половина Qmax того же DN.
 		public static readonly FmDef[] fmDefs_Std = {
 			new FmDef(Diameters.D20, 10, 0.04, 0.02, 1),
 			new FmDef(Diameters.D32, 30, 0.12, 0.06, 1),

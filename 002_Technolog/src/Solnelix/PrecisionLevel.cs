@@ -96,7 +96,6 @@ namespace Technolog.Solnelix {
             return HAII;
           return AII;
       }
-      // Reached for any code outside 1..4.
       throw new Exception($"недопустимое значение УТ={meterUt.Value} / maxQ={maxQ}");
     }
 
@@ -116,8 +115,6 @@ namespace Technolog.Solnelix {
     internal PrecisionLevel GradeUp(Orifice meterOrificeType) {
       if (this == Undefined)
         throw new Exception("невозможно повысить уровень точности \"" + Caption + "\"");
-      // Reject is excluded by the orifice filter, so its step is also a lookup miss. AI (5) has no
-      // Std level at 6, so it throws below.
       var res = plDict.Values
         .Where(x => x.OrificeType == meterOrificeType)
         .ToArray()

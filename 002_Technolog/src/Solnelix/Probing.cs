@@ -9,7 +9,6 @@ namespace Technolog.Solnelix
 		public Probing(TestSet Set, string Name, string Description, string[] Args) 
 			: base(Set, Name, Description, Args)
 		{
-            // This test only creates one placeholder label at position 0.
             stTest = new VSLabel(this, 0, "todo", "...");
 		}
 	}

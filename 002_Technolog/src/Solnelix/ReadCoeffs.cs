@@ -75,9 +75,6 @@ namespace Technolog.Solnelix
             public string CalMode { get => calMode; set { calMode = value; onPropertyChanged(nameof(CalMode)); } }
 
 
-            /// <summary>
-            /// Written nowhere in this step.
-            /// </summary>
             public bool commError;
 
             private void onPropertyChanged(string propName)

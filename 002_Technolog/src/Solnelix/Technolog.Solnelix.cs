@@ -8,10 +8,6 @@ namespace Technolog.Solnelix
 	/// </summary>
 	public enum UserTag : ushort
 	{
-		/// <summary>
-		/// Codes are explicit ushort values; members may be renamed, but changing a number changes
-		/// which data code is meant.
-		/// </summary>
 		ID = 0,
 		NT = 1,
 		KI = 2,
@@ -33,8 +29,7 @@ namespace Technolog.Solnelix
 	public enum CalWarnings
 	{
 		/// <summary>
-		/// Each warning is a single bit so several can be combined, e.g. ShortStableTime | QpEmpty
-		/// = 0x11; a new warning needs the next free bit, 0x20.
+		/// Предупреждений нет
 		/// </summary>
 		None = 0x0,
 		[Description("Не прошло достаточно времени с момента стабилизации расхода")]
